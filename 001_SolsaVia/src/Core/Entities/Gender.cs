@@ -1,0 +1,13 @@
+namespace SolsaVia.Core.Entities
+{
+    public enum Gender
+    {
+        Unknown = 0,
+
+        Male = 1,
+
+        Female = 2,
+
+        Both = 3
+    }
+}

@@ -1,0 +1,9 @@
+namespace SolsaVia.Core
+{
+    public enum FeePaymentType
+    {
+        TeeBooking,
+
+        UnattendedGreenFeePayments
+    }
+}

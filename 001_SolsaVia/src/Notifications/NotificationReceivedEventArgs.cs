@@ -1,0 +1,15 @@
+using System;
+using System.Collections;
+
+namespace SolsaVia.Notifications
+{
+    public class NotificationReceivedEventArgs : EventArgs
+    {
+        public NotificationReceivedEventArgs(IDictionary notification)
+        {
+            Notification = notification;
+        }
+
+        public IDictionary Notification { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace SolsaVia.Security
+{
+    public static class ClaimTypes
+    {
+        public const string UserName = "solsavia:membernumber";
+
+        public const string UserId = "passportId";
+    }
+}

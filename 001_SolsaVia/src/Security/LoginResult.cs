@@ -1,0 +1,11 @@
+namespace SolsaVia.Security
+{
+    public enum LoginResult
+    {
+        Success,
+
+        InvalidCredentials,
+
+        Unaffiliated
+    }
+}

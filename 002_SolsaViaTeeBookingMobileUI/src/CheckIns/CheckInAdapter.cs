@@ -1,0 +1,6 @@
+namespace SolsaVia.TeeBooking.Mobile.UI.CheckIns
+{
+    class CheckInAdapter
+    {
+    }
+}
