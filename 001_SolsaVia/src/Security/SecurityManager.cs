@@ -13,13 +13,6 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace SolsaVia.Security
 {
-    public enum LoginResult
-    {
-        Success,
-        InvalidCredentials,
-        Unaffiliated,
-    }
-
     public abstract class SecurityManager : ISecurityManager, ISecurityContext
     {
         protected IAuthenticationService AuthenticationService;

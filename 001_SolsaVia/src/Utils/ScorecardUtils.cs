@@ -22,7 +22,7 @@ namespace SolsaVia.Utils
                 : 18;
         }
 
-        public static SideMatch GetSideMatch(Scorecard scorecard)
+        public static SideMatch GetSideMatch(this Scorecard scorecard)
         {
             SideMatch sideMatch;
 
@@ -259,7 +259,7 @@ namespace SolsaVia.Utils
 
         public static ushort GetMaxScoreForHole(Scorecard.ScoreEntryRec.HoleScoreRec hole) => (ushort)(hole.Par.GetValueOrDefault() + hole.StrokeAllocation.GetValueOrDefault() + 2);
 
-        public static int GetStablefordPoints(Scorecard.ScoreEntryRec.HoleScoreRec holeScore)
+        public static int GetStablefordPoints(this Scorecard.ScoreEntryRec.HoleScoreRec holeScore)
         {
             var netPar = holeScore.Par.GetValueOrDefault() + holeScore.StrokeAllocation.GetValueOrDefault();
             var actual = holeScore.HoleScore.GetValueOrDefault();
@@ -268,12 +268,12 @@ namespace SolsaVia.Utils
             return result <= 0 ? 0 : result;
         }
 
-        public static int GetOverallMatchScores(Scorecard scorecard)
+        public static int GetOverallMatchScores(this Scorecard scorecard)
         {
             return GetSideMatch(scorecard)?.MatchScores?.Sum(x => x.Score) ?? 0;
         }
 
-        public static PlayerScoreSummaryRec GetScoreSummaryForPlayer(Scorecard scorecard, int entryId)
+        public static PlayerScoreSummaryRec GetScoreSummaryForPlayer(this Scorecard scorecard, int entryId)
         {
             var entry = GetPlayerEntry(scorecard, entryId);
 

@@ -276,12 +276,12 @@ namespace SolsaVia.Services.Mock
             return await Task.FromResult(scorecard);
         }
 
-        public Task<(bool result, string message)> SubmitScores(Scorecard scorecrd, CancellationToken cancellationToken)
+        public Task<(bool Success, string ErrorMessage)> SubmitScores(Scorecard scorecrd, CancellationToken cancellationToken)
         {
             return SubmitScores(scorecrd, null, cancellationToken);
         }
 
-        public Task<(bool result, string message)> SubmitScores(Scorecard scorecrd, string attesterNumberOrName, CancellationToken cancellationToken)
+        public Task<(bool Success, string ErrorMessage)> SubmitScores(Scorecard scorecrd, string attesterNumberOrName, CancellationToken cancellationToken)
         {
             var rand = new Random();
             int seconds = Convert.ToInt32(rand.Next(3, 5));
@@ -290,7 +290,72 @@ namespace SolsaVia.Services.Mock
             return Task.FromResult((true, ""));
         }
 
-        public async Task<(IList<Scorecard> activeScorecards, CheckInAtClub checkInRec)> GetActiveScorecardsAndCheckInRecord(CancellationToken cancellationToken)
+        public async Task<(IList<Scorecard> ScorecardList, CheckInAtClub CheckInRecord)> GetActiveScorecardsAndCheckInRecord(int? clubId, CancellationToken cancellationToken)
+        {
+            return (await GetActiveScorecards(clubId, cancellationToken), null);
+        }
+
+        public async Task<IList<ScorecardPlayer>> GetEligibleFriendsAsync(int scorecardId, CancellationToken cancellationToken)
+        {
+            return await Task.FromResult(new List<ScorecardPlayer>
+            {
+                new ScorecardPlayer
+                {
+                    MemberOrNonAffiliateId = 2,
+                    Name = "Mock Friend",
+                    IsFriendOfUser = true,
+                    HandicapIndex = 12.4f,
+                    Gender = Gender.Male
+                }
+            });
+        }
+
+        public async Task<Scorecard.PlayerRec> GetPlayerInfo(int memberOrNonAffiliateId, int markerId, CancellationToken cancellationToken)
+        {
+            return await GetPlayerInfo(memberOrNonAffiliateId, markerId, null, null, false, cancellationToken);
+        }
+
+        public async Task<Scorecard.PlayerRec> GetPlayerInfo(int memberOrNonAffiliateId, int markerId, int? partnerScorecardId, decimal? handicapIndex, bool isGuest, CancellationToken cancellationToken)
+        {
+            return await Task.FromResult(new Scorecard.PlayerRec
+            {
+                MemberOrNonAffiliateId = memberOrNonAffiliateId,
+                MarkerId = markerId,
+                HandicapIndex = handicapIndex ?? 32,
+                CourseHandicap = 38,
+                IsGuest = isGuest,
+                Name = "Mock Player",
+                Gender = "Male"
+            });
+        }
+
+        public async Task<GetMarkersResponse> GetMarkers(CancellationToken cancellationToken)
+        {
+            return await Task.FromResult(new GetMarkersResponse
+            {
+                Markers = new List<GetMarkersResponse.MarkerRec>
+                {
+                    new GetMarkersResponse.MarkerRec
+                    {
+                        CourseId = 1,
+                        CourseName = "Riverbend",
+                        MarkerId = 1,
+                        Name = "White",
+                        CourseRating = 72.1f,
+                        SlopeRating = 130,
+                        TotalPar = 72,
+                        PlayerCourseHandicap = 38
+                    }
+                }
+            });
+        }
+
+        public async Task<CreateScorecard> CreateCard(int courseId, int[] competitionRoundIds, int markerId, CancellationToken cancellationToken)
+        {
+            return await Task.FromResult(new CreateScorecard { ScoreCardId = 1 });
+        }
+
+        public async Task<(IList<Scorecard> ScorecardList, CheckInAtClub CheckInRecord)> GetActiveScorecardsAndCheckInRecord(CancellationToken cancellationToken)
         {
             (IList<Scorecard> activeScorecards, CheckInAtClub checkInRec) result = default;
             var activeScorecards = await GetActiveScorecards(0, cancellationToken);

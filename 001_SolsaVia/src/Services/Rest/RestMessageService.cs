@@ -46,7 +46,7 @@ namespace SolsaVia.Services.Rest
             }
         }
 
-        public async Task<(IList<Message> Messages, bool HaveMore)> GetMessagesAsync(int? startMessageId, int count, CancellationToken cancellationToken)
+        public async Task<(IList<Message> messages, bool hasNext)> GetMessagesAsync(int? startMessageId, int count, CancellationToken cancellationToken)
         {
             if (startMessageId < 0)
                 throw new ArgumentOutOfRangeException(nameof(startMessageId), startMessageId, Strings.ArgNonNegativeNumberRequired);

@@ -59,13 +59,13 @@ namespace SolsaVia.Services.Rest
         }
 
         /// <inheritdoc />
-        public async Task<(IList<Scorecard> scorecards, CheckInAtClub checkInRecord)> GetActiveScorecardsAndCheckInRecord(CancellationToken cancellationToken)
+        public async Task<(IList<Scorecard> ScorecardList, CheckInAtClub CheckInRecord)> GetActiveScorecardsAndCheckInRecord(CancellationToken cancellationToken)
         {
             return await GetActiveScorecardsAndCheckInRecord(null, cancellationToken);
         }
 
         /// <inheritdoc />
-        public async Task<(IList<Scorecard> scorecards, CheckInAtClub checkInRecord)> GetActiveScorecardsAndCheckInRecord(int? clubId, CancellationToken cancellationToken)
+        public async Task<(IList<Scorecard> ScorecardList, CheckInAtClub CheckInRecord)> GetActiveScorecardsAndCheckInRecord(int? clubId, CancellationToken cancellationToken)
         {
             var parameters = new
             {
@@ -344,13 +344,13 @@ namespace SolsaVia.Services.Rest
         }
 
         /// <inheritdoc />
-        public async Task<(bool success, string failedReason)> SubmitScores(Scorecard scorecard, CancellationToken cancellationToken)
+        public async Task<(bool Success, string ErrorMessage)> SubmitScores(Scorecard scorecard, CancellationToken cancellationToken)
         {
             return await SubmitScores(scorecard, null, cancellationToken);
         }
 
         /// <inheritdoc />
-        public async Task<(bool success, string failedReason)> SubmitScores(Scorecard scorecard, string attesterMembershipNumberOrFullName, CancellationToken cancellationToken)
+        public async Task<(bool Success, string ErrorMessage)> SubmitScores(Scorecard scorecard, string attesterMembershipNumberOrFullName, CancellationToken cancellationToken)
         {
             var parameters = new
             {

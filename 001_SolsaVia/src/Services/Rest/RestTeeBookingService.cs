@@ -253,7 +253,7 @@ namespace SolsaVia.Services.Rest
             }
         }
 
-        public Task<(IList<Timeslot> Timeslots, bool IsAutoBookingAvailable)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date, bool? friendSlotsOnly, CancellationToken cancellationToken)
+        public Task<(IList<Timeslot> Timeslots, bool EnableBookingFilters)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date, bool? friendSlotsOnly, CancellationToken cancellationToken)
         {
             if (clubId < 0)
                 throw new ArgumentOutOfRangeException("clubId", Strings.ArgNonNegativeNumberRequired);
@@ -273,7 +273,7 @@ namespace SolsaVia.Services.Rest
             return FindTimeslotsAsync(parameters, cancellationToken);
         }
 
-        public Task<(IList<Timeslot> Timeslots, bool IsAutoBookingAvailable)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date, int playerCount, bool specialsOnly, bool nineHolesOnly, CancellationToken cancellationToken)
+        public Task<(IList<Timeslot> Timeslots, bool EnableBookingFilters)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date, int playerCount, bool specialsOnly, bool nineHolesOnly, CancellationToken cancellationToken)
         {
             if (clubId < 0)
                 throw new ArgumentOutOfRangeException("clubId", Strings.ArgNonNegativeNumberRequired);
@@ -392,7 +392,7 @@ namespace SolsaVia.Services.Rest
             }
         }
 
-        public async Task<(IList<BookingDateInfo> BookingDates, IList<SuggestedBookingDateInfo> SuggestedDates)> GetBookingDatesAsync(int? clubId, int? courseId, DateTime? startDate, DateTime? endDate, int? suggestionCount, CancellationToken cancellationToken)
+        public async Task<(IList<BookingDateInfo> BookingDates, IList<SuggestedBookingDateInfo> SuggestedBookingDates)> GetBookingDatesAsync(int? clubId, int? courseId, DateTime? startDate, DateTime? endDate, int? suggestionCount, CancellationToken cancellationToken)
         {
             if (clubId < 0)
                 throw new ArgumentOutOfRangeException("clubId", Strings.ArgNonNegativeNumberRequired);
@@ -539,7 +539,7 @@ namespace SolsaVia.Services.Rest
             }
         }
 
-        public async Task<(IList<Course> Courses, bool IsCourseSelectionAllowed)> GetCoursesAsync(int clubId, CancellationToken cancellationToken)
+        public async Task<(IList<Course> Courses, bool NineHolesAvailable)> GetCoursesAsync(int clubId, CancellationToken cancellationToken)
         {
             if (clubId < 0)
                 throw new ArgumentOutOfRangeException("clubId", Strings.ArgNonNegativeNumberRequired);
@@ -874,7 +874,7 @@ namespace SolsaVia.Services.Rest
             }
         }
 
-        private async Task<(IList<Timeslot> Timeslots, bool IsAutoBookingAvailable)> FindTimeslotsAsync(object parameters, CancellationToken cancellationToken)
+        private async Task<(IList<Timeslot> Timeslots, bool EnableBookingFilters)> FindTimeslotsAsync(object parameters, CancellationToken cancellationToken)
         {
             string json = JsonConvert.SerializeObject(parameters);
 
@@ -1094,7 +1094,7 @@ namespace SolsaVia.Services.Rest
                 return gfps;
             }
         }
-        public async Task<(IList<FeePaymentReceipt> Results, bool HasMore)> ListGreenFeePayments(int? rangeFromPaymentId, int pageSize, CancellationToken cancellationToken)
+        public async Task<(IList<FeePaymentReceipt> Receipts, bool HasNextPage)> ListGreenFeePayments(int? rangeFromPaymentId, int pageSize, CancellationToken cancellationToken)
         {
             if (rangeFromPaymentId < 0)
                 throw new ArgumentOutOfRangeException("rangeFromPaymentId", rangeFromPaymentId, Strings.ArgNonNegativeNumberRequired);

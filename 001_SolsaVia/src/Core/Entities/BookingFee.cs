@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace SolsaVia.Core.Entities
+{
+    public class BookingFee
+    {
+        public IList<FeeEntry> Entries { get; set; }
+
+        public float? Fee { get; set; }
+
+        public float? PaidFee { get; set; }
+    }
+}

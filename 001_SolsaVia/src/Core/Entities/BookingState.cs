@@ -1,0 +1,17 @@
+namespace SolsaVia.Core.Entities
+{
+    public class BookingState : Booking
+    {
+        public bool Confirmed { get; set; }
+
+        public bool IsPaymentRequired { get; set; }
+
+        public string Message { get; set; }
+
+        public PaymentCard PaymentCard { get; set; }
+
+        public string PaymentGatewayUri { get; set; }
+
+        public string Signature { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace SolsaVia.Core.Entities
+{
+    public class Comment
+    {
+    }
+}

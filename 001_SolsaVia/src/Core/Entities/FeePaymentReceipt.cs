@@ -1,0 +1,7 @@
+namespace SolsaVia.Core.Entities
+{
+    public class FeePaymentReceipt
+    {
+        public int UnattendedFeePaymentId { get; set; }
+    }
+}
