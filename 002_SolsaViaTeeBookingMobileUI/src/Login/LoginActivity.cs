@@ -441,7 +441,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Login {
     }
 
     async void OnLoginTaskResult(LoginResult? result) {
-      if(result == LoginResult.Ok) {
+      if(result == LoginResult.Success) {
         if(_accountAuthenticatorResponse == null) {
           await StartAsMemberAsync();
         } else {
@@ -451,9 +451,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Login {
       } else {
         var alertDialogFragment = new AlertDialogFragment().SetPositiveButton(Android.Resource.String.Ok);
 
-        if(result == LoginResult.InvalidUserName) {
+        if(result == LoginResult.InvalidCredentials) {
           alertDialogFragment.SetTitle(Resource.String.invalidUserName);
-        } else if(result == LoginResult.LoginIsRequired) {
+        } else if(result == LoginResult.Unaffiliated) {
           alertDialogFragment.SetTitle(Resource.String.invalidLogin).SetMessage(Resource.String.loginIsRequired);
         } else {
           alertDialogFragment.SetTitle(Resource.String.solsavia).SetMessage(Resource.String.operationFailed);

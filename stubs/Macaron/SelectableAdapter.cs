@@ -1,0 +1,54 @@
+// Replacement of the Macaron library for running the app without Android.
+using System;
+using System.Collections.Generic;
+using AndroidX.RecyclerView.Widget;
+
+namespace Macaron.Widgets
+{
+    // A RecyclerView adapter with one selected item.
+    public abstract class SelectableAdapter : RecyclerView.Adapter
+    {
+        readonly List<int> _selectedPositions = new List<int>();
+
+        public event EventHandler<SelectedPositionChangedEventArgs> SelectedPositionChanged;
+
+        protected IList<int> SelectedPositions => _selectedPositions;
+
+        public void SelectItem(int position)
+        {
+            if (position >= 0 && position < ItemCount)
+            {
+                OnItemSelected(position);
+            }
+        }
+
+        protected virtual void OnItemSelected(int position)
+        {
+            var previous = _selectedPositions.ToArray();
+
+            _selectedPositions.Clear();
+            _selectedPositions.Add(position);
+
+            foreach (var p in previous)
+            {
+                if (p != position)
+                {
+                    NotifyItemChanged(p);
+                }
+            }
+
+            NotifyItemChanged(position);
+            SelectedPositionChanged?.Invoke(this, new SelectedPositionChangedEventArgs(_selectedPositions.AsReadOnly()));
+        }
+
+        public class SelectedPositionChangedEventArgs : EventArgs
+        {
+            public SelectedPositionChangedEventArgs(IList<int> selectedPositions)
+            {
+                SelectedPositions = selectedPositions;
+            }
+
+            public IList<int> SelectedPositions { get; }
+        }
+    }
+}
