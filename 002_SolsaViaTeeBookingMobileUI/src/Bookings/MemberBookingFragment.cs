@@ -327,7 +327,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             {
                 return;
             }
-            var player = JsonConvert.DeserializeObject<Player>(data.GetStringExtra(Extras.PlayerModel));
+            var player = JsonConvert.DeserializeObject<Player>(data.GetStringExtra(IntentConstants.Player));
 
             if (player.Id == 0 || _workerFragment.Booking.Entries.All(entry => entry.PlayerId != player.Id || !entry.Booked))
             {
@@ -364,7 +364,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             _selectedEntryIndex = e.Position + 1;
 
             var intent = new Intent(Context, typeof(MemberAddBookingEntryActivity))
-                .PutExtra(Extras.BookingModel, JsonConvert.SerializeObject(_workerFragment.Booking));
+                .PutExtra(IntentConstants.Booking, JsonConvert.SerializeObject(_workerFragment.Booking));
             StartActivityForResult(intent, AddBookingEntryRequest);
         }
 
@@ -451,9 +451,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             {
                 return;
             }
-            _workerFragment.BookingState.Signature = data.GetStringExtra(Extras.Signature);
+            _workerFragment.BookingState.Signature = data.GetStringExtra(IntentConstants.Signature);
 
-            await _workerFragment.CompleteBookingAsync(data.GetStringExtra(Extras.Url));
+            await _workerFragment.CompleteBookingAsync(data.GetStringExtra(IntentConstants.Url));
         }
 
         private async void OnSaveButtonClick(object sender, EventArgs e)
@@ -552,8 +552,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
         private void SetResultAndFinish()
         {
-            var intent = new Intent(Extras.ActionNavigateToBookings)
-                .PutExtra(Extras.Message, _workerFragment.IsBookingUpdating ? Resource.String.booking_updated : Resource.String.booking_confirmed);
+            var intent = new Intent(IntentConstants.NavigateToBookings)
+                .PutExtra(IntentConstants.Message, _workerFragment.IsBookingUpdating ? Resource.String.booking_updated : Resource.String.booking_confirmed);
 
             LocalBroadcastManager.GetInstance(Context).SendBroadcast(intent);
             Activity.SetResult(Result.Ok, intent);
@@ -639,7 +639,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
         private void StartNewPaymentMethodActivity()
         {
             var intent = new Intent(Context, typeof(NewPaymentMethodActivity))
-                .PutExtra(Extras.BookingStateModel, JsonConvert.SerializeObject(_workerFragment.BookingState));
+                .PutExtra(IntentConstants.BookingState, JsonConvert.SerializeObject(_workerFragment.BookingState));
             StartActivityForResult(intent, NewPaymentMethodRequest);
         }
 
@@ -1135,8 +1135,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
                 RetainInstance = true;
 
-                Booking = JsonConvert.DeserializeObject<Booking>(Activity.Intent.GetStringExtra(Extras.BookingModel));
-                var clubAddressJson = Activity.Intent.GetStringExtra(Extras.ClubAddressModel);
+                Booking = JsonConvert.DeserializeObject<Booking>(Activity.Intent.GetStringExtra(IntentConstants.Booking));
+                var clubAddressJson = Activity.Intent.GetStringExtra(IntentConstants.ClubAddress);
 
                 if (clubAddressJson != null)
                 {
@@ -1301,7 +1301,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                 }
                 ParentFragment?.OnClubAddressTaskResult();
 
-                Activity?.Intent.PutExtra(Extras.ClubAddressModel, JsonConvert.SerializeObject(ClubAddress));
+                Activity?.Intent.PutExtra(IntentConstants.ClubAddress, JsonConvert.SerializeObject(ClubAddress));
             }
 
             public async Task GetTimeslotAsync()

@@ -12,6 +12,7 @@ using SolsaVia.Core.Entities;
 using SolsaVia.Core.Extensions;
 using SolsaVia.Services;
 using SolsaVia.TeeBooking.Mobile.UI.Adapters;
+using SolsaVia.TeeBooking.Mobile.Utils;
 using Google.Android.Material.Snackbar;
 using Macaron.Widgets;
 using Microsoft.AppCenter.Analytics;
@@ -203,7 +204,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                     StartDate = e.Item.Date,
                 };
 
-                Activity.Intent.PutExtra(Constants.AutoBooking, JsonConvert.SerializeObject(autoBooking));
+                Activity.Intent.PutExtra(IntentConstants.AutoBooking, JsonConvert.SerializeObject(autoBooking));
                 Activity.ReplaceFragment(new AutoBookingFragment());
             }
             else if (e.Item.Status == BookingDateStatus.Bookable)
@@ -220,7 +221,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             if (clubIndex >= (SecurityManager.User.Profile?.Clubs?.Count ?? -1))
             {
                 // Navigate to Clubs
-                var clubBroadcastIntent = new Android.Content.Intent(Constants.NavigateToClubs);
+                var clubBroadcastIntent = new Android.Content.Intent(IntentConstants.NavigateToClubs);
                 LocalBroadcastManager.GetInstance(Context).SendBroadcast(clubBroadcastIntent);
 
                 // Close Account Activity
@@ -339,9 +340,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                     });
             }
 
-            Activity.Intent.PutExtra(Constants.Club, JsonConvert.SerializeObject(_workerFragment.SelectedClub));
-            Activity.Intent.PutExtra(Constants.Date, date.Ticks);
-            Activity.Intent.PutExtra(Constants.IsMember, true);
+            Activity.Intent.PutExtra(IntentConstants.Club, JsonConvert.SerializeObject(_workerFragment.SelectedClub));
+            Activity.Intent.PutExtra(IntentConstants.Date, date.Ticks);
+            Activity.Intent.PutExtra(IntentConstants.IsMember, true);
             Activity.ReplaceFragment(new TimeslotsFragment());
         }
 

@@ -11,7 +11,7 @@ using Android.Widget;
 using AndroidX.Fragment.App;
 using AndroidX.LocalBroadcastManager.Content;
 using SolsaVia.Core.Entities.Scorecards;
-using SolsaVia.Mobile.Helpers;
+using SolsaVia.TeeBooking.Mobile.Utils;
 using SolsaVia.Services;
 using SolsaVia.TeeBooking.Mobile.UI.Competitions;
 using Newtonsoft.Json;
@@ -127,7 +127,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
         {
             var isAuthenticated = SecurityManager?.User?.Identity?.IsAuthenticated == true;
 
-            var intent = new Intent(isAuthenticated ? (Intents.NavigateToBookings) : Intents.NavigateToClubs);
+            var intent = new Intent(isAuthenticated ? (IntentConstants.NavigateToBookings) : IntentConstants.NavigateToClubs);
 
             LocalBroadcastManager.GetInstance(Context).SendBroadcast(intent);
 
