@@ -116,7 +116,7 @@ namespace SolsaVia.Api
 
             Get("registration/check-in-status", (c, s) =>
             {
-                CheckIn checkIn = s.CheckIns.LastOrDefault(x => x.Owner == c.Owner && x.Time.ToLocalTime().Date == DateTime.Today);
+                CheckIn checkIn = s.CheckInOf(c.Owner);
                 if (checkIn == null)
                     return new { IsCheckedIn = false };
                 return new { IsCheckedIn = true, LocationText = checkIn.Club.Name + (checkIn.Course != null ? ", " + checkIn.Course.Name : ""), CheckedInSinceUTC = checkIn.Time, checkIn.Purpose };

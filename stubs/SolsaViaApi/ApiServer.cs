@@ -84,6 +84,7 @@ namespace SolsaVia.Api
             Store store = Store.Load(Path.Combine(AppContext.BaseDirectory, config["DataFile"]));
             store.Port = port != 0 ? port : config.GetValue<int>("Port");
             store.Key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(config["ApiKey"]));
+            store.UserKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(config["UserTokenKey"]));
             store.ThirdPartyCode = config["ThirdPartyCode"];
             store.TokenMinutes = config.GetValue("TokenMinutes", 60);
             string certFile = HomePath(config["CertFile"]), keyFile = HomePath(config["KeyFile"]);
@@ -160,7 +161,7 @@ namespace SolsaVia.Api
             {
                 var parameters = new TokenValidationParameters
                 {
-                    IssuerSigningKey = store.Key,
+                    IssuerSigningKeyResolver = (_, unvalidated, _, _) => new[] { unvalidated.Issuer == UserIssuer ? store.UserKey : store.Key },
                     ValidIssuers = new[] { store.ThirdPartyCode, UserIssuer },
                     ValidateAudience = false,
                     ValidateLifetime = lifetime,
@@ -192,7 +193,7 @@ namespace SolsaVia.Api
                 new Claim("solsavia:membernumber", member.Number),
                 new Claim("jti", Guid.NewGuid().ToString("N")),
             };
-            var token = new JwtSecurityToken(UserIssuer, null, claims, now, now.AddMinutes(store.TokenMinutes), new SigningCredentials(store.Key, SecurityAlgorithms.HmacSha256));
+            var token = new JwtSecurityToken(UserIssuer, null, claims, now, now.AddMinutes(store.TokenMinutes), new SigningCredentials(store.UserKey, SecurityAlgorithms.HmacSha256));
             return Tokens.WriteToken(token);
         }
 

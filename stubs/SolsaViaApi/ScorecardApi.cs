@@ -17,7 +17,7 @@ namespace SolsaVia.Api
             {
                 Member user = c.RequireUser();
                 var cards = s.Scorecards.Where(card => card.OwnerId == user.PassportId && !card.Submitted && (c.Int("ClubId") is not int club || card.Course.Club.Id == club));
-                CheckIn checkIn = CheckedIn(c, s);
+                CheckIn checkIn = s.CheckInOf(c.Owner);
                 return new
                 {
                     Results = cards.Select(card => CardJson(s, card)),
@@ -33,7 +33,7 @@ namespace SolsaVia.Api
             ApiServer.Map(app, store, "GET", "scorecard/markers", (c, s) =>
             {
                 Member user = c.RequireUser();
-                Club club = CheckedIn(c, s)?.Club ?? (user.HomeClubId is int home ? s.Club(home) : null);
+                Club club = s.CheckInOf(c.Owner)?.Club ?? (user.HomeClubId is int home ? s.Club(home) : null);
                 if (club == null)
                     return new { ErrorMessage = "Check in at a club to choose a marker." };
                 var markers = club.Courses.SelectMany(course => course.Markers.Select((m, i) => new
@@ -175,8 +175,6 @@ namespace SolsaVia.Api
                 return new { Success = true };
             });
         }
-
-        static CheckIn CheckedIn(Call c, Store s) => s.CheckIns.LastOrDefault(x => x.Owner == c.Owner && x.Time.ToLocalTime().Date == DateTime.Today);
 
         static Scorecard Card(Call c, Store s, int? id)
         {

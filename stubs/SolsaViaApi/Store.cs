@@ -143,6 +143,7 @@ namespace SolsaVia.Api
         public readonly Dictionary<string, string> DeviceTokens = new Dictionary<string, string>();
         public readonly HashSet<string> Revoked = new HashSet<string>();
         public Microsoft.IdentityModel.Tokens.SymmetricSecurityKey Key;
+        public Microsoft.IdentityModel.Tokens.SymmetricSecurityKey UserKey;
         public string ThirdPartyCode;
         public int Port, TokenMinutes;
         int _nextId = 1000;
@@ -159,6 +160,9 @@ namespace SolsaVia.Api
         }
 
         public int NextId() => ++_nextId;
+
+        // Today's check-in of a user or device.
+        public CheckIn CheckInOf(string owner) => CheckIns.LastOrDefault(x => x.Owner == owner && x.Time.ToLocalTime().Date == DateTime.Today);
 
         public static ApiException NotFound(string what) => new ApiException(404, "NotFoundException", what + " was not found.");
 

@@ -157,7 +157,7 @@ namespace SolsaVia.Api
                 {
                     payment.Paid = true;
                     payment.Time = DateTime.UtcNow;
-                    payment.CardNumber = request["PaymentUrl"]?.Type == JTokenType.String ? "Card" : c.User?.Card?.Number;
+                    payment.CardNumber = request["PaymentUrl"]?.Type == JTokenType.String ? CardOf((string) request["PaymentUrl"]) : c.User?.Card?.Number;
                     s.Pending.Remove((string) state["Signature"]);
                     state.Merge(new JObject { ["Confirmed"] = true, ["IsPaymentRequired"] = false, ["Message"] = "Thank you, your green fee is paid." });
                     state.Remove("Signature");
@@ -250,7 +250,7 @@ namespace SolsaVia.Api
                 DateTime day = DateTime.Today.AddDays(club.Timesheet.BookingDays + 1);
                 while (!s.IsOpen(club, day))
                     day = day.AddDays(1);
-                autoSuggestions.Add(new { Club = s.ClubJson(club, user), Course = Store.CourseJson(course), MaxPlayerCount = club.Timesheet.Players, StartDate = Store.ToUtc(day.AddHours(7)), EndDate = Store.ToUtc(day.AddHours(9)) });
+                autoSuggestions.Add(new { Club = s.ClubJson(club, user), Course = Store.CourseJson(course), MaxPlayerCount = club.Timesheet.Players, StartDate = Store.ToUtc(day + TimeSpan.Parse(club.Timesheet.First)), EndDate = Store.ToUtc(day + TimeSpan.Parse(club.Timesheet.First).Add(TimeSpan.FromHours(2))) });
             }
             return new
             {
@@ -402,7 +402,7 @@ namespace SolsaVia.Api
                 ["ClubId"] = payment.Club.Id,
                 ["PaymentId"] = payment.Id,
                 ["Date"] = DateTime.UtcNow,
-                ["MaxPlayerCount"] = 4,
+                ["MaxPlayerCount"] = payment.Club.Timesheet.Players,
                 ["Entries"] = new JArray(payment.Lines.Select(l => new JObject { ["Index"] = l.Index, ["FeeId"] = l.Fee.Id, ["Amount"] = l.Fee.GreenFee, ["ClubFeeDescription"] = l.Fee.Name, ["IsNineHole"] = !l.Fee.IsEighteenHoles, ["Booked"] = true })
                     .Concat(failures.Select(f => new JObject { ["Index"] = f.Key, ["FailReason"] = f.Value }))),
                 ["Confirmed"] = false,
@@ -427,6 +427,13 @@ namespace SolsaVia.Api
         };
 
         static Fee ClubFee(Club club, int id) => club.Fees.Find(f => f.Id == id);
+
+        // The masked number of the card entered on the gateway page, from the page's return address.
+        static string CardOf(string url)
+        {
+            string card = Microsoft.AspNetCore.WebUtilities.QueryHelpers.ParseQuery(new Uri(url).Query).TryGetValue("card", out var value) ? value.ToString() : "";
+            return "•••• " + card.Substring(Math.Max(0, card.Length - 4));
+        }
 
         static JObject OwnAutoBooking(Call c, Store s)
         {

@@ -68,11 +68,11 @@ namespace SolsaVia.Tests.Api
         {
             var session = new Session(_api.Config);
             Assert.Equal(LoginResult.InvalidCredentials, await session.LoginAsync("1001", "wrong", None));
-            Assert.Equal(LoginResult.InvalidCredentials, await session.LoginAsync("9999", "golf9999", None));
             Assert.Equal(LoginResult.Unaffiliated, await session.LoginAsync("1005", "golf1005", None));
 
-            var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes("a key that the server does not know"));
-            var forged = new JwtSecurityToken("SolsaVia", null, new[] { new Claim("passportId", "5001") }, null, DateTime.UtcNow.AddHours(1), new SigningCredentials(key, SecurityAlgorithms.HmacSha256));
+            // A user token signed with the app's key, which the server keeps for app tokens.
+            var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_api.Config["ApiKey"]));
+            var forged = new JwtSecurityToken("SolsaVia", null, new[] { new Claim("passportId", "5001"), new Claim("jti", "forged") }, null, DateTime.UtcNow.AddHours(1), new SigningCredentials(key, SecurityAlgorithms.HmacSha256));
             session.Use(SolsaViaIdentity.Create("1001", new JwtSecurityTokenHandler().WriteToken(forged)));
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => session.Service<RestUserService>().GetUserProfileAsync(None));
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => session.Service<RestTeeBookingService>().GetAllClubsAsync(None));

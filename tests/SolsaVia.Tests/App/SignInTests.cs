@@ -34,7 +34,7 @@ namespace SolsaVia.Tests.App
             new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken("SolsaVia", null,
                 new[] { new Claim("passportId", "5001"), new Claim("solsavia:membernumber", "1001"), new Claim("jti", Guid.NewGuid().ToString("N")) },
                 DateTime.UtcNow.AddHours(-2), DateTime.UtcNow.AddHours(-1),
-                new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_api.Config["ApiKey"])), SecurityAlgorithms.HmacSha256)));
+                new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes((string)JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")))["UserTokenKey"])), SecurityAlgorithms.HmacSha256)));
 
         [Fact]
         public void MemberSignsInStaysSignedInAndSignsOut()
