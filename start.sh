@@ -10,6 +10,7 @@ server=$!
 trap 'kill $server 2>/dev/null' EXIT
 
 for _ in $(seq 1 60); do
+    kill -0 $server 2>/dev/null || { cat /tmp/solsavia-api.log; exit 1; }
     curl -s -o /dev/null https://localhost:5443/ && break
     sleep 0.5
 done

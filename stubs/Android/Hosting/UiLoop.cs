@@ -157,7 +157,7 @@ namespace Android.Hosting
                 while (true)
                 {
                     var now = Environment.TickCount64;
-                    var quiet = _queue.Count == 0 && !_busy ? now - Math.Max(_lastWork, HttpWatch.LastChange) : 0;
+                    var quiet = _queue.Count == 0 && !_busy && ThreadPool.PendingWorkItemCount == 0 ? now - Math.Max(_lastWork, HttpWatch.LastChange) : 0;
                     if (quiet >= (Volatile.Read(ref _operations) <= 0 && HttpWatch.InFlight <= 0 ? quietMilliseconds : Math.Max(quietMilliseconds, 5000)))
                     {
                         return true;

@@ -26,6 +26,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI
         public override bool OnCreateOptionsMenu(IMenu menu)
         {
             MenuInflater.Inflate(Resource.Menu.menu_main, menu);
+            menu.FindItem(Resource.Id.signOutAction).SetVisible(SecurityManager.User.Identity.IsAuthenticated);
             return true;
         }
 
