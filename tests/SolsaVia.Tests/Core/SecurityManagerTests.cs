@@ -1,6 +1,4 @@
 using System;
-using System.IdentityModel.Tokens.Jwt;
-using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
 using SolsaVia.Security;
@@ -12,8 +10,7 @@ namespace SolsaVia.Tests.Core
 {
     public class SecurityManagerTests
     {
-        private static string Token(DateTime expires) =>
-            new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(claims: new[] { new Claim("passportId", "5001") }, notBefore: expires.AddHours(-2), expires: expires));
+        private static string Token(DateTime expires) => SecurityTests.Token(expires);
 
         [Theory]
         [InlineData(typeof(InvalidCredentialException), LoginResult.InvalidCredentials)]

@@ -30,7 +30,7 @@ namespace SolsaVia.Tests.Core
             Assert.Same(inner, exception.InnerException);
         }
 
-        private static string Token(DateTime expires) =>
+        internal static string Token(DateTime expires) =>
             new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(claims: new[] { new Claim("passportId", "42") }, notBefore: expires.AddHours(-2), expires: expires));
 
         [Fact]
