@@ -18,7 +18,6 @@ namespace AndroidX.RecyclerView.Widget
     {
         public const int ScrollStateIdle = 0;
         public const int ScrollStateDragging = 1;
-        public const int ScrollStateSettling = 2;
         public const int NoPosition = -1;
 
         Adapter _adapter;
@@ -27,7 +26,6 @@ namespace AndroidX.RecyclerView.Widget
         internal readonly List<ViewHolder> Holders = new List<ViewHolder>();
         internal readonly List<ItemTouchHelper> TouchHelpers = new List<ItemTouchHelper>();
         readonly List<OnScrollListener> _scrollListeners = new List<OnScrollListener>();
-        readonly List<ItemDecoration> _decorations = new List<ItemDecoration>();
 
         public RecyclerView(Context context) : base(context)
         {
@@ -62,7 +60,10 @@ namespace AndroidX.RecyclerView.Widget
             RequestRebuild();
         }
 
-        public void AddItemDecoration(ItemDecoration decor) => _decorations.Add(decor);
+        public void AddItemDecoration(ItemDecoration decor)
+        {
+        }
+
         public void AddOnScrollListener(OnScrollListener listener) => _scrollListeners.Add(listener);
 
         public int GetChildAdapterPosition(View child) => Holders.FirstOrDefault(h => h.ItemView == child)?.Position ?? NoPosition;
@@ -225,15 +226,10 @@ namespace AndroidX.RecyclerView.Widget
 
     public class ItemTouchHelper : RecyclerView.ItemDecoration
     {
-        public const int Up = 1;
-        public const int Down = 2;
         public const int Left = 4;
         public const int Right = 8;
         public const int Start = 16;
         public const int End = 32;
-        public const int ActionStateIdle = 0;
-        public const int ActionStateSwipe = 1;
-        public const int ActionStateDrag = 2;
 
         internal readonly Callback TouchCallback;
 
@@ -246,13 +242,8 @@ namespace AndroidX.RecyclerView.Widget
 
         public abstract class Callback : Java.Lang.Object
         {
-            public static int MakeMovementFlags(int dragFlags, int swipeFlags) => (swipeFlags << 8) | dragFlags | ((swipeFlags | dragFlags) << 16);
-
-            public abstract int GetMovementFlags(RecyclerView recyclerView, RecyclerView.ViewHolder viewHolder);
             public abstract bool OnMove(RecyclerView recyclerView, RecyclerView.ViewHolder viewHolder, RecyclerView.ViewHolder target);
             public abstract void OnSwiped(RecyclerView.ViewHolder viewHolder, int direction);
-
-            public virtual bool IsItemViewSwipeEnabled => true;
 
             public virtual void OnChildDraw(Canvas c, RecyclerView recyclerView, RecyclerView.ViewHolder viewHolder, float dX, float dY, int actionState, bool isCurrentlyActive)
             {
@@ -261,19 +252,14 @@ namespace AndroidX.RecyclerView.Widget
 
         public abstract class SimpleCallback : Callback
         {
-            int _dragDirs;
-            int _swipeDirs;
+            readonly int _swipeDirs;
 
             protected SimpleCallback(int dragDirs, int swipeDirs)
             {
-                _dragDirs = dragDirs;
                 _swipeDirs = swipeDirs;
             }
 
             public virtual int GetSwipeDirs(RecyclerView recyclerView, RecyclerView.ViewHolder viewHolder) => _swipeDirs;
-            public virtual int GetDragDirs(RecyclerView recyclerView, RecyclerView.ViewHolder viewHolder) => _dragDirs;
-
-            public override int GetMovementFlags(RecyclerView recyclerView, RecyclerView.ViewHolder viewHolder) => MakeMovementFlags(GetDragDirs(recyclerView, viewHolder), GetSwipeDirs(recyclerView, viewHolder));
         }
     }
 }
@@ -748,10 +734,10 @@ namespace AndroidX.LocalBroadcastManager.Content
         {
         }
 
-        public static LocalBroadcastManager GetInstance(Context context) => Device.Current.LocalBroadcasts ??= new LocalBroadcastManager();
+        public static LocalBroadcastManager GetInstance(Context context) => new LocalBroadcastManager();
 
         public void RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => Device.Current.Broadcasts.Register(receiver, filter);
         public void UnregisterReceiver(BroadcastReceiver receiver) => Device.Current.Broadcasts.Unregister(receiver);
-        public bool SendBroadcast(Intent intent) => Device.Current.Broadcasts.Send(intent, false);
+        public bool SendBroadcast(Intent intent) => Device.Current.Broadcasts.Send(intent);
     }
 }

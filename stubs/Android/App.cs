@@ -19,28 +19,15 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ActivityAttribute : Attribute
     {
-        public string Label { get; set; }
         public string Theme { get; set; }
-        public bool MainLauncher { get; set; }
         public bool NoHistory { get; set; }
         public SoftInput WindowSoftInputMode { get; set; }
         public ScreenOrientation ScreenOrientation { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Assembly)]
-    public sealed class ApplicationAttribute : Attribute
-    {
-        public string Label { get; set; }
-        public string Name { get; set; }
-        public string Theme { get; set; }
-    }
-
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ServiceAttribute : Attribute
     {
-        public string Name { get; set; }
-        public bool Exported { get; set; }
-        public bool Enabled { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -57,10 +44,6 @@ namespace Android.App
     public class Application : ContextWrapper
     {
         public Application()
-        {
-        }
-
-        public Application(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer)
         {
         }
 
@@ -86,7 +69,6 @@ namespace Android.App
     public class Activity : ContextThemeWrapper
     {
         internal int State;
-        internal bool Started;
         internal Activity Caller;
         internal AndroidX.Fragment.App.Fragment CallerFragment;
         internal int RequestCode = -1;
@@ -160,10 +142,6 @@ namespace Android.App
         {
         }
 
-        protected virtual void OnRestart()
-        {
-        }
-
         protected virtual void OnStart()
         {
         }
@@ -197,7 +175,6 @@ namespace Android.App
         }
 
         internal void CallCreate(Bundle b) => OnCreate(b);
-        internal void CallRestart() => OnRestart();
         internal void CallStart() => OnStart();
         internal void CallResume()
         {
@@ -348,14 +325,5 @@ namespace Android.Accounts
         public void OnResult(Bundle value)
         {
         }
-    }
-}
-
-namespace Android.Runtime
-{
-    public enum JniHandleOwnership
-    {
-        DoNotTransfer = 0,
-        TransferLocalRef = 1,
     }
 }

@@ -186,9 +186,9 @@ namespace Android.Content
         public Intent PutExtra(string name, bool value) => Put(name, value);
         public Intent PutExtra(string name, int value) => Put(name, value);
         public Intent PutExtra(string name, long value) => Put(name, value);
-        public bool GetBooleanExtra(string name, bool defaultValue) => Extras.Read(name, defaultValue);
-        public int GetIntExtra(string name, int defaultValue) => Extras.Read(name, defaultValue);
-        public long GetLongExtra(string name, long defaultValue) => Extras.Read(name, defaultValue);
+        public bool GetBooleanExtra(string name, bool defValue) => Extras.Read(name, defValue);
+        public int GetIntExtra(string name, int defValue) => Extras.Read(name, defValue);
+        public long GetLongExtra(string name, long defValue) => Extras.Read(name, defValue);
         public string GetStringExtra(string name) => Extras.Read<string>(name, null);
         public Java.Lang.Object GetParcelableExtra(string name) => Extras.Read<Java.Lang.Object>(name, null);
         public bool HasExtra(string name) => Extras.Map.ContainsKey(name);
@@ -270,7 +270,6 @@ namespace Android.Content.Res
 
         public Android.Graphics.Drawables.Drawable GetDrawable(int index) => new Android.Graphics.Drawables.ColorDrawable(Android.Graphics.Color.LightGray);
         public int GetColor(int index, int defValue) => Device.Current.Resources.AttributeColor(_attrs[index], defValue);
-        public int GetDimensionPixelSize(int index, int defValue) => defValue == 0 ? 32 : defValue;
         public void Recycle()
         {
         }

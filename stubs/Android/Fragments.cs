@@ -130,11 +130,9 @@ namespace AndroidX.Fragment.App
         internal FragmentActivity Host;
         internal int ContainerId;
         internal bool Added;
-        internal bool InLayout;
         internal ViewGroup LayoutContainer;
         internal bool Hidden;
         internal bool Detached;
-        internal Bundle SavedState;
         FragmentManager _child;
 
         public FragmentActivity Activity => Host;
@@ -152,7 +150,6 @@ namespace AndroidX.Fragment.App
         public bool IsDetached => Detached;
         public bool IsHidden => Hidden;
         public bool IsVisible => IsAdded && !Hidden && View != null && View.IsShown;
-        public bool IsRemoving { get; internal set; }
         public Resources Resources => Host?.Resources ?? throw new Java.Lang.Exception("Fragment " + GetType().Name + " not attached to a context.");
         public Java.Lang.Object EnterTransition { get; set; }
         public Java.Lang.Object ExitTransition { get; set; }
@@ -290,13 +287,11 @@ namespace AndroidX.Fragment.App
             _state = state;
         }
 
-        public IList<Fragment> Fragments => Active.ToList();
-        public int BackStackEntryCount => _backStack.Count;
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
 
-        public Fragment FindFragmentByTag(string tag) => Active.LastOrDefault(f => f.Tag == tag) ?? Active.Select(f => f.ChildIfAny?.FindFragmentByTag(tag)).FirstOrDefault(f => f != null);
+        public Fragment FindFragmentByTag(string tag) => Active.LastOrDefault(f => f.Tag == tag);
 
-        public Fragment FindFragmentById(int id) => Active.LastOrDefault(f => f.ContainerId == id) ?? Active.Select(f => f.ChildIfAny?.FindFragmentById(id)).FirstOrDefault(f => f != null);
+        public Fragment FindFragmentById(int id) => Active.LastOrDefault(f => f.ContainerId == id);
 
         internal IEnumerable<Fragment> MenuFragments()
         {
@@ -366,7 +361,7 @@ namespace AndroidX.Fragment.App
                             Detach(old, t.AddToBack);
                         }
 
-                        Attach(op.Fragment, op.ContainerId, op.Tag);
+                        Attach(op.Fragment, op.ContainerId, op.Tag ?? op.Fragment.Tag);
                         break;
                     case OpKind.Unreplace:
                         Detach(op.Fragment, false);
@@ -429,7 +424,6 @@ namespace AndroidX.Fragment.App
 
         internal void AddInLayout(Fragment f, ViewGroup container)
         {
-            f.InLayout = true;
             f.LayoutContainer = container;
             Attach(f, container.Id, f.Tag);
         }
@@ -441,7 +435,6 @@ namespace AndroidX.Fragment.App
             f.Manager = this;
             f.Added = true;
             f.Detached = false;
-            f.IsRemoving = false;
             if (!Active.Contains(f))
             {
                 Active.Add(f);
@@ -452,7 +445,6 @@ namespace AndroidX.Fragment.App
 
         void Detach(Fragment f, bool keep)
         {
-            f.IsRemoving = true;
             Move(f, keep ? Fragment.Created : Fragment.Initializing);
             Active.Remove(f);
             f.Added = false;
@@ -480,11 +472,6 @@ namespace AndroidX.Fragment.App
 
         internal void Move(Fragment f, int target)
         {
-            if (f.Detached && target > Fragment.Created)
-            {
-                target = Fragment.Created;
-            }
-
             while (f.State < target)
             {
                 switch (f.State)
@@ -493,7 +480,7 @@ namespace AndroidX.Fragment.App
                         f.Host = Host;
                         f.Manager = this;
                         f.OnAttach((Context)Host);
-                        f.OnCreate(f.SavedState);
+                        f.OnCreate(null);
                         f.State = Fragment.Created;
                         break;
                     case Fragment.Created:
@@ -606,7 +593,7 @@ namespace AndroidX.Fragment.App
         public FragmentTransaction Add(int containerViewId, Fragment fragment, string tag) => Op(OpKind.Add, fragment, containerViewId, tag);
         public FragmentTransaction Replace(int containerViewId, Fragment fragment) => Op(OpKind.Replace, fragment, containerViewId);
         public FragmentTransaction Replace(int containerViewId, Fragment fragment, string tag) => Op(OpKind.Replace, fragment, containerViewId, tag);
-        public FragmentTransaction Remove(Fragment fragment) => Op(OpKind.Remove, fragment);
+        public FragmentTransaction Remove(Fragment fragment) => Op(OpKind.Remove, fragment, fragment.ContainerId);
         public FragmentTransaction Show(Fragment fragment) => Op(OpKind.Show, fragment);
         public FragmentTransaction Hide(Fragment fragment) => Op(OpKind.Hide, fragment);
 
@@ -774,15 +761,9 @@ namespace AndroidX.AppCompat.App
 
         public Android.Widget.Button GetButton(int whichButton) => Buttons.TryGetValue(whichButton, out var b) ? b.Button : null;
 
-
         internal void Click(int which)
         {
             Buttons.TryGetValue(which, out var b);
-            if (b.Button != null && !b.Button.Enabled)
-            {
-                return;
-            }
-
             b.Handler?.Invoke(this, new DialogClickEventArgs(which));
             Dismiss();
         }

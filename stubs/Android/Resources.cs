@@ -33,7 +33,6 @@ namespace Android.Content.Res
         public string GetString(int id) => Table.Value(Table.Strings, id, "string");
         public string GetString(int id, params Java.Lang.Object[] formatArgs) => JavaFormat.Format(GetString(id), formatArgs);
 
-        public string GetQuantityString(int id, int quantity) => GetQuantityString(id, quantity, new Java.Lang.Object[0]);
 
         public string GetQuantityString(int id, int quantity, params Java.Lang.Object[] formatArgs)
         {
@@ -81,7 +80,7 @@ namespace Android.Hosting
 {
     sealed class ResourceTable
     {
-        readonly Dictionary<int, (string Kind, string Name)> _byId = new Dictionary<int, (string, string)>();
+        readonly Dictionary<int, string> _byId = new Dictionary<int, string>();
         readonly Dictionary<string, int> _byName = new Dictionary<string, int>();
         int _nextId = 0x7f7f0000;
 
@@ -113,6 +112,8 @@ namespace Android.Hosting
                 {
                     LoadValues(XDocument.Load(file));
                 }
+
+                ResolveValues();
             }
         }
 
@@ -124,11 +125,10 @@ namespace Android.Hosting
             foreach (var nested in resource.GetNestedTypes())
             {
                 var kind = nested.Name.ToLowerInvariant();
-                kind = kind == "attribute" ? "attr" : kind == "dimension" ? "dimen" : kind;
                 foreach (var field in nested.GetFields(BindingFlags.Public | BindingFlags.Static).Where(f => f.FieldType == typeof(int)))
                 {
                     var id = (int)field.GetValue(null);
-                    _byId[id] = (kind, field.Name);
+                    _byId[id] = field.Name;
                     _byName[Key(kind, field.Name)] = id;
                 }
             }
@@ -141,23 +141,22 @@ namespace Android.Hosting
             {
                 id = _nextId++;
                 _byName[key] = id;
-                _byId[id] = (kind, name);
+                _byId[id] = name;
             }
 
             return id;
         }
 
-        public string Name(int id) => _byId.TryGetValue(id, out var e) ? e.Name : null;
-        public string Kind(int id) => _byId.TryGetValue(id, out var e) ? e.Kind : null;
+        public string Name(int id) => _byId.TryGetValue(id, out var name) ? name : null;
 
         public T Value<T>(Dictionary<string, T> map, int id, string kind)
         {
-            if (_byId.TryGetValue(id, out var e) && map.TryGetValue(e.Name.Replace('.', '_').ToLowerInvariant(), out var value))
+            if (_byId.TryGetValue(id, out var name) && map.TryGetValue(name.Replace('.', '_').ToLowerInvariant(), out var value))
             {
                 return value;
             }
 
-            throw new Android.Content.Res.Resources.NotFoundException($"{kind} resource ID #0x{id:x}{(e.Name != null ? " (" + e.Name + ")" : "")}");
+            throw new Android.Content.Res.Resources.NotFoundException($"{kind} resource ID #0x{id:x}{(name != null ? " (" + name + ")" : "")}");
         }
 
         public string LayoutFile(int id, string kind = "layout")
@@ -191,9 +190,6 @@ namespace Android.Hosting
                     case "array":
                         Arrays[name] = e.Elements("item").Select(Text).ToArray();
                         break;
-                    case "color":
-                        Others["color/" + name] = e.Value.Trim();
-                        break;
                     case "item":
                         Others[(string)e.Attribute("type") + "/" + name] = e.Value.Trim();
                         break;
@@ -202,7 +198,11 @@ namespace Android.Hosting
                         break;
                 }
             }
+        }
 
+        // Resolves references once every values file is loaded.
+        void ResolveValues()
+        {
             foreach (var pair in Others.Where(p => p.Key.StartsWith("color/")).ToList())
             {
                 Colors[pair.Key.Substring(6)] = ResolveColor(pair.Value, 0);
@@ -224,14 +224,10 @@ namespace Android.Hosting
             }
         }
 
-        string Reference(string value)
+        public string Reference(string value)
         {
-            if (value != null && value.StartsWith("@string/") && Strings.TryGetValue(value.Substring(8).ToLowerInvariant(), out var s))
-            {
-                return s;
-            }
-
-            return value;
+            var name = value.StartsWith("@string/") ? value.Substring(8) : value.StartsWith("@android:string/") ? value.Substring(16) : null;
+            return name != null && Strings.TryGetValue(name.ToLowerInvariant(), out var s) ? s : value;
         }
 
         int ResolveColor(string value, int depth)

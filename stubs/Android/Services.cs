@@ -17,10 +17,8 @@ namespace Android.Locations
     {
         public Location(string provider)
         {
-            Provider = provider;
         }
 
-        public string Provider { get; }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
     }
@@ -32,16 +30,16 @@ namespace Android.Locations
 
     public class Geocoder : Java.Lang.Object
     {
-        internal static readonly (string Locality, string Country, double Lat, double Lng)[] Places =
+        internal static readonly (string Locality, double Lat, double Lng)[] Places =
         {
-            ("Auckland", "New Zealand", -36.8485, 174.7633),
-            ("North Shore", "New Zealand", -36.7900, 174.7500),
-            ("Hamilton", "New Zealand", -37.7870, 175.2793),
-            ("Tauranga", "New Zealand", -37.6878, 176.1651),
-            ("Rotorua", "New Zealand", -38.1368, 176.2497),
-            ("Wellington", "New Zealand", -41.2866, 174.7756),
-            ("Christchurch", "New Zealand", -43.5321, 172.6362),
-            ("Queenstown", "New Zealand", -45.0312, 168.6626),
+            ("Auckland", -36.8485, 174.7633),
+            ("North Shore", -36.7900, 174.7500),
+            ("Hamilton", -37.7870, 175.2793),
+            ("Tauranga", -37.6878, 176.1651),
+            ("Rotorua", -38.1368, 176.2497),
+            ("Wellington", -41.2866, 174.7756),
+            ("Christchurch", -43.5321, 172.6362),
+            ("Queenstown", -45.0312, 168.6626),
         };
 
         public Geocoder(Context context)
@@ -92,10 +90,8 @@ namespace Android.Gms.Common.Apis
     public class GoogleApiClient : Java.Lang.Object
     {
         internal readonly List<IConnectionCallbacks> Callbacks = new List<IConnectionCallbacks>();
-        internal readonly List<IOnConnectionFailedListener> FailedListeners = new List<IOnConnectionFailedListener>();
 
         public bool IsConnected { get; private set; }
-        public bool IsConnecting => false;
 
         public void Connect()
         {
@@ -115,10 +111,12 @@ namespace Android.Gms.Common.Apis
         }
 
         public void Disconnect() => IsConnected = false;
-        public void RegisterConnectionCallbacks(IConnectionCallbacks listener) => Callbacks.Add(listener);
         public void UnregisterConnectionCallbacks(IConnectionCallbacks listener) => Callbacks.Remove(listener);
-        public void RegisterConnectionFailedListener(IOnConnectionFailedListener listener) => FailedListeners.Add(listener);
-        public void UnregisterConnectionFailedListener(IOnConnectionFailedListener listener) => FailedListeners.Remove(listener);
+
+        // The connection never fails here, so failure listeners are never called.
+        public void UnregisterConnectionFailedListener(IOnConnectionFailedListener listener)
+        {
+        }
 
         public interface IConnectionCallbacks
         {
@@ -142,7 +140,6 @@ namespace Android.Gms.Common.Apis
             public Builder(Context context, IConnectionCallbacks connectedListener, IOnConnectionFailedListener connectionFailedListener)
             {
                 AddConnectionCallbacks(connectedListener);
-                AddOnConnectionFailedListener(connectionFailedListener);
             }
 
             public Builder AddApi(Api api) => this;
@@ -153,11 +150,7 @@ namespace Android.Gms.Common.Apis
                 return this;
             }
 
-            public Builder AddOnConnectionFailedListener(IOnConnectionFailedListener listener)
-            {
-                _client.FailedListeners.Add(listener);
-                return this;
-            }
+            public Builder AddOnConnectionFailedListener(IOnConnectionFailedListener listener) => this;
 
             public GoogleApiClient Build() => _client;
         }

@@ -10,13 +10,10 @@ namespace Macaron.Widgets
     {
         public SkippingLastDividerItemDecoration(Context context, int orientation)
         {
-            Orientation = (Orientation)orientation;
         }
 
-        public SkippingLastDividerItemDecoration(Context context, Orientation orientation) : this(context, (int)orientation)
+        public SkippingLastDividerItemDecoration(Context context, Orientation orientation)
         {
         }
-
-        public Orientation Orientation { get; }
     }
 }

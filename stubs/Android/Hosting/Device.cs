@@ -37,7 +37,6 @@ namespace Android.Hosting
         internal readonly List<string> Errors = new List<string>();
         internal readonly List<string> Opened = new List<string>();
         internal readonly Broadcasts Broadcasts = new Broadcasts();
-        internal AndroidX.LocalBroadcastManager.Content.LocalBroadcastManager LocalBroadcasts;
         internal View FocusedView;
 
         public Device(string appPath, string dataFolder = null)
@@ -120,17 +119,17 @@ namespace Android.Hosting
                     continue;
                 }
 
-                var attribute = type.GetCustomAttribute<ActivityAttribute>();
-                _activities.Add((type, (string)activity.Attribute(A + "noHistory") == "true" || attribute?.NoHistory == true, LayoutBuilder.Text((string)activity.Attribute(A + "label") ?? attribute?.Label)));
+                _activities.Add((type, (string)activity.Attribute(A + "noHistory") == "true" || type.GetCustomAttribute<ActivityAttribute>()?.NoHistory == true, LayoutBuilder.Text((string)activity.Attribute(A + "label"))));
                 if (activity.Descendants("category").Any(c => (string)c.Attribute(A + "name") == "android.intent.category.LAUNCHER"))
                 {
                     _launcher = type;
                 }
             }
 
-            foreach (var type in AppAssembly.GetTypes().Where(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true))
+            // Activities declared by their attribute only, as the build of a real app would add them to the manifest.
+            foreach (var type in AppAssembly.GetTypes().Where(t => t.GetCustomAttribute<ActivityAttribute>() != null && !_activities.Any(a => a.Type == t)))
             {
-                _launcher ??= type;
+                _activities.Add((type, type.GetCustomAttribute<ActivityAttribute>().NoHistory, null));
             }
 
             foreach (var service in application?.Elements("service") ?? Enumerable.Empty<XElement>())
@@ -143,9 +142,7 @@ namespace Android.Hosting
             }
 
             var appType = FindType((string)application?.Attribute(A + "name")) ?? AppAssembly.GetTypes().FirstOrDefault(t => typeof(Application).IsAssignableFrom(t) && !t.IsAbstract);
-            Application = appType == null ? new Application() : (Application)(appType.GetConstructor(Type.EmptyTypes) != null
-                ? Activator.CreateInstance(appType)
-                : Activator.CreateInstance(appType, IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer));
+            Application = appType == null ? new Application() : (Application)Activator.CreateInstance(appType);
             Application.OnCreate();
             if (_launcher == null)
             {
@@ -158,30 +155,7 @@ namespace Android.Hosting
         Assembly ResolveDependency(System.Runtime.Loader.AssemblyLoadContext context, AssemblyName name)
         {
             var local = Path.Combine(AppFolder, name.Name + ".dll");
-            if (File.Exists(local))
-            {
-                return context.LoadFromAssemblyPath(local);
-            }
-
-            try
-            {
-                var resolved = new System.Runtime.Loader.AssemblyDependencyResolver(AppPath).ResolveAssemblyToPath(name);
-                if (resolved != null)
-                {
-                    return context.LoadFromAssemblyPath(resolved);
-                }
-            }
-            catch (Exception)
-            {
-            }
-
-            var packages = Environment.GetEnvironmentVariable("NUGET_PACKAGES") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages");
-            var folder = Path.Combine(packages, name.Name.ToLowerInvariant());
-            var candidate = Directory.Exists(folder)
-                ? Directory.GetFiles(folder, name.Name + ".dll", SearchOption.AllDirectories).Where(f => f.Contains(Path.DirectorySeparatorChar + "lib" + Path.DirectorySeparatorChar))
-                    .OrderByDescending(f => f.Contains("net10") || f.Contains("net9") || f.Contains("net8")).ThenByDescending(f => f).FirstOrDefault()
-                : null;
-            return candidate != null ? context.LoadFromAssemblyPath(candidate) : null;
+            return File.Exists(local) ? context.LoadFromAssemblyPath(local) : null;
         }
 
         Type FindType(string name)
@@ -204,8 +178,7 @@ namespace Android.Hosting
 
         internal Intent LaunchIntent(string package) => package != PackageName ? null : new Intent(Application, _launcher).SetComponentAction("android.intent.action.MAIN").AddFlags(ActivityFlags.NewTask);
 
-        internal string DefaultTitle(Activity activity) => _activities.FirstOrDefault(a => a.Type == activity.GetType()).Label
-            ?? LayoutBuilder.Text(activity.GetType().GetCustomAttribute<ActivityAttribute>()?.Label) ?? _appLabel ?? activity.GetType().Name;
+        internal string DefaultTitle(Activity activity) => _activities.FirstOrDefault(a => a.Type == activity.GetType()).Label ?? _appLabel ?? activity.GetType().Name;
 
         internal string AppDataFolder(string name)
         {
@@ -312,7 +285,7 @@ namespace Android.Hosting
                 return;
             }
 
-            if (!_activities.Any(a => a.Type == intent.ComponentType) && intent.ComponentType.GetCustomAttribute<ActivityAttribute>() == null)
+            if (!_activities.Any(a => a.Type == intent.ComponentType))
             {
                 throw new ActivityNotFoundException("Unable to find explicit activity class " + intent.ComponentType.FullName + "; have you declared this activity in your AndroidManifest.xml?");
             }
@@ -325,7 +298,7 @@ namespace Android.Hosting
             var prev = TopActivity;
             var activity = (Activity)Activator.CreateInstance(intent.ComponentType);
             activity.Intent = intent;
-            activity.NoHistory = _activities.FirstOrDefault(a => a.Type == activity.GetType()).NoHistory || activity.GetType().GetCustomAttribute<ActivityAttribute>()?.NoHistory == true;
+            activity.NoHistory = _activities.First(a => a.Type == activity.GetType()).NoHistory;
             if (requestCode >= 0)
             {
                 activity.Caller = from;
@@ -384,12 +357,6 @@ namespace Android.Hosting
                         a.CallCreate(null);
                         break;
                     case Created:
-                        if (a.Started)
-                        {
-                            a.CallRestart();
-                        }
-
-                        a.Started = true;
                         a.State = Started;
                         a.CallStart();
                         break;

@@ -375,15 +375,9 @@ namespace Android.Hosting
 
         string Click(View view)
         {
-            if (!view.Enabled)
-            {
-                return "disabled";
-            }
-
             if (view is EditText)
             {
-                view.RequestFocus();
-                return null;
+                return view.RequestFocus() ? null : "disabled";
             }
 
             var target = view;
@@ -397,8 +391,7 @@ namespace Android.Hosting
                 return "nothing happened";
             }
 
-            target.PerformClick();
-            return null;
+            return target.PerformClick() ? null : "disabled";
         }
 
         string Tap(string what)
@@ -436,7 +429,7 @@ namespace Android.Hosting
 
             foreach (var nav in views.OfType<Google.Android.Material.BottomNavigation.BottomNavigationView>())
             {
-                var item = ((Menu)nav.Menu).Items.FirstOrDefault(i => i.IsVisible && (string.Equals(i.TitleFormatted, what, StringComparison.OrdinalIgnoreCase) || string.Equals(Resources.Table.Name(i.ItemId), what, StringComparison.OrdinalIgnoreCase)));
+                var item = MenuItem((Menu)nav.Menu, what);
                 if (item != null)
                 {
                     nav.SelectedItemId = item.ItemId;
@@ -491,9 +484,8 @@ namespace Android.Hosting
             var holder = Row(args);
             foreach (var helper in list.TouchHelpers)
             {
-                var flags = helper.TouchCallback.GetMovementFlags(list, holder);
-                var swipe = (flags >> 8) & 0xFF;
-                if (swipe == 0 || !helper.TouchCallback.IsItemViewSwipeEnabled)
+                var swipe = helper.TouchCallback is ItemTouchHelper.SimpleCallback simple ? simple.GetSwipeDirs(list, holder) : 0;
+                if (swipe == 0)
                 {
                     continue;
                 }
@@ -506,6 +498,9 @@ namespace Android.Hosting
             return "row " + args[1] + " cannot be swiped";
         }
 
+        // A visible menu item named by its title or its resource id name.
+        MenuItem MenuItem(Menu menu, string what) => menu.Items.FirstOrDefault(i => i.IsVisible && (string.Equals(i.TitleFormatted, what, StringComparison.OrdinalIgnoreCase) || string.Equals(Resources.Table.Name(i.ItemId), what, StringComparison.OrdinalIgnoreCase)));
+
         string MenuCommand(string what)
         {
             var top = TopActivity ?? throw new ArgumentException("no activity");
@@ -516,8 +511,7 @@ namespace Android.Hosting
             }
             else
             {
-                item = BuildMenu(top).Items.FirstOrDefault(i => i.IsVisible && (string.Equals(i.TitleFormatted, what, StringComparison.OrdinalIgnoreCase) || string.Equals(Resources.Table.Name(i.ItemId), what, StringComparison.OrdinalIgnoreCase)))
-                    ?? throw new ArgumentException("no menu item " + what);
+                item = MenuItem(BuildMenu(top), what) ?? throw new ArgumentException("no menu item " + what);
                 if (!item.IsEnabled)
                 {
                     return "disabled";

@@ -117,18 +117,7 @@ namespace Android.Hosting
                 return null;
             }
 
-            var table = Device.Current.Resources.Table;
-            if (value.StartsWith("@string/"))
-            {
-                return table.Strings.TryGetValue(value.Substring(8).ToLowerInvariant(), out var s) ? s : value;
-            }
-
-            if (value.StartsWith("@android:string/"))
-            {
-                return table.Strings.TryGetValue(value.Substring(16).ToLowerInvariant(), out var s) ? s : value;
-            }
-
-            return value.Replace("\\n", "\n").Replace("\\'", "'");
+            return value.StartsWith("@") ? Device.Current.Resources.Table.Reference(value) : value.Replace("\\n", "\n").Replace("\\'", "'");
         }
 
         static Type Resolve(string name)
@@ -379,7 +368,6 @@ namespace Android.Hosting
                 var menuItem = (MenuItem)menu.Add(0, Id(Attr(item, "id")), menu.Size(), title);
                 menuItem.SetVisible(Attr(item, "visible") != "false");
                 menuItem.SetEnabled(Attr(item, "enabled") != "false");
-                menuItem.SetChecked(Attr(item, "checked") == "true");
             }
         }
     }
@@ -395,12 +383,8 @@ namespace Android.Hosting
             return item;
         }
 
-        public IMenuItem Add(string title) => Add(0, 0, Items.Count, title);
-        public void Clear() => Items.Clear();
         public IMenuItem FindItem(int id) => Items.FirstOrDefault(i => i.ItemId == id);
         public IMenuItem GetItem(int index) => Items[index];
-        public bool HasVisibleItems => Items.Any(i => i.IsVisible);
-        public void RemoveItem(int id) => Items.RemoveAll(i => i.ItemId == id);
         public int Size() => Items.Count;
     }
 
@@ -415,7 +399,6 @@ namespace Android.Hosting
         public int ItemId { get; }
         public bool IsVisible { get; private set; } = true;
         public bool IsEnabled { get; private set; } = true;
-        public bool IsChecked { get; private set; }
         public string TitleFormatted { get; private set; }
 
         public IMenuItem SetVisible(bool visible)
@@ -427,12 +410,6 @@ namespace Android.Hosting
         public IMenuItem SetEnabled(bool enabled)
         {
             IsEnabled = enabled;
-            return this;
-        }
-
-        public IMenuItem SetChecked(bool isChecked)
-        {
-            IsChecked = isChecked;
             return this;
         }
 

@@ -11,105 +11,64 @@ namespace Android.Hosting
     sealed class SharedPreferences : Java.Lang.Object, ISharedPreferences
     {
         readonly string _file;
-        internal readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+        readonly Dictionary<string, string> _values;
 
         public SharedPreferences(string file)
         {
             _file = file;
-            if (!File.Exists(file))
-            {
-                return;
-            }
-
-            foreach (var pair in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(file)))
-            {
-                var key = pair.Key.Substring(2);
-                Values[key] = pair.Key[0] switch
-                {
-                    's' => pair.Value.GetString(),
-                    'b' => pair.Value.GetBoolean(),
-                    'i' => pair.Value.GetInt32(),
-                    'l' => pair.Value.GetInt64(),
-                    'f' => pair.Value.GetSingle(),
-                    _ => (object)pair.Value.ToString(),
-                };
-            }
+            _values = File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) : new Dictionary<string, string>();
         }
 
-        public IDictionary<string, object> All => new Dictionary<string, object>(Values);
-        public bool Contains(string key) => Values.ContainsKey(key);
         public ISharedPreferencesEditor Edit() => new Editor(this);
-        T Get<T>(string key, T defValue) => Values.TryGetValue(key, out var v) && v is T t ? t : defValue;
-        public bool GetBoolean(string key, bool defValue) => Get(key, defValue);
-        public int GetInt(string key, int defValue) => Get(key, defValue);
-        public long GetLong(string key, long defValue) => Get(key, defValue);
-        public string GetString(string key, string defValue) => Get(key, defValue);
 
-        void Save()
+        public string GetString(string key, string defValue)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_file));
-            var data = Values.ToDictionary(p => (p.Value is string ? "s" : p.Value is bool ? "b" : p.Value is int ? "i" : p.Value is long ? "l" : "f") + ":" + p.Key, p => p.Value);
-            File.WriteAllText(_file, JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true }));
+            lock (_values)
+            {
+                return _values.TryGetValue(key, out var v) ? v : defValue;
+            }
         }
 
         sealed class Editor : Java.Lang.Object, ISharedPreferencesEditor
         {
             readonly SharedPreferences _owner;
-            readonly Dictionary<string, object> _changes = new Dictionary<string, object>();
-            bool _clear;
+            readonly Dictionary<string, string> _changes = new Dictionary<string, string>();
 
             public Editor(SharedPreferences owner)
             {
                 _owner = owner;
             }
 
-            ISharedPreferencesEditor Put(string key, object value)
+            public ISharedPreferencesEditor PutString(string key, string value)
             {
                 _changes[key] = value;
                 return this;
             }
 
-            public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
-            public ISharedPreferencesEditor PutInt(string key, int value) => Put(key, value);
-            public ISharedPreferencesEditor PutLong(string key, long value) => Put(key, value);
-            public ISharedPreferencesEditor PutString(string key, string value) => Put(key, value);
-            public ISharedPreferencesEditor Remove(string key) => Put(key, null);
+            public ISharedPreferencesEditor Remove(string key) => PutString(key, null);
 
-            public ISharedPreferencesEditor Clear()
+            public void Apply()
             {
-                _clear = true;
-                return this;
-            }
-
-            public void Apply() => Commit();
-
-            public bool Commit()
-            {
-                lock (_owner.Values)
+                var values = _owner._values;
+                lock (values)
                 {
-                    if (_clear)
-                    {
-                        _owner.Values.Clear();
-                    }
-
                     foreach (var change in _changes)
                     {
                         if (change.Value == null)
                         {
-                            _owner.Values.Remove(change.Key);
+                            values.Remove(change.Key);
                         }
                         else
                         {
-                            _owner.Values[change.Key] = change.Value;
+                            values[change.Key] = change.Value;
                         }
                     }
 
-                    _owner.Save();
+                    Directory.CreateDirectory(Path.GetDirectoryName(_owner._file));
+                    File.WriteAllText(_owner._file, JsonSerializer.Serialize(values, new JsonSerializerOptions { WriteIndented = true }));
                 }
 
                 _changes.Clear();
-                _clear = false;
-                return true;
             }
         }
     }
@@ -121,25 +80,18 @@ namespace Android.Hosting
         public void Register(BroadcastReceiver receiver, IntentFilter filter) => _receivers.Add((receiver, filter));
         public void Unregister(BroadcastReceiver receiver) => _receivers.RemoveAll(r => r.Receiver == receiver);
 
-        public bool Send(Intent intent, bool now)
+        public bool Send(Intent intent)
         {
             var targets = _receivers.Where(r => r.Filter.Actions.Contains(intent.Action)).Select(r => r.Receiver).ToList();
             foreach (var receiver in targets)
             {
-                if (now)
+                Device.Current.Ui.Post(() =>
                 {
-                    receiver.OnReceive(Device.Current.Application, intent);
-                }
-                else
-                {
-                    Device.Current.Ui.Post(() =>
+                    if (_receivers.Any(r => r.Receiver == receiver))
                     {
-                        if (_receivers.Any(r => r.Receiver == receiver))
-                        {
-                            receiver.OnReceive(Device.Current.Application, intent);
-                        }
-                    });
-                }
+                        receiver.OnReceive(Device.Current.Application, intent);
+                    }
+                });
             }
 
             return targets.Count > 0;

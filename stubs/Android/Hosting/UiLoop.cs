@@ -76,18 +76,6 @@ namespace Android.Hosting
             }
         }
 
-        public void PostDelayed(Action action, long delayMillis)
-        {
-            OperationStarted();
-            var timer = default(Timer);
-            timer = new Timer(_ =>
-            {
-                timer.Dispose();
-                Post(action);
-                OperationCompleted();
-            }, null, Math.Max(0, delayMillis), Timeout.Infinite);
-        }
-
         public override void Post(SendOrPostCallback d, object state) => Post(() => d(state));
 
         public override void Send(SendOrPostCallback d, object state) => Invoke(() =>
