@@ -270,6 +270,9 @@ namespace Android.Content.Res
 
         public Android.Graphics.Drawables.Drawable GetDrawable(int index) => new Android.Graphics.Drawables.ColorDrawable(Android.Graphics.Color.LightGray);
         public int GetColor(int index, int defValue) => Device.Current.Resources.AttributeColor(_attrs[index], defValue);
+        // The device draws at one pixel a dp: the framework's list item paddings are 16dp.
+        public int GetDimensionPixelSize(int index, int defValue) =>
+            _attrs[index] == Android.Resource.Attribute.ListPreferredItemPaddingLeft || _attrs[index] == Android.Resource.Attribute.ListPreferredItemPaddingRight ? 16 : defValue;
         public void Recycle()
         {
         }
