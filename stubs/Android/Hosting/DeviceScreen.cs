@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Android.App;
+using Android.Content;
 using Android.Views;
 using Android.Widget;
 using AndroidX.RecyclerView.Widget;
@@ -38,6 +39,20 @@ namespace Android.Hosting
             Ui.Invoke(() => Snackbars.RemoveAll(s => old.Contains(s) && s.Duration != BaseTransientBottomBar.LengthIndefinite));
             var screen = Screen();
             return result == null ? screen : "> " + result + "\n" + screen;
+        }
+
+        // Starts an activity of the app from outside it, as the launcher or another app does, and shows the screen after.
+        public string StartActivity(Type activity, Action<Intent> extras = null)
+        {
+            Ui.Invoke(() =>
+            {
+                var intent = new Intent(Application, activity);
+                extras?.Invoke(intent);
+                StartActivity(null, intent, -1);
+                return 0;
+            });
+            Settle();
+            return Screen();
         }
 
         public string Screen() => Ui.Invoke(() =>
