@@ -186,6 +186,7 @@ namespace Android.Content
         public Intent PutExtra(string name, bool value) => Put(name, value);
         public Intent PutExtra(string name, int value) => Put(name, value);
         public Intent PutExtra(string name, long value) => Put(name, value);
+        public Intent PutExtra(string name, Android.OS.IParcelable value) => Put(name, value);
         public bool GetBooleanExtra(string name, bool defValue) => Extras.Read(name, defValue);
         public int GetIntExtra(string name, int defValue) => Extras.Read(name, defValue);
         public long GetLongExtra(string name, long defValue) => Extras.Read(name, defValue);

@@ -4,6 +4,10 @@ using System.Collections.Generic;
 
 namespace Android.OS
 {
+    public interface IParcelable : IDisposable
+    {
+    }
+
     public interface IBinder : IDisposable
     {
     }

@@ -33,6 +33,7 @@ namespace Android.Locations
         internal static readonly (string Locality, double Lat, double Lng)[] Places =
         {
             ("Auckland", -36.8485, 174.7633),
+            ("Riverhead", -36.7545, 174.5950),
             ("North Shore", -36.7900, 174.7500),
             ("Hamilton", -37.7870, 175.2793),
             ("Tauranga", -37.6878, 176.1651),
@@ -263,7 +264,7 @@ namespace Android.Gms.Maps
 
 namespace Android.Gms.Maps.Model
 {
-    public class LatLng : Java.Lang.Object
+    public class LatLng : Java.Lang.Object, Android.OS.IParcelable
     {
         public LatLng(double latitude, double longitude)
         {
@@ -277,17 +278,19 @@ namespace Android.Gms.Maps.Model
 
     public class BitmapDescriptor : Java.Lang.Object
     {
+        internal float Hue;
     }
 
     public static class BitmapDescriptorFactory
     {
-        public static BitmapDescriptor DefaultMarker(float hue) => new BitmapDescriptor();
+        public static BitmapDescriptor DefaultMarker(float hue) => new BitmapDescriptor { Hue = hue };
     }
 
     public class MarkerOptions : Java.Lang.Object
     {
         internal LatLng Position;
         internal string Title;
+        internal BitmapDescriptor Icon;
 
         public MarkerOptions SetPosition(LatLng latlng)
         {
@@ -301,7 +304,11 @@ namespace Android.Gms.Maps.Model
             return this;
         }
 
-        public MarkerOptions SetIcon(BitmapDescriptor icon) => this;
+        public MarkerOptions SetIcon(BitmapDescriptor icon)
+        {
+            Icon = icon;
+            return this;
+        }
     }
 
     public class Marker : Java.Lang.Object
@@ -311,7 +318,10 @@ namespace Android.Gms.Maps.Model
             Id = id;
             Title = options.Title;
             Position = options.Position;
+            Icon = options.Icon;
         }
+
+        internal BitmapDescriptor Icon;
 
         public string Id { get; }
         public string Title { get; set; }
@@ -337,6 +347,36 @@ namespace Google.Places
 
         public global::Android.Text.SpannableString GetPrimaryText(global::Android.Text.Style.CharacterStyle matchStyle) => new global::Android.Text.SpannableString(_primary);
         public global::Android.Text.SpannableString GetSecondaryText(global::Android.Text.Style.CharacterStyle matchStyle) => new global::Android.Text.SpannableString(_secondary);
+    }
+
+    public class Place : Java.Lang.Object
+    {
+        public string Id { get; internal set; }
+        public string Name { get; internal set; }
+        public global::Android.Gms.Maps.Model.LatLng LatLng { get; internal set; }
+    }
+
+    public static class Places
+    {
+        public static PlacesClient CreateClient(global::Android.Content.Context context) => new PlacesClient();
+    }
+
+    // The places of the device's geocoder: a word of the place's name that starts with the query predicts it.
+    public class PlacesClient : Java.Lang.Object
+    {
+        internal PlacesClient()
+        {
+        }
+
+        public Task<IList<AutocompletePrediction>> FindAutocompletePredictionsAsync(string query) => Task.Run(() => (IList<AutocompletePrediction>)global::Android.Locations.Geocoder.Places
+            .Where(p => (" " + p.Locality).Contains(" " + query.Trim(), StringComparison.OrdinalIgnoreCase))
+            .Select(p => new AutocompletePrediction(p.Locality, p.Locality, "New Zealand"))
+            .ToList());
+
+        public Task<Place> FetchPlaceAsync(string placeId) => Task.Run(() => global::Android.Locations.Geocoder.Places
+            .Where(p => p.Locality == placeId)
+            .Select(p => new Place { Id = placeId, Name = p.Locality, LatLng = new global::Android.Gms.Maps.Model.LatLng(p.Lat, p.Lng) })
+            .FirstOrDefault());
     }
 }
 

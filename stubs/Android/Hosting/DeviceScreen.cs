@@ -183,7 +183,7 @@ namespace Android.Hosting
                     sb.AppendLine(indent + label + "(map) " + map.Map.Markers.Count + " markers");
                     for (int i = 0; i < map.Map.Markers.Count; i++)
                     {
-                        sb.AppendLine(indent + "  marker [" + i + "] " + map.Map.Markers[i].Title);
+                        sb.AppendLine(indent + "  marker [" + i + "] " + map.Map.Markers[i].Title + (map.Map.Markers[i].Icon is Android.Gms.Maps.Model.BitmapDescriptor icon ? " (hue " + icon.Hue + ")" : ""));
                     }
 
                     return;

@@ -17,7 +17,10 @@ namespace SolsaVia.TeeBooking.Mobile.UI
     public class MainActivity : BaseActivity
     {
         // Bottom navigation item, the fragment it shows and the broadcast action that selects it.
-        static readonly List<(int ItemId, Type Fragment, string Action)> Tabs = new List<(int, Type, string)>();
+        static readonly List<(int ItemId, Type Fragment, string Action)> Tabs = new List<(int, Type, string)>
+        {
+            (Resource.Id.clubsTab, typeof(Clubs.ClubsFragment), IntentConstants.NavigateToClubs),
+        };
 
         BottomNavigationView _bottomNavigation;
         NavigationReceiver _navigationReceiver;
@@ -61,7 +64,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI
 
             if (Tabs.Count > 0)
             {
-                ShowTab(Tabs[0].ItemId);
+                // A guest starts on the clubs tab.
+                ShowTab(SecurityManager.User.Identity.IsAuthenticated ? Tabs[0].ItemId : Resource.Id.clubsTab);
             }
         }
 
