@@ -338,6 +338,37 @@ namespace Google.Places
         public global::Android.Text.SpannableString GetPrimaryText(global::Android.Text.Style.CharacterStyle matchStyle) => new global::Android.Text.SpannableString(_primary);
         public global::Android.Text.SpannableString GetSecondaryText(global::Android.Text.Style.CharacterStyle matchStyle) => new global::Android.Text.SpannableString(_secondary);
     }
+
+    public class Place : Java.Lang.Object
+    {
+        internal Place(string name, global::Android.Gms.Maps.Model.LatLng latLng)
+        {
+            Name = name;
+            LatLng = latLng;
+        }
+
+        public string Name { get; }
+        public global::Android.Gms.Maps.Model.LatLng LatLng { get; }
+    }
+
+    // The places service: the device's known places (those of its geocoder) whose name holds the query.
+    public class PlacesClient : Java.Lang.Object
+    {
+        public PlacesClient(Context context)
+        {
+        }
+
+        public Task<IList<AutocompletePrediction>> FindAutocompletePredictionsAsync(string query) => Task.Run(() =>
+            (IList<AutocompletePrediction>)global::Android.Locations.Geocoder.Places
+                .Where(p => p.Locality.Contains(query ?? "", StringComparison.OrdinalIgnoreCase))
+                .Select(p => new AutocompletePrediction(p.Locality, p.Locality, "New Zealand"))
+                .ToList());
+
+        public Task<Place> FetchPlaceAsync(string placeId) => Task.Run(() =>
+            global::Android.Locations.Geocoder.Places.Where(p => p.Locality == placeId)
+                .Select(p => new Place(p.Locality, new global::Android.Gms.Maps.Model.LatLng(p.Lat, p.Lng)))
+                .FirstOrDefault());
+    }
 }
 
 namespace Firebase.Messaging

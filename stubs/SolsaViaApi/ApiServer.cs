@@ -97,6 +97,7 @@ namespace SolsaVia.Api
             AccountApi.Map(app, store);
             TeeBookingApi.Map(app, store);
             ScorecardApi.Map(app, store);
+            MyGolfApi.Map(app, store);
             app.MapGet("/payment/{signature}", (string signature) => Results.Content(Billing.Page(PaymentPage(store, signature)), "text/html"));
             app.MapGet("/payment/{signature}/return", (string signature) => Results.Content("<html><body>Returning to the app…</body></html>", "text/html"));
             app.StartAsync().GetAwaiter().GetResult();

@@ -206,7 +206,7 @@ namespace SolsaVia.Security
 
         public bool ShowAnnouncement()
         {
-            return false;
+            return LastViewedAnnouncementAtUtc == null && User?.CheckInStatus?.IsCheckedIn != true;
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using Android.OS;
 using Android.Widget;
-using SolsaVia.TeeBooking.Mobile.Common;
 using AndroidX.RecyclerView.Widget;
 using AndroidX.AppCompat.App;
 using Android.Views;
@@ -10,7 +9,6 @@ using Android.Graphics;
 using AndroidX.ViewPager.Widget;
 using Android.Content;
 using Google.Android.Material.Tabs;
-using TeeBooking.Core.Sections;
 using Android.App;
 using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
 

@@ -242,6 +242,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.CheckIns
         {
             bool result = false;
 
+            _nameInputLayout.Error = _emailInputLayout.Error = _phoneInputLayout.Error = _addressInputLayout.Error = null;
+
             if (_selectedCourse == null)
             {
                 ShowError(GetString(Resource.String.SearchCourseInputNoSelectionErrorText));

@@ -5,7 +5,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Android.Hosting;
 using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolsaVia.Api;
 using SolsaVia.Core;
@@ -37,6 +39,15 @@ namespace SolsaVia.Tests.Api
         }
 
         public IDictionary<string, string> Config { get; }
+
+        // Starts the app on a device that uses this server, with the device's data in the folder (a new one if none is given).
+        public Device StartApp(string dataFolder = null)
+        {
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "settings.json"), JsonConvert.SerializeObject(Config));
+            var device = new Device(Path.Combine(AppContext.BaseDirectory, "SolsaViaTeeBookingMobileUI.dll"), dataFolder ?? Path.Combine(Path.GetTempPath(), "solsavia-" + Guid.NewGuid().ToString("N")));
+            device.Start();
+            return device;
+        }
 
         public async Task<Session> SignIn(string memberNumber)
         {

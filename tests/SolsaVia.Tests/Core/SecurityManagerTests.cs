@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using SolsaVia.Core.Entities.CheckIns;
 using SolsaVia.Security;
 using SolsaVia.Services;
 using Xunit;
@@ -75,6 +76,19 @@ namespace SolsaVia.Tests.Core
             manager.Stop();
             Assert.Equal(service.Token, manager.Saved?.AccessToken.RawData);
             Assert.Equal("1001", manager.User.Identity.Name);
+        }
+
+        [Fact]
+        public void AnnouncementShowsUntilViewedUnlessTheUserIsCheckedIn()
+        {
+            var manager = new TestSecurityManager(new TestAuthenticationService());
+
+            Assert.True(manager.ShowAnnouncement());
+            manager.User.CheckInStatus = new CheckInStatus { IsCheckedIn = true };
+            Assert.False(manager.ShowAnnouncement());
+            manager.User.CheckInStatus.IsCheckedIn = false;
+            manager.ViewedAnnouncement();
+            Assert.False(manager.ShowAnnouncement());
         }
 
         private class TestSecurityManager : SecurityManager

@@ -47,6 +47,7 @@ namespace SolsaVia.TeeBooking.Mobile
             builder.RegisterInstance(securityManager).As<ISecurityManager>().As<ISecurityContext>();
             builder.RegisterType<RestAccountService>().As<IAccountService>().SingleInstance();
             builder.RegisterType<RestMessageService>().As<IMessageService>().SingleInstance();
+            builder.RegisterType<RestMyGolfService>().As<IMyGolfService>().SingleInstance();
             builder.RegisterType<RestRegistrationService>().As<IRegistrationService>().SingleInstance();
             builder.RegisterType<RestScorecardService>().As<IScorecardService>().SingleInstance();
             builder.RegisterType<RestTeeBookingService>().As<ITeeBookingService>().SingleInstance();
