@@ -62,7 +62,6 @@ namespace SolsaVia.Api
                 if (marker == null)
                     return new { ScoreCardId = (int?) null, ErrorMessage = $"This marker is not on the {course.Name} course." };
                 var card = new Scorecard { Id = s.NextId(), OwnerId = user.PassportId, Course = course, Marker = marker, Date = DateTime.UtcNow };
-                card.Players.Add(new CardPlayer { StageId = s.NextId(), MemberId = user.PassportId, Name = user.Name, Gender = user.Gender, HandicapIndex = user.HandicapIndex, IsPrimary = true, PlayerNum = 1 });
                 s.Scorecards.Add(card);
                 return new { ScoreCardId = card.Id, ErrorMessage = (string) null };
             });
@@ -122,6 +121,12 @@ namespace SolsaVia.Api
                 card.SideMatchOn = c.Bool("SideMatchOn");
                 card.PartnerId = c.Int("PlayedWithMemberOrNonAffiliateId");
                 card.PartnerCardId = c.Int("PlayingPartnerScorecardId") ?? s.Scorecards.LastOrDefault(x => x.OwnerId == card.PartnerId && x.Course == course && !x.Submitted)?.Id;
+                // The round starts with its first setup: the owner's score entry comes first.
+                if (!card.Players.Any(p => p.IsPrimary))
+                {
+                    Member owner = s.Member(card.OwnerId);
+                    card.Players.Insert(0, new CardPlayer { StageId = s.NextId(), MemberId = owner.PassportId, Name = owner.Name, Gender = owner.Gender, HandicapIndex = owner.HandicapIndex, IsPrimary = true });
+                }
                 foreach (JToken p in c["Playing"] ?? new JArray())
                 {
                     int stage = (int?) p["ScoreEntryStageId"] ?? 0;
@@ -162,7 +167,7 @@ namespace SolsaVia.Api
                     return new { Success = false, FailedReason = "This scorecard has already been submitted." };
                 if (!Scores(card, c["Scores"]))
                     return new { Success = false, FailedReason = "The scores do not match the players of this card." };
-                int missing = Array.FindIndex(card.Players.First(p => p.IsPrimary).Scores, 0, card.Course.Holes.Count, score => score == null);
+                int missing = Array.FindIndex(card.Players.FirstOrDefault(p => p.IsPrimary)?.Scores ?? new int?[18], 0, card.Course.Holes.Count, score => score == null);
                 if (missing >= 0)
                     return new { Success = false, FailedReason = $"Enter a score for hole {missing + 1}." };
                 if (string.IsNullOrEmpty(c.Str("PlayerSignature")))
@@ -235,7 +240,7 @@ namespace SolsaVia.Api
         static JObject CardJson(Store s, Scorecard card)
         {
             Course course = card.Course;
-            CardPlayer owner = card.Players.First(p => p.IsPrimary);
+            decimal ownerIndex = card.Players.FirstOrDefault(p => p.IsPrimary)?.HandicapIndex ?? s.Member(card.OwnerId).HandicapIndex;
             Member partner = s.Member(card.PartnerId);
             int markerIndex = course.Markers.IndexOf(card.Marker);
             return JObject.FromObject(new
@@ -246,8 +251,8 @@ namespace SolsaVia.Api
                 DatePlayed = card.Date,
                 PartnerScorecardId = card.PartnerCardId,
                 card.StartTeeId,
-                PrintedCourseHandicap = (decimal) Store.CourseHandicap(owner.HandicapIndex ?? 54, course, card.Marker),
-                PrintedHandicapIndex = owner.HandicapIndex,
+                PrintedCourseHandicap = (decimal) Store.CourseHandicap(ownerIndex, course, card.Marker),
+                PrintedHandicapIndex = ownerIndex,
                 Returned = card.Submitted,
                 IsSideMatchOn = card.SideMatchOn,
                 MatchPlayJSON = card.SideMatchJson,
@@ -265,7 +270,7 @@ namespace SolsaVia.Api
                         Marker = new { MarkerId = card.Marker.Id, MarkerName = card.Marker.Name, MarkerColor = card.Marker.Color, MarkerColorTextColor = card.Marker.TextColor, IsBack9Course = false },
                     },
                 },
-                Player = PlayerRec(course, card.Marker, s.Member(card.OwnerId), card.OwnerId, owner.HandicapIndex ?? 54, owner.Name, card.Id),
+                Player = PlayerRec(course, card.Marker, s.Member(card.OwnerId), card.OwnerId, ownerIndex, null, card.Id),
                 PlayingPartner = partner == null ? null : PlayerRec(course, card.Marker, partner, partner.PassportId, partner.HandicapIndex, null, card.PartnerCardId),
                 Entries = card.Players.OrderBy(p => p.IsPrimary ? 0 : 1).ThenBy(p => p.PlayerNum).Select(p =>
                 {

@@ -13,7 +13,6 @@ using AndroidX.LocalBroadcastManager.Content;
 using SolsaVia.Core.Entities.Scorecards;
 using SolsaVia.TeeBooking.Mobile.Utils;
 using SolsaVia.Services;
-using SolsaVia.TeeBooking.Mobile.UI.Competitions;
 using Newtonsoft.Json;
 using AndroidX.Transitions;
 using static Android.Content.Context;

@@ -232,11 +232,12 @@ namespace SolsaVia.Tests.Api
             var marker = (await cards.GetMarkers(None)).Markers.Single(m => m.Name == "White");
             int id = (await cards.CreateCard(marker.CourseId, new int[0], marker.MarkerId, None)).ScoreCardId;
             var card = await cards.GetPlayerScorecard(id, None);
-            Assert.Equal(18, card.Entries.Single(e => e.IsPrimary).Holes.Count);
+            Assert.Empty(card.Entries);
             Assert.Equal(3, card.ScorecardSettings.MaxPlayingPartners);
 
             card.Entries.Add(new SolsaVia.Core.Entities.Scorecards.Scorecard.ScoreEntryRec { MemberOrNonAffiliateId = 5001, PlayerName = "Anna Fairway", Gender = "Female", PlayerNum = 2 });
             card = await cards.SaveRoundSetup(card, null, None);
+            Assert.Equal(18, card.Entries.Single(e => e.IsPrimary).Holes.Count);
             Assert.Equal(2, card.Entries.Count);
             Assert.Contains(await cards.GetEligibleFriendsAsync(id, None), p => p.Name == "Anna Fairway" && p.IsFriendOfUser);
 
