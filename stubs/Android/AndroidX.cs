@@ -461,6 +461,7 @@ namespace AndroidX.Fragment.App
     {
         readonly FragmentManager _manager;
         FragmentTransaction _transaction;
+        Fragment _primary;
 
         protected FragmentPagerAdapter(FragmentManager fm)
         {
@@ -483,7 +484,20 @@ namespace AndroidX.Fragment.App
                 (_transaction ??= _manager.BeginTransaction()).Add(container.Id, fragment, tag);
             }
 
+            // Only the current page's menu shows.
+            fragment.MenuVisible = fragment == _primary;
             return fragment;
+        }
+
+        public override void SetPrimaryItem(ViewGroup container, int position, Java.Lang.Object @object)
+        {
+            if (_primary != null)
+            {
+                _primary.MenuVisible = false;
+            }
+
+            _primary = (Fragment)@object;
+            _primary.MenuVisible = true;
         }
 
         public override void FinishUpdate(ViewGroup container)

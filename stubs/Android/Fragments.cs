@@ -133,6 +133,7 @@ namespace AndroidX.Fragment.App
         internal ViewGroup LayoutContainer;
         internal bool Hidden;
         internal bool Detached;
+        internal bool MenuVisible = true;
         FragmentManager _child;
 
         public FragmentActivity Activity => Host;
@@ -295,7 +296,7 @@ namespace AndroidX.Fragment.App
 
         internal IEnumerable<Fragment> MenuFragments()
         {
-            foreach (var f in Active.Where(f => !f.Hidden && f.State >= Fragment.Created).ToList())
+            foreach (var f in Active.Where(f => !f.Hidden && f.MenuVisible && f.State >= Fragment.Created).ToList())
             {
                 if (f.HasOptionsMenu)
                 {

@@ -149,7 +149,10 @@ namespace SolsaVia.Api
                 if (card.Players.Count > 4)
                     throw new ApiException(400, "ScorecardValidationException", "A scorecard holds at most 3 playing partners.");
                 if (c.Bool("RestartRound"))
+                {
                     card.Players.ForEach(p => p.Scores = new int?[18]);
+                    card.SideMatchJson = null;
+                }
                 return Loaded(s, card);
             });
             Post("save-score", (c, s) =>

@@ -142,11 +142,11 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 			}
 		}
 
-		public override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data)
+		public override void OnActivityResult(int requestCode, int resultCode, Intent data)
 		{
 			base.OnActivityResult(requestCode, resultCode, data);
 
-			if (requestCode == AddPlayingPartnerRequest && resultCode == Result.Ok)
+			if (requestCode == AddPlayingPartnerRequest && resultCode == (int)Result.Ok)
 			{
 				OnAddPlayingPartnerResult(data);
 			}
@@ -293,9 +293,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 				_startingHoleSpinner.ItemSelected += _startingHoleSpinner_ItemSelected;
 				_sideMatchSwitch.Checked = scorecard.IsSideMatchOn ?? false;
 
-				var resourceId = _workerFragment.Scorecard.Entries.Count > 0 ? Resource.String.round_continue : Resource.String.round_setup_startRound;
+				var resourceId = _workerFragment.RoundHasStarted ? Resource.String.round_continue : Resource.String.round_setup_startRound;
 				_saveButton.Text = GetString(resourceId);
-				_saveAndRestartButton.Visibility = _workerFragment.Scorecard.Entries.Count > 0 ? ViewStates.Visible : ViewStates.Invisible;
+				_saveAndRestartButton.Visibility = _workerFragment.RoundHasStarted ? ViewStates.Visible : ViewStates.Invisible;
 			}
 		}
 
@@ -749,7 +749,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 			public bool IsRunning => _getScorecardTask?.IsCompleted == false;
 			#endregion
 			#region Properties
-			public bool RoundHasStarted => Scorecard?.Entries?.Count != 0;
+			public bool RoundHasStarted => Scorecard?.Entries?.Any(e => e.IsPrimary) == true;
 
 			public Scorecard Scorecard
 			{

@@ -163,6 +163,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
             if (!String.IsNullOrEmpty(viewHolder.ScoreField.Text.ToString()))
             {
                 UpdateScore(viewHolder, entry.ScoreEntryStageId, false, viewHolder.ScoreField.Text.ToString());
+                viewHolder.StablefordPoints.Text = holeScore.GetStablefordPoints().ToString();
 
                 if (Int16.TryParse(viewHolder.ScoreField.Text, out var minScore) && minScore != 1) // Dismiss Keyboard only when user enters score that is not equal to 1.
                 {

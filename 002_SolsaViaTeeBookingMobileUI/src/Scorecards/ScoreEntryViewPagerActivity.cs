@@ -537,6 +537,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
             }
 
             var fragment = ScoreEntryPageFragment.NewInstance(position + 1, _scorecard);
+            fragment.SetScorecard(_scorecard);
             fragment.ViewScorecardClicked += ScoreButtonClicked;
             _pages.Add(currentHoleNo, fragment);
 

@@ -274,6 +274,10 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
                         var result = await _submitScoresTask;
                         _submitScoresSuccessful = result.success;
                         _submitScoresFailedReason = result.failedReason;
+                        if (!result.success)
+                        {
+                            ParentFragment?.OnSubmitScoresTaskError(result.failedReason);
+                        }
                     }
                 }
                 catch (OperationCanceledException)

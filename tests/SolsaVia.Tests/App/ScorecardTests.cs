@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Android.Hosting;
 using Newtonsoft.Json;
@@ -60,6 +61,95 @@ namespace SolsaVia.Tests.App
             var card = (await cards.GetActiveScorecards(None)).Last();
             Assert.Equal("White", card.Club.Course.Marker.MarkerName);
             Assert.Empty(card.Entries);
+        }
+
+        [Fact]
+        public async Task MemberSetsUpScoresReviewsAndSubmitsARound()
+        {
+            var cards = await CheckIn();
+            var marker = (await cards.GetMarkers(None)).Markers.Single(m => m.Name == "White");
+            var card = await cards.GetPlayerScorecard((await cards.CreateCard(marker.CourseId, new int[0], marker.MarkerId, None)).ScoreCardId, None);
+            using var device = SignIn();
+            string RoundSetup(bool editMode) => device.StartActivity(typeof(SecondaryActivity), i => i.PutExtra("ContentFragment", typeof(RoundSetupFragment).FullName)
+                .PutExtra("solsavia.scorecard", JsonConvert.SerializeObject(card)).PutExtra("solsavia.scorecard.isEditMode", editMode));
+
+            // Round setup: the start tee, a friend, a guest, a removal undone and the side match.
+            var screen = RoundSetup(false);
+            Assert.Contains("startingHoleSpinner (Spinner) \"Hole 1\" of [Hole 1, Hole 10]", screen);
+            device.Run("item roundSetupRecyclerView 3");
+            Assert.Contains("[0] Carla Birdie", device.Run("type searchField car"));
+            device.Run("type searchField ");
+            device.Run("item playerRecyclerView 3");
+            device.Run("item roundSetupRecyclerView 4");
+            device.Run("item playerRecyclerView 1");
+            device.Run("type firstNameText Gus");
+            device.Run("type lastNameText Guest");
+            device.Run("type handicapText 20.5");
+            screen = device.Run("tap OK");
+            Assert.Contains("[3] Ben Putter | Playing handicap 19", screen);
+            Assert.Contains("[4] Gus Guest | Playing handicap 22", screen);
+            Assert.Contains("snackbar: Ben Putter removed", device.Run("swipe roundSetupRecyclerView 3"));
+            Assert.Contains("[3] Ben Putter", device.Run("tap Undo"));
+            device.Run("tap sideMatchSwitch");
+
+            // Hole 1: plus and minus from the par, a typed score, a pick-up cleared again and the side match.
+            screen = device.Run("tap saveButton");
+            Assert.Contains("page 0 of 18", screen);
+            Assert.Equal(1, Regex.Matches(screen, "More").Count);
+            Assert.Contains("Anna Fairway | PH 13 | 1 stroke | − | 4 | + | … | 3 | E after 1 holes, (3 points)", device.Run("item score_entry_page_recycler_view 0 plusButton"));
+            Assert.Contains("Anna Fairway | PH 13 | 1 stroke | − | 3 |", device.Run("item score_entry_page_recycler_view 0 minusButton"));
+            Assert.Contains("Anna Fairway | PH 13 | 1 stroke | − | 6 | + | … | 1 | +2 after 1 holes, (1 pt)", device.Run("type score 6"));
+            Assert.Contains("Ben Putter | PH 19 | 1 stroke | − | 3 | + | … | 4 | -1 after 1 holes", device.Run("item score_entry_page_recycler_view 2 minusButton"));
+            device.Run("item score_entry_page_recycler_view 3 holeOptionsButton");
+            Assert.Contains("Gus Guest | PH 22 | 1 stroke | − | 0 | + | … | 0 | +3 after 1 holes", device.Run("tap Pick up"));
+            device.Run("item score_entry_page_recycler_view 3 holeOptionsButton");
+            Assert.Contains("Gus Guest | PH 22 | 1 stroke | − | + | … | +3", device.Run("tap Clear score"));
+            Assert.Contains("[x] [ ] [ ] Won | Lost | Halved | 1 up", device.Run("item score_entry_page_recycler_view 4 matchWon"));
+
+            // Leaving the page saves the card; the review goes back to a hole.
+            Assert.Contains("page 1 of 18", device.Run("tap next_button"));
+            Assert.Equal((ushort?)6, (await cards.GetPlayerScorecard(card.Id, None)).Entries[0].Holes[0].HoleScore);
+            Assert.Contains("Anna Fairway | PH 13 | 1 stroke | − | 6 |", device.Run("tap prev_button"));
+            device.Run("menu More");
+            screen = device.Run("tap View scorecard");
+            Assert.Contains("[1] 1 | 4 | 7 | 6 (1), 3 (4), -", screen);
+            Assert.Contains("Total | 72 | 6 (1), 3 (4), 0 (0)", screen);
+            Assert.Contains("Side match: 1 up", screen);
+            Assert.Contains("page 2 of 18", device.Run("item holeRecyclerView 3"));
+
+            // Round setup in edit mode: save and restart clears the scores.
+            device.Run("menu More");
+            Assert.Contains("saveAndRestartButton (Button) \"Save and restart\"", device.Run("tap Round setup"));
+            screen = device.Run("tap saveAndRestartButton");
+            Assert.Contains("page 0 of 18", screen);
+            Assert.Contains("Halved | All square", screen);
+            Assert.Null((await cards.GetPlayerScorecard(card.Id, None)).Entries[0].Holes[0].HoleScore);
+            device.Run("menu More");
+            device.Run("tap Exit scorecard");
+
+            // A started round opens on score entry: the last hole, the review, the submission.
+            card = await cards.GetPlayerScorecard(card.Id, None);
+            foreach (var hole in card.Entries[0].Holes.Take(17))
+                hole.HoleScore = (ushort)(hole.Par + 1);
+            await cards.SaveScorecard(card, None);
+            Assert.Contains("page 0 of 18", RoundSetup(false));
+            device.Run("page scorecard_view 17");
+            Assert.Contains("Total | 72 | 84 (", device.Run("tap score_entry_finish_round_button"));
+            device.Run("tap submitScoresButton");
+            device.Run("item recyclerView 1 ScoreSubmitView_SignaturePad");
+            device.Run("type scoreAttesterDetail 1002");
+            Assert.Contains("Enter a score for hole 18.", device.Run("tap scoreSubmitButton"));
+            device.Run("tap Close");
+            device.Run("back");
+            device.Run("item holeRecyclerView 18");
+            device.Run("type score 5");
+            device.Run("tap score_entry_finish_round_button");
+            device.Run("tap submitScoresButton");
+            device.Run("item recyclerView 1 ScoreSubmitView_SignaturePad");
+            device.Run("type scoreAttesterDetail 1002");
+            Assert.Contains("Your scores have been submitted.", device.Run("tap scoreSubmitButton"));
+            Assert.StartsWith("== MainActivity", device.Run("tap Close"));
+            Assert.DoesNotContain(await cards.GetActiveScorecards(None), c => c.Id == card.Id);
         }
     }
 }

@@ -68,6 +68,15 @@ namespace SolsaVia.Tests.Core
         }
 
         [Fact]
+        public void AdjustedGrossCapsPickUpsAndHighScoresAtNetDoubleBogey()
+        {
+            var card = NewCard(false, false, Entry(1, 0, true, NewHole(1, 5), NewHole(2, 0, strokes: 1), NewHole(3, 9), NewHole(4, null)));
+
+            Assert.Equal(5 + 7 + 6, ScorecardUtils.GetTotalAdjustedGrossForPlayer(card, 1));
+            Assert.Equal(7 + 6, ScorecardUtils.GetTotalAdjustedGrossForPlayer(card, 1, 2, 3));
+        }
+
+        [Fact]
         public void PlayingHandicapTextShowsPlusHandicaps()
         {
             Assert.Equal("12", ScorecardUtils.GetPlayingHandicapText(12));

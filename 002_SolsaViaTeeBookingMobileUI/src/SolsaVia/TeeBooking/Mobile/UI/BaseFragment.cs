@@ -1,4 +1,3 @@
-using Android.Content;
 using Android.OS;
 using AndroidX.Fragment.App;
 using Autofac;
@@ -18,17 +17,6 @@ namespace SolsaVia.TeeBooking.Mobile.UI
         public bool IsFirstRun => !_isRestored && _startCount == 1;
 
         public ISecurityManager SecurityManager { get; set; }
-
-        public override void OnActivityResult(int requestCode, int resultCode, Intent data)
-        {
-            base.OnActivityResult(requestCode, resultCode, data);
-
-            OnActivityResult(requestCode, (Android.App.Result)resultCode, data);
-        }
-
-        public virtual void OnActivityResult(int requestCode, Android.App.Result resultCode, Intent data)
-        {
-        }
 
         public override void OnCreate(Bundle savedInstanceState)
         {
