@@ -15,6 +15,7 @@ using Macaron.Utilities;
 using Macaron.Widgets;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 {
@@ -500,17 +501,11 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             }
         }
 
+        // The sections follow one another in this order: bookings, auto bookings, payments, today's prices,
+        // suggestions, active scorecards; each is shown when it has items.
         private bool IsAutoBookingsSection(int section)
         {
-            if (section == 0 || section == 1)
-            {
-                if ((_autoBookings?.Count ?? 0) != 0)
-                {
-                    return !IsBookingsSection(section);
-                }
-            }
-
-            return false;
+            return (_autoBookings?.Count ?? 0) != 0 && section == CountShown(_bookings?.Count);
         }
 
         private bool IsBookingsSection(int section)
@@ -525,118 +520,23 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
         private bool IsGreenFeeClubSection(int section)
         {
-            var currentSectionCount = SectionCount;
-
-            if ((_greenFeeClubs?.Count ?? 0) != 0)
-            {
-                if (section == 0)
-                {
-                    var shouldCheckGreenFeeClub =
-                        IsBookingsSection(section) || IsPaymentsSection(section) || IsAutoBookingsSection(section);
-
-                    return !shouldCheckGreenFeeClub;
-                }
-
-                if (section == 1)
-                {
-                    var shouldCheckGreenFeeClub =
-                        ((IsBookingsSection(section - 1) || IsAutoBookingsSection(section - 1) || IsPaymentsSection(section - 1))
-                         && !IsAutoBookingsSection(section) && !IsPaymentsSection(section)) == false;
-
-                    return !shouldCheckGreenFeeClub;
-                }
-
-                if (section == 2)
-                {
-                    var shouldCheckGreenFeeClub =
-                        (IsPaymentsSection(section - 1) &&
-                        (IsBookingsSection(section - 2) || IsAutoBookingsSection(section - 2) || IsAutoBookingsSection(section - 1))) == false;
-
-                    return !shouldCheckGreenFeeClub;
-                }
-
-                if (section == 3)
-                {
-                    var shouldCheckGreenFeeClub =
-                        _bookings?.Count == 0
-                        || _autoBookings?.Count == 0
-                        || _greenFeePayments?.Count == 0
-                        || _scorecards?.Count == 0;
-
-                    return !shouldCheckGreenFeeClub;
-                }
-            }
-
-            return false;
+            return (_greenFeeClubs?.Count ?? 0) != 0
+                && section == CountShown(_bookings?.Count, _autoBookings?.Count, _greenFeePayments?.Count);
         }
 
         private bool IsPaymentsSection(int section)
         {
-            var currentSectionCount = SectionCount;
-
-            if ((_greenFeePayments?.Count ?? 0) != 0)
-            {
-                if (section == 0)
-                {
-                    var shouldCheckPayment = IsBookingsSection(section) || IsAutoBookingsSection(section);
-
-                    return !shouldCheckPayment;
-                }
-
-                if (section == 1)
-                {
-                    var shouldCheckPayment = IsBookingsSection(section - 1) &&
-                                             (IsAutoBookingsSection(section) || !IsAutoBookingsSection(section - 1));
-
-                    return shouldCheckPayment;
-                }
-
-                if (section == 2)
-                {
-                    var shouldCheckPayment = IsBookingsSection(section - 2) && IsAutoBookingsSection(section - 1);
-
-                    return shouldCheckPayment;
-                }
-            }
-
-            return false;
+            return (_greenFeePayments?.Count ?? 0) != 0 && section == CountShown(_bookings?.Count, _autoBookings?.Count);
         }
 
         private bool IsScorecardsSection(int section)
         {
-            var currentSectionCount = SectionCount - 1;
+            return ((_scorecards?.Count ?? 0) != 0 || _checkInRecord != null) && section == SectionCount - 2;
+        }
 
-            if ((_scorecards?.Count ?? 0) != 0 || _checkInRecord != null)
-            {
-                if (section == 0)
-                {
-                    var shouldCheckScorecards = IsBookingsSection(section) || IsPaymentsSection(section) ||
-                                                IsGreenFeeClubSection(section);
-
-                    return !shouldCheckScorecards;
-                }
-
-                if (section == 1)
-                {
-                    var shouldCheckScorecards = currentSectionCount != 2 ||
-                                                IsPaymentsSection(section) || IsGreenFeeClubSection(section);
-
-                    return !shouldCheckScorecards;
-                }
-
-                if (section == 2)
-                {
-                    var shouldCheckScorecards = (currentSectionCount != 3 || IsGreenFeeClubSection(section));
-                    return !shouldCheckScorecards;
-                }
-
-                if (section == 3)
-                {
-                    var shouldCheckScorecards = (currentSectionCount > 3);
-                    return shouldCheckScorecards;
-                }
-            }
-            return false;
+        private static int CountShown(params int?[] counts)
+        {
+            return counts.Count(count => (count ?? 0) != 0);
         }
 
         private void OnItemClick(int position)
