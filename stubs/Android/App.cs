@@ -128,7 +128,7 @@ namespace Android.App
 
         public void RequestPermissions(string[] permissions, int requestCode) => Device.Current.RequestPermissions(this, null, permissions, requestCode);
 
-        public bool ShouldShowRequestPermissionRationale(string permission) => false;
+        public bool ShouldShowRequestPermissionRationale(string permission) => Device.Current.ShouldShowRationale(permission);
 
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {

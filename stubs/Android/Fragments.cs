@@ -160,7 +160,7 @@ namespace AndroidX.Fragment.App
         public void StartActivity(Intent intent) => Device.Current.StartActivity(Host, intent, -1);
         public void StartActivityForResult(Intent intent, int requestCode) => Device.Current.StartActivity(Host, intent, requestCode, this);
         public void RequestPermissions(string[] permissions, int requestCode) => Device.Current.RequestPermissions(Host, this, permissions, requestCode);
-        public bool ShouldShowRequestPermissionRationale(string permission) => false;
+        public bool ShouldShowRequestPermissionRationale(string permission) => Device.Current.ShouldShowRationale(permission);
 
         public virtual void OnAttach(Context context)
         {

@@ -82,6 +82,9 @@ namespace SolsaVia.Api
         public bool NineHole, Discount, MembersOnly;
     }
 
+    // A booking, auto booking or paid green fee that a member holds when the server starts.
+    internal class Holding { public string Kind, Time, Until; public int Member, Club, DaysAhead, Fee; }
+
     // A booking or green-fee payment waiting for its card charge.
     internal class PendingPayment { public string Owner, Kind; public JObject Request; public decimal Amount; }
 
@@ -131,6 +134,7 @@ namespace SolsaVia.Api
         public List<Member> Members;
         public List<JObject> MessageTypes;
         public List<MessageRec> Messages;
+        public List<Holding> Holdings;
 
         public readonly List<Ticket> Tickets = new List<Ticket>();
         public readonly Dictionary<int, (string Owner, DateTime Until)> Locks = new Dictionary<int, (string, DateTime)>();
@@ -156,10 +160,42 @@ namespace SolsaVia.Api
                     course.Club = club;
             foreach (MessageRec message in store.Messages)
                 message.Created = DateTime.UtcNow.AddDays(-message.DaysAgo).AddHours(-message.Id);
+            foreach (Holding holding in store.Holdings ?? new List<Holding>())
+                store.Add(holding);
             return store;
         }
 
         public int NextId() => ++_nextId;
+
+        void Add(Holding holding)
+        {
+            Member member = Member(holding.Member);
+            Club club = Club(holding.Club);
+            string owner = "u:" + member.PassportId;
+            DateTime day = DateTime.Today.AddDays(holding.DaysAhead);
+            while (!IsOpen(club, day))
+                day = day.AddDays(1);
+            if (holding.Kind == "GreenFee")
+                FeePayments.Add(new FeePayment { Id = NextId(), Owner = owner, Club = club, Time = DateTime.UtcNow, Paid = true, CardNumber = "•••• 4242", Lines = { (club.Fees.Find(f => f.Id == holding.Fee), 1) } });
+            else if (holding.Kind == "AutoBooking")
+                AutoBookings.Add(new JObject
+                {
+                    ["BookingId"] = NextId(),
+                    ["StartTime"] = ToUtc(day + At(holding.Time)),
+                    ["EndTime"] = ToUtc(day + At(holding.Until)),
+                    ["Club"] = ClubJson(club, member),
+                    ["Course"] = CourseJson(club.Courses[0]),
+                    ["OwnerPassportId"] = member.PassportId,
+                    ["Token"] = Guid.NewGuid().ToString("N"),
+                    ["Entries"] = new JArray(new JObject { ["Index"] = 1, ["PlayerName"] = member.Name, ["IsEditable"] = true }),
+                });
+            else
+            {
+                Slot slot = Slots(club.Courses[0], day).Find(s => s.Local.TimeOfDay == At(holding.Time));
+                var entry = new Entry { Id = NextId(), Index = 1, PlayerId = member.PassportId, FirstName = member.FirstName, LastName = member.LastName, Gender = member.Gender, HandicapIndex = (float) member.HandicapIndex, Email = member.Email, Phone = member.Phone };
+                Tickets.Add(new Ticket { Id = NextId(), SlotId = slot.Id, Owner = owner, Entries = { entry }, Paid = EntryFee(slot, entry) });
+            }
+        }
 
         // Today's check-in of a user or device.
         public CheckIn CheckInOf(string owner) => CheckIns.LastOrDefault(x => x.Owner == owner && x.Time.ToLocalTime().Date == DateTime.Today);

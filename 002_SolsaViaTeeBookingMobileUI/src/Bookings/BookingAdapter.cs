@@ -338,7 +338,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             else if (viewType == ViewType.HeaderItem)
             {
                 var headerHolder = (HeaderViewHolder)holder;
-                var headerId = Resource.String.booking_item_MyBookingsHeader;
+                var headerId = Resource.String.booking_item_SuggestedBookingsHeader;
                 if (IsBookingsSection(section))
                 {
                     headerId = Resource.String.booking_item_MyBookingsHeader;

@@ -35,6 +35,7 @@ using Macaron.Behaviours;
 using Newtonsoft.Json;
 using SolsaVia.Core.Entities;
 using SolsaVia.Core.Entities.Scorecards;
+using SolsaVia.TeeBooking.Mobile.UI.CheckIns;
 using SolsaVia.TeeBooking.Mobile.UI.Scorecards;
 using SolsaVia.Security;
 using SolsaVia.Services;
@@ -171,6 +172,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
                 adapter.ViewGreenFeePaymentItemsClicked += OnClubAdapterViewPaymentsItemClicked;
                 adapter.ActiveScorecardItemClicked += OnActiveScorecardItemClicked;
                 adapter.ActionButtonClicked += OnActionButtonClicked;
+                adapter.SetLocation(_selectedLocation);
                 _bookingRecyclerView.SetAdapter(adapter);
             }
             adapter.SetData(_workerFragment.Bookings, _workerFragment.AutoBookings, _workerFragment.BookingSuggestions, 
@@ -312,8 +314,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
                 ParentFragment?.OnBookingsTaskStarting();
                 try {
                     _bookingsTask = Task.Run(() =>
-                        TeeBookingService.GetBookingsAndSuggestionsAsync(
-                            token: bookingsTaskCancellation.Token));
+                        TeeBookingService.GetBookingsAndSuggestionsAsync(null, null,
+                            cancellationToken: bookingsTaskCancellation.Token));
                     var (bookings, autoBookings, suggestions, autoSuggestions) = await _bookingsTask;
 
                     var list = new List<IBookingSuggestion>();
@@ -329,19 +331,19 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
                         TeeBookingService.FindUnattendedGreenFeePaymentClubs(ParentFragment._date,
                                                                              ParentFragment._selectedCoords?.Latitude,
                                                                              ParentFragment._selectedCoords?.Longitude,
-                                                                             token: gfClubsTaskCancellation.Token));
+                                                                             cancellationToken: gfClubsTaskCancellation.Token));
                     var greenFeeClubs = await _gfClubsTask;
                     GreenFeeClubs = greenFeeClubs;
 
                     _feePaymentsTask = Task.Run(() => 
                         TeeBookingService.GetFeePaymentReceipts(ParentFragment._date,
-                                                                token: feePaymentsTaskCancellation.Token));
+                                                                cancellationToken: feePaymentsTaskCancellation.Token));
                     var payments = await _feePaymentsTask;
                     GreenFeePayments = payments;
 
                     _activeScorecardsTask = Task.Run(() =>
                         ScorecardService.GetActiveScorecardsAndCheckInRecord(
-                            token: activeScorecardsTaskCancellation.Token));
+                            cancellationToken: activeScorecardsTaskCancellation.Token));
                     var (scorecards, checkInRecord) = await _activeScorecardsTask;
                     ActiveScorecards = scorecards;
                     CheckInRecord = checkInRecord;
@@ -390,7 +392,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
                         TeeBookingService.FindUnattendedGreenFeePaymentClubs(ParentFragment._date,
                                                                              ParentFragment._selectedCoords?.Latitude,
                                                                              ParentFragment._selectedCoords?.Longitude,
-                                                                             token: gfClubsTaskCancellation.Token));
+                                                                             cancellationToken: gfClubsTaskCancellation.Token));
                     var greenFeeClubs = await _gfClubsTask;
                     GreenFeeClubs = greenFeeClubs;
 

@@ -126,7 +126,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
         {
             var isAuthenticated = SecurityManager?.User?.Identity?.IsAuthenticated == true;
 
-            var intent = new Intent(isAuthenticated ? (IntentConstants.NavigateToBookings) : IntentConstants.NavigateToClubs);
+            var intent = new Intent(isAuthenticated ? (IntentConstants.NavigateToBookings) : IntentConstants.NavigateToClubs)
+                .PutExtra(IntentConstants.Message, Resource.String.scorecard_created);
 
             LocalBroadcastManager.GetInstance(Context).SendBroadcast(intent);
 

@@ -23,6 +23,7 @@ namespace Android.Hosting
         readonly Dictionary<string, SharedPreferences> _preferences = new Dictionary<string, SharedPreferences>();
         readonly Dictionary<string, string> _settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly HashSet<string> _granted = new HashSet<string>();
+        readonly HashSet<string> _denied = new HashSet<string>();
         readonly List<(Type Type, bool NoHistory, string Label)> _activities = new List<(Type, bool, string)>();
         readonly List<Type> _services = new List<Type>();
         readonly Dictionary<Type, Service> _runningServices = new Dictionary<Type, Service>();
@@ -250,15 +251,15 @@ namespace Android.Hosting
 
         internal Permission CheckPermission(string permission) => _granted.Contains(permission) ? Permission.Granted : Permission.Denied;
 
+        // As on Android, the app should explain a permission that the user has denied before.
+        internal bool ShouldShowRationale(string permission) => _denied.Contains(permission) && !_granted.Contains(permission);
+
         internal void RequestPermissions(Activity activity, AndroidX.Fragment.App.Fragment fragment, string[] permissions, int requestCode)
         {
             Ui.Post(() =>
             {
                 var grant = Setting("permissions", "grant") != "deny";
-                if (grant)
-                {
-                    _granted.UnionWith(permissions);
-                }
+                (grant ? _granted : _denied).UnionWith(permissions);
 
                 activity.DispatchPermissionsResult(fragment, requestCode, permissions, permissions.Select(p => grant ? Permission.Granted : Permission.Denied).ToArray());
             });
