@@ -259,5 +259,12 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
             internal const int FooterItem = 4;
         }
+
+        internal enum ItemType
+        {
+            BookingEntry = ViewType.BookingEntryItem,
+
+            BookingEntryFooter = ViewType.FooterItem
+        }
     }
 }

@@ -36,7 +36,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
         {
             base.OnCreate(savedInstanceState);
             _feePaymentType = (FeePaymentType) Intent.GetIntExtra("solsavia.feePaymentType",
-                (int) FeePaymentType.TeeTime);
+                (int) FeePaymentType.TeeBooking);
             _workerFragment = SupportFragmentManager.FindFragmentByTag(WorkerTag) as WorkerFragment;
             if (_workerFragment == null)
             {
@@ -79,11 +79,11 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             if (IsFirstRun)
             {
                 if (string.IsNullOrEmpty(_workerFragment.BookingState?.PaymentGatewayUri) &&
-                    _feePaymentType == FeePaymentType.TeeTime)
+                    _feePaymentType == FeePaymentType.TeeBooking)
                 {
                     await _workerFragment.SaveBookingAsync();
                 }
-                else if (_feePaymentType == FeePaymentType.GreenFee)
+                else if (_feePaymentType == FeePaymentType.UnattendedGreenFeePayments)
                 {
                     if (string.IsNullOrEmpty(_workerFragment.GreenFeePaymentState?.PaymentGatewayUri))
                     {
@@ -111,7 +111,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
         {
             var result = new Intent()
                 .PutExtra("solsavia.signature",
-                    _feePaymentType == FeePaymentType.TeeTime
+                    _feePaymentType == FeePaymentType.TeeBooking
                         ? _workerFragment.BookingState.Signature
                         : _workerFragment.GreenFeePaymentState.Signature)
                 .PutExtra("solsavia.url", e.Url);
@@ -150,7 +150,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
         private void OnSaveBookingTaskResult()
         {
-            if (_feePaymentType == FeePaymentType.GreenFee)
+            if (_feePaymentType == FeePaymentType.UnattendedGreenFeePayments)
             {
                 _webView.LoadUrl(_workerFragment.GreenFeePaymentState.PaymentGatewayUri);
                 return;
@@ -178,13 +178,13 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                 base.OnCreate(savedInstanceState);
                 RetainInstance = true;
                 FeePaymentType = (FeePaymentType) Activity.Intent.GetIntExtra("solsavia.feePaymentType",
-                    (int)FeePaymentType.TeeTime);
-                if (FeePaymentType == FeePaymentType.TeeTime)
+                    (int)FeePaymentType.TeeBooking);
+                if (FeePaymentType == FeePaymentType.TeeBooking)
                 {
                     BookingState = JsonConvert.DeserializeObject<BookingState>(
                         Activity.Intent.GetStringExtra("solsavia.bookingState"));
                 }
-                if (FeePaymentType == FeePaymentType.GreenFee)
+                if (FeePaymentType == FeePaymentType.UnattendedGreenFeePayments)
                 {
                     GreenFeePaymentState = JsonConvert.DeserializeObject<GreenFeePaymentState>(
                         Activity.Intent.GetStringExtra("solsavia.greenfeepaymentState"));

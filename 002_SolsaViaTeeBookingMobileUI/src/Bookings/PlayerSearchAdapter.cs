@@ -91,7 +91,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                 if (viewType == ViewType.GuestItem)
                 {
                     var guestHolder = (GuestViewHolder) holder;
-                    guestHolder.ItemView.Clickable = guestHolder.PlayerText.Enabled = _allowsAffiliatedMembersOnly;
+                    guestHolder.ItemView.Clickable = guestHolder.PlayerText.Enabled = !_allowsAffiliatedMembersOnly;
                 }
 
                 return;

@@ -537,7 +537,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
         private void StartNewPaymentMethodActivity()
         {
             var intent = new Intent(Context, typeof(NewPaymentMethodActivity))
-                .PutExtra("solsavia.feePaymentType", (int)FeePaymentType.GreenFee)
+                .PutExtra("solsavia.feePaymentType", (int)FeePaymentType.UnattendedGreenFeePayments)
                 .PutExtra("solsavia.greenfeepaymentState",
                     JsonConvert.SerializeObject(_workerFragment.GreenFeePaymentState));
 

@@ -12,5 +12,8 @@ namespace SolsaVia.Core.Entities
 
         [EnumMember(Value = "Visa")]
         Visa,
+
+        [EnumMember(Value = "AmericanExpress")]
+        AmericanExpress,
     }
 }
