@@ -14,9 +14,9 @@ using Newtonsoft.Json;
 using SolsaVia.Core.Entities;
 using SolsaVia.Core.Entities.Scorecards;
 using SolsaVia.Services;
-using SolsaVia.TeeBooking.Mobile.UI.Bookings;
 using SolsaVia.TeeBooking.Mobile.UI.Scorecards;
 using SolsaVia.TeeBooking.Mobile.Utils;
+using NewPlayerDialogFragment = SolsaVia.TeeBooking.Mobile.UI.Bookings.NewPlayerDialogFragment;
 
 namespace SolsaVia.TeeBooking.Mobile.UI.Memberships
 {

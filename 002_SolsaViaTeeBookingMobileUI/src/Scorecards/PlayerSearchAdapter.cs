@@ -63,13 +63,18 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
                 }
                 else if (section == 1)
                 {
-                    if (Friends?.Count == 0)
+                    if (Friends?.Count == 0 || PlayersOnSameTeeTime?.Count != 0)
                     {
                         // Display guest item and heading
                         return 2;
                     }
 
                     // Add one plus top heading
+                    return Friends?.Count + 1 ?? 0;
+                }
+                else if (section == 2)
+                {
+                    // Friends after the players on the tee time and the guest item, plus top heading
                     return Friends?.Count + 1 ?? 0;
                 }
             }
