@@ -351,32 +351,33 @@ namespace Google.Places
 
     public class Place : Java.Lang.Object
     {
-        public string Id { get; internal set; }
-        public string Name { get; internal set; }
-        public global::Android.Gms.Maps.Model.LatLng LatLng { get; internal set; }
+        internal Place(string name, global::Android.Gms.Maps.Model.LatLng latLng)
+        {
+            Name = name;
+            LatLng = latLng;
+        }
+
+        public string Name { get; }
+        public global::Android.Gms.Maps.Model.LatLng LatLng { get; }
     }
 
-    public static class Places
-    {
-        public static PlacesClient CreateClient(global::Android.Content.Context context) => new PlacesClient();
-    }
-
-    // The places of the device's geocoder: a word of the place's name that starts with the query predicts it.
+    // The places service: the device's known places (those of its geocoder) whose name holds the query.
     public class PlacesClient : Java.Lang.Object
     {
-        internal PlacesClient()
+        public PlacesClient(Context context)
         {
         }
 
-        public Task<IList<AutocompletePrediction>> FindAutocompletePredictionsAsync(string query) => Task.Run(() => (IList<AutocompletePrediction>)global::Android.Locations.Geocoder.Places
-            .Where(p => (" " + p.Locality).Contains(" " + query.Trim(), StringComparison.OrdinalIgnoreCase))
-            .Select(p => new AutocompletePrediction(p.Locality, p.Locality, "New Zealand"))
-            .ToList());
+        public Task<IList<AutocompletePrediction>> FindAutocompletePredictionsAsync(string query) => Task.Run(() =>
+            (IList<AutocompletePrediction>)global::Android.Locations.Geocoder.Places
+                .Where(p => p.Locality.Contains(query ?? "", StringComparison.OrdinalIgnoreCase))
+                .Select(p => new AutocompletePrediction(p.Locality, p.Locality, "New Zealand"))
+                .ToList());
 
-        public Task<Place> FetchPlaceAsync(string placeId) => Task.Run(() => global::Android.Locations.Geocoder.Places
-            .Where(p => p.Locality == placeId)
-            .Select(p => new Place { Id = placeId, Name = p.Locality, LatLng = new global::Android.Gms.Maps.Model.LatLng(p.Lat, p.Lng) })
-            .FirstOrDefault());
+        public Task<Place> FetchPlaceAsync(string placeId) => Task.Run(() =>
+            global::Android.Locations.Geocoder.Places.Where(p => p.Locality == placeId)
+                .Select(p => new Place(p.Locality, new global::Android.Gms.Maps.Model.LatLng(p.Lat, p.Lng)))
+                .FirstOrDefault());
     }
 }
 

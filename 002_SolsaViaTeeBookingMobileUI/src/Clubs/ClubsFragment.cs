@@ -340,7 +340,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
                 base.OnCreate(savedInstanceState);
 
                 RetainInstance = true;
-                PlacesClient = Google.Places.Places.CreateClient(Context);
+                PlacesClient = new PlacesClient(Context);
             }
 
             public override void OnDestroy()
