@@ -76,6 +76,7 @@ namespace SolsaVia.Tests.App
             // Round setup: the start tee, a friend, a guest, a removal undone and the side match.
             var screen = RoundSetup(false);
             Assert.Contains("startingHoleSpinner (Spinner) \"Hole 1\" of [Hole 1, Hole 10]", screen);
+            device.Run("select startingHoleSpinner 1");
             device.Run("item roundSetupRecyclerView 3");
             Assert.Contains("[0] Carla Birdie", device.Run("type searchField car"));
             device.Run("type searchField ");
@@ -108,7 +109,10 @@ namespace SolsaVia.Tests.App
 
             // Leaving the page saves the card; the review goes back to a hole.
             Assert.Contains("page 1 of 18", device.Run("tap next_button"));
-            Assert.Equal((ushort?)6, (await cards.GetPlayerScorecard(card.Id, None)).Entries[0].Holes[0].HoleScore);
+            var saved = await cards.GetPlayerScorecard(card.Id, None);
+            Assert.Equal((ushort?)6, saved.Entries[0].Holes[0].HoleScore);
+            Assert.Equal(new[] { "Anna Fairway", "Ben Putter", "Gus Guest" }, saved.Entries.Select(e => e.PlayerName));
+            Assert.Equal(10, saved.StartTeeId);
             Assert.Contains("Anna Fairway | PH 13 | 1 stroke | − | 6 |", device.Run("tap prev_button"));
             device.Run("menu More");
             screen = device.Run("tap View scorecard");
@@ -149,7 +153,9 @@ namespace SolsaVia.Tests.App
             device.Run("type scoreAttesterDetail 1002");
             Assert.Contains("Your scores have been submitted.", device.Run("tap scoreSubmitButton"));
             Assert.StartsWith("== MainActivity", device.Run("tap Close"));
-            Assert.DoesNotContain(await cards.GetActiveScorecards(None), c => c.Id == card.Id);
+            var submitted = await cards.GetPlayerScorecard(card.Id, None);
+            Assert.True(submitted.Returned);
+            Assert.StartsWith("iVBOR", submitted.PlayerSignature);
         }
     }
 }
