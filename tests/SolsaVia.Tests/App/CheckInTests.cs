@@ -25,8 +25,9 @@ namespace SolsaVia.Tests.App
 
         private static void AssertCheckedIn(Device device, string location)
         {
-            Assert.StartsWith("== MainActivity", device.Run("tap check_in_save_button"));
-            Assert.Equal(Resource.String.CheckInSuccess, device.TopActivity.Intent.GetIntExtra("solsavia.message", 0));
+            var screen = device.Run("tap check_in_save_button");
+            Assert.StartsWith("== MainActivity", screen);
+            Assert.Contains("Check-in successful", screen);
             CheckInStatus status = ((TeeBooking.Mobile.App)device.TopActivity.Application).Container.Resolve<IRegistrationService>().GetCheckInStatus(CancellationToken.None).Result;
             Assert.True(status.IsCheckedIn);
             Assert.Equal(location, status.Location);
