@@ -173,7 +173,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
         {
             if (e.Which != (int)DialogButtonType.Positive)
             {
-                var intent = new Intent("solsavia.navigateToBookings");
+                var intent = new Intent("solsavia.navigateToBookings").PutExtra("solsavia.message", Resource.String.message_submit_scores);
                 LocalBroadcastManager.GetInstance(Context).SendBroadcast(intent);
                 Activity.SetResult((Android.App.Result)(-1), intent);
                 Activity.Finish();
