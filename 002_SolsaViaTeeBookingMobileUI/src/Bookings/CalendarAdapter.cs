@@ -110,12 +110,12 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
                     var color = Color.Transparent;
 
-                    if (bookingDateInfo != null && bookingDateInfo.Status == BookingDateStatus.Free)
+                    if (bookingDateInfo != null && bookingDateInfo.Status == BookingDateStatus.Available)
                     {
                         color = new Color(ContextCompat.GetColor(context, Resource.Color.colorPrimary));
                         dayViewHolder.ContentLayout.Enabled = true;
                     }
-                    else if (bookingDateInfo != null && bookingDateInfo.Status == BookingDateStatus.Lockout)
+                    else if (bookingDateInfo != null && bookingDateInfo.Status == BookingDateStatus.AutoBookingAvailable)
                     {
                         color = new Color(ContextCompat.GetColor(context, Resource.Color.Tabbed_Layout_LockoutCourseColour));
                         dayViewHolder.ContentLayout.Enabled = true;
@@ -176,6 +176,27 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
             var bookingDateInfo = _dates?.Single(d => d.Date == date);
             ItemClicked?.Invoke(this, new ItemClickedEventArgs(bookingDateInfo));
+        }
+
+        public void SetDates(IList<BookingDateInfo> dates)
+        {
+            _dates = dates;
+            _firstDayOfWeek = (int)(DateTimeFormatInfo.CurrentInfo?.FirstDayOfWeek ?? DayOfWeek.Sunday);
+
+            // This month from today, then the next month on a row of its own, four weeks in all.
+            _currentMonthOffset = ((int)_currentMonthDate.DayOfWeek - _firstDayOfWeek + DaysInWeek) % DaysInWeek;
+            _currentMonthDays = Math.Min(DateTime.DaysInMonth(_currentMonthDate.Year, _currentMonthDate.Month) - _currentMonthDate.Day + 1, MaxDays);
+
+            _nextMonthDate = _currentMonthDate.Date.AddDays(_currentMonthDays);
+            _nextMonthDays = MaxDays - _currentMonthDays;
+            _nextMonthOffset = 0;
+
+            if (_nextMonthDays > 0 && (_currentMonthOffset + _currentMonthDays) % DaysInWeek != 0)
+            {
+                _nextMonthOffset = DaysInWeek;
+            }
+
+            NotifyDataSetChanged();
         }
 
         public override int ItemCount => DaysInWeek + _currentMonthDays + _currentMonthOffset + _nextMonthDays + _nextMonthOffset;

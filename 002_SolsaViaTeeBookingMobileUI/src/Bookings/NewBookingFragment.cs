@@ -196,7 +196,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
         private void OnCalendarAdapterItemClicked(object sender, CalendarAdapter.ItemClickedEventArgs e)
         {
-            if (e.Item.Status == BookingDateStatus.AutoBooking)
+            if (e.Item.Status == BookingDateStatus.AutoBookingAvailable)
             {
                 var autoBooking = new AutoBooking
                 {
@@ -207,7 +207,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                 Activity.Intent.PutExtra(IntentConstants.AutoBooking, JsonConvert.SerializeObject(autoBooking));
                 Activity.ReplaceFragment(new AutoBookingFragment());
             }
-            else if (e.Item.Status == BookingDateStatus.Bookable)
+            else if (e.Item.Status == BookingDateStatus.Available)
             {
                 NavigateToTimeslots(e.Item.Date);
             }
@@ -424,8 +424,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                     _bookingDatesTask = Task.Run(() => TeeBookingService.GetBookingDatesAsync(
                         clubId: SelectedClub.Id,
                         courseId: SelectedClub.CourseId,
-                        fromDate: DateTime.UtcNow,
-                        toDate: DateTime.UtcNow.AddDays(27),
+                        startDate: DateTime.UtcNow,
+                        endDate: DateTime.UtcNow.AddDays(27),
+                        suggestionCount: null,
                         cancellationToken: bookingDatesTaskCancellation.Token));
 
                     var (dates, suggestedDates) = await _bookingDatesTask;

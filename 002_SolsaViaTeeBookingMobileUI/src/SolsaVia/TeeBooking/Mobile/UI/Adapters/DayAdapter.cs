@@ -31,7 +31,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Adapters
             var viewHolder = (DayViewHolder)holder;
             var day = Date.ToAppTime().Date;
 
-            viewHolder.DayText.Text = holder.ItemView.Context.GetString(Resource.String.day_switcher_date, Date.ToAppTime().ToJavaDate());
+            viewHolder.DayText.Text = holder.ItemView.Context.GetString(Resource.String.format_day, Date.ToAppTime().ToJavaDate());
             viewHolder.PreviousDayButton.Enabled = _firstDate == null || day > _firstDate.Value.ToAppTime().Date;
             viewHolder.NextDayButton.Enabled = _lastDate == null || day < _lastDate.Value.ToAppTime().Date;
         }
