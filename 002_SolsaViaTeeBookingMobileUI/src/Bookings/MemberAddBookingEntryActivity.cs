@@ -18,7 +18,7 @@ using UnauthorizedAccessException = SolsaVia.Services.UnauthorizedAccessExceptio
 
 namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 {
-    // Picks the player for an empty place of a booking: the bookable friends, a member found by name or a new guest player.
+    // Picks the player for an empty place of a booking or an auto booking: the bookable friends, a member found by name or a new guest player.
     [Activity(Theme = "@style/Theme.TeeBooking", WindowSoftInputMode = SoftInput.AdjustResize)]
     public class MemberAddBookingEntryActivity : SecondaryActivity
     {
@@ -52,7 +52,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             _mainLayout = FindViewById<ViewGroup>(Resource.Id.addBookingEntry_mainLayout);
             _progressBar = FindViewById<ProgressBar>(Resource.Id.addBookingEntry_progressBar);
 
-            var booking = JsonConvert.DeserializeObject<Booking>(Intent.GetStringExtra(IntentConstants.Booking));
+            var booking = JsonConvert.DeserializeObject<Booking>(Intent.GetStringExtra(IntentConstants.Booking) ?? "{}");
             _adapter = new PlayerSearchAdapter(SecurityManager.User.Profile.Name, booking.IsAffiliatedMembersOnly == true);
             _adapter.ItemClicked += OnPlayerSearchAdapterItemClicked;
 
@@ -143,6 +143,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
         {
             private CancellationTokenSource _findPlayersTaskCancellation;
 
+            public AutoBooking AutoBooking { get; private set; }
+
             public Booking Booking { get; private set; }
 
             public IList<Player> Players { get; private set; }
@@ -159,7 +161,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
                 RetainInstance = true;
 
-                Booking = JsonConvert.DeserializeObject<Booking>(Activity.Intent.GetStringExtra(IntentConstants.Booking));
+                Booking = JsonConvert.DeserializeObject<Booking>(Activity.Intent.GetStringExtra(IntentConstants.Booking) ?? "null");
+                AutoBooking = JsonConvert.DeserializeObject<AutoBooking>(Activity.Intent.GetStringExtra(IntentConstants.AutoBooking) ?? "null");
             }
 
             public override void OnDestroy()
@@ -179,9 +182,13 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                 IList<Player> players;
                 try
                 {
-                    players = await Task.Run(() => string.IsNullOrEmpty(query)
-                        ? TeeBookingService.GetEligibleFriendsAsync(Booking.TimeslotId, findPlayersTaskCancellation.Token)
-                        : TeeBookingService.FindPlayersAsync(query, Booking.TimeslotId, ResultCount, findPlayersTaskCancellation.Token));
+                    players = await Task.Run(() => AutoBooking != null
+                        ? string.IsNullOrEmpty(query)
+                            ? TeeBookingService.GetEligibleFriendsAsync(AutoBooking.Id ?? 0, AutoBooking.Club.Id, AutoBooking.StartDate, findPlayersTaskCancellation.Token)
+                            : TeeBookingService.FindPlayersAsync(query, AutoBooking.Id, AutoBooking.Club.Id, AutoBooking.StartDate, ResultCount, findPlayersTaskCancellation.Token)
+                        : string.IsNullOrEmpty(query)
+                            ? TeeBookingService.GetEligibleFriendsAsync(Booking.TimeslotId, findPlayersTaskCancellation.Token)
+                            : TeeBookingService.FindPlayersAsync(query, Booking.TimeslotId, ResultCount, findPlayersTaskCancellation.Token));
                     findPlayersTaskCancellation.Token.ThrowIfCancellationRequested();
                 }
                 catch (OperationCanceledException)

@@ -9,7 +9,6 @@ using AndroidX.LocalBroadcastManager.Content;
 using AndroidX.RecyclerView.Widget;
 using AndroidX.Transitions;
 using SolsaVia.Core.Entities;
-using SolsaVia.Core.Extensions;
 using SolsaVia.Services;
 using SolsaVia.TeeBooking.Mobile.UI.Adapters;
 using SolsaVia.TeeBooking.Mobile.Utils;

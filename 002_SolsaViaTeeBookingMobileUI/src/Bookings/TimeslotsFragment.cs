@@ -12,7 +12,6 @@ using AndroidX.Core.Content;
 using AndroidX.Fragment.App;
 using AndroidX.RecyclerView.Widget;
 using AndroidX.Transitions;
-using SolsaVia.Common.Extensions;
 using SolsaVia.Core.Entities;
 using SolsaVia.Security;
 using SolsaVia.Services;

@@ -138,6 +138,9 @@ namespace Android.Hosting
 
         internal string IdName(View view) => view.Id == 0 ? null : Resources.Table.Name(view.Id);
 
+        // A colour by the name the app's resources give it.
+        string ColorName(int color) => Resources.Table.Colors.FirstOrDefault(c => c.Value == color).Key ?? "#" + color.ToString("X8");
+
         static string Kind(View view) => view.Kind ?? view.GetType().Name;
 
         static string Clean(string text) => text?.Replace("\n", " / ");
@@ -159,7 +162,9 @@ namespace Android.Hosting
                     {
                         var children = LayoutBuilder.Descendants(holder.ItemView).Where(v => v.IsShown && v.HasClickHandlers && IdName(v) != null).Select(v => "{" + IdName(v) + "}");
                         var checks = LayoutBuilder.Descendants(holder.ItemView).Prepend(holder.ItemView).OfType<CompoundButton>().Where(c => c.IsShown).Select(c => c.Checked ? "[x]" : "[ ]");
-                        sb.AppendLine(indent + "  [" + holder.AdapterPosition + "] " + string.Join(" ", checks.Append(Clean(LayoutBuilder.TextOf(holder.ItemView))).Concat(children).Where(s => !string.IsNullOrEmpty(s))));
+                        var tints = LayoutBuilder.Descendants(holder.ItemView).Where(v => v.IsShown && v.Background?.Tint >>> 24 > 0).Select(v => "(" + ColorName(v.Background.Tint.Value) + ")");
+                        var disabled = holder.ItemView.Enabled ? null : "(disabled)";
+                        sb.AppendLine(indent + "  [" + holder.AdapterPosition + "] " + string.Join(" ", checks.Append(Clean(LayoutBuilder.TextOf(holder.ItemView))).Concat(tints).Concat(children).Append(disabled).Where(s => !string.IsNullOrEmpty(s))));
                     }
 
                     return;

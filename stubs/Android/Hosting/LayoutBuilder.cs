@@ -295,6 +295,11 @@ namespace Android.Hosting
             }
 
             view.ContentDescription = Text(Attr(e, "contentDescription"));
+            if (Attr(e, "background") != null)
+            {
+                view.Background = new Android.Graphics.Drawables.Drawable();
+            }
+
             if (view is TextView text)
             {
                 var value = Text(Attr(e, "text"));

@@ -8,6 +8,8 @@ namespace SolsaVia.Core.Entities
 
         public bool IsEditable { get; set; }
 
+        public int PlayerId { get; set; }
+
         public string PlayerName { get; set; }
 
         public AutoBookingEntry Clone() => (AutoBookingEntry)MemberwiseClone();
