@@ -55,9 +55,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             Activity.SetTitle(Resource.String.autoBooking_title);
         }
 
-        public override void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        public override void OnActivityResult(int requestCode, int resultCode, Intent data)
         {
-            if (requestCode != AddBookingEntryRequest || resultCode != Result.Ok || data == null)
+            if (requestCode != AddBookingEntryRequest || resultCode != (int)Result.Ok || data == null)
             {
                 return;
             }

@@ -52,9 +52,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             Activity.SetTitle(Resource.String.booking_title);
         }
 
-        public override async void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        public override async void OnActivityResult(int requestCode, int resultCode, Intent data)
         {
-            if (requestCode == NewPaymentMethodRequest && resultCode == Result.Ok && data != null)
+            if (requestCode == NewPaymentMethodRequest && resultCode == (int)Result.Ok && data != null)
             {
                 await _workerFragment.CompleteBookingAsync(data.GetStringExtra(IntentConstants.Url), data.GetStringExtra(IntentConstants.Signature));
             }
