@@ -2,6 +2,8 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.OS;
+using AndroidX.Core.Content;
+using Google.Android.Material.Snackbar;
 using SolsaVia.Services;
 using UnauthorizedAccessException = SolsaVia.Services.UnauthorizedAccessException;
 
@@ -23,6 +25,21 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
         private CancellationTokenSource _taskCancellation;
 
         public ITeeBookingService TeeBookingService { get; set; }
+
+        // The "no response" or "no network" message of a screen, with a retry.
+        public static Snackbar ShowNetworkError(BaseFragment fragment, Action retry)
+        {
+            var messageId = ((BaseActivity)fragment.Activity).IsConnected
+                ? Resource.String.errorDialog_messageNoResponse
+                : Resource.String.errorDialog_messageNoNetwork;
+
+            var snackbar = Snackbar
+                .Make(fragment.View, messageId, Snackbar.LengthLong)
+                .SetAction(Resource.String.errorDialog_retry, view => retry())
+                .SetActionTextColor(ContextCompat.GetColor(fragment.Context, Resource.Color.accent));
+            snackbar.Show();
+            return snackbar;
+        }
 
         private IBookingWorkerHost Host => ParentFragment as IBookingWorkerHost;
 

@@ -183,15 +183,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                 return;
             }
 
-            var messageId = ((BaseActivity)Activity).IsConnected
-                ? Resource.String.errorDialog_messageNoResponse
-                : Resource.String.errorDialog_messageNoNetwork;
-
-            _errorSnackbar = Snackbar
-                .Make(View, messageId, Snackbar.LengthLong)
-                .SetAction(Resource.String.errorDialog_retry, view => retry())
-                .SetActionTextColor(ContextCompat.GetColor(Context, Resource.Color.accent));
-            _errorSnackbar.Show();
+            _errorSnackbar = BookingWorkerFragment.ShowNetworkError(this, retry);
         }
 
         void IBookingWorkerHost.OnTaskRunning(bool running)
