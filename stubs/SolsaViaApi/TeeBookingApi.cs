@@ -423,7 +423,7 @@ namespace SolsaVia.Api
             ["PaymentDate"] = p.Time,
             ["Amount"] = p.Total,
             ["CardNumber"] = p.CardNumber,
-            ["Lines"] = new JArray(p.Lines.Select(l => new JObject { ["Index"] = l.Index, ["Description"] = l.Fee.Name, ["Amount"] = l.Fee.GreenFee })),
+            ["Entries"] = new JArray(p.Lines.Select(l => new JObject { ["Index"] = l.Index, ["ClubFeeDescription"] = l.Fee.Name, ["IsNineHole"] = !l.Fee.IsEighteenHoles, ["Amount"] = l.Fee.GreenFee })),
         };
 
         static Fee ClubFee(Club club, int id) => club.Fees.Find(f => f.Id == id);
