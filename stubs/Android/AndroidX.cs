@@ -66,6 +66,15 @@ namespace AndroidX.RecyclerView.Widget
 
         public void AddOnScrollListener(OnScrollListener listener) => _scrollListeners.Add(listener);
 
+        // The user scrolls the list down to its last row.
+        internal void ScrollToEnd()
+        {
+            foreach (var listener in _scrollListeners.ToList())
+            {
+                listener.OnScrolled(this, 0, 1);
+            }
+        }
+
         public int GetChildAdapterPosition(View child) => Holders.FirstOrDefault(h => h.ItemView == child)?.Position ?? NoPosition;
 
         public void GetDecoratedBoundsWithMargins(View view, Rect outBounds) => outBounds.Set(view.Left, view.Top, view.Right, view.Bottom);

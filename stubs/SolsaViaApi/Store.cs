@@ -82,8 +82,8 @@ namespace SolsaVia.Api
         public bool NineHole, Discount, MembersOnly;
     }
 
-    // A booking, auto booking or paid green fee that a member holds when the server starts.
-    internal class Holding { public string Kind, Time, Until; public int Member, Club, DaysAhead, Fee; }
+    // A booking, auto booking or paid green fee (for one player, or Players; a negative DaysAhead for one paid before) that a member holds when the server starts.
+    internal class Holding { public string Kind, Time, Until; public int Member, Club, DaysAhead, Fee, Players = 1; }
 
     // A booking or green-fee payment waiting for its card charge.
     internal class PendingPayment { public string Owner, Kind; public JObject Request; public decimal Amount; }
@@ -176,7 +176,7 @@ namespace SolsaVia.Api
             while (!IsOpen(club, day))
                 day = day.AddDays(1);
             if (holding.Kind == "GreenFee")
-                FeePayments.Add(new FeePayment { Id = NextId(), Owner = owner, Club = club, Time = DateTime.UtcNow, Paid = true, CardNumber = "•••• 4242", Lines = { (club.Fees.Find(f => f.Id == holding.Fee), 1) } });
+                FeePayments.Add(new FeePayment { Id = NextId(), Owner = owner, Club = club, Time = DateTime.UtcNow.AddDays(holding.DaysAhead), Paid = true, CardNumber = "•••• 4242", Lines = Enumerable.Range(1, holding.Players).Select(i => (club.Fees.Find(f => f.Id == holding.Fee), i)).ToList() });
             else if (holding.Kind == "AutoBooking")
                 AutoBookings.Add(new JObject
                 {

@@ -15,7 +15,7 @@ namespace Android.Hosting
 {
     public sealed partial class Device
     {
-        public const string Help = "commands: type <id> <text> | enter <id> | tap <id or text> | item <list> <n> [child id] | hold <list> <n> | swipe <list> <n> | select <spinner> <n> | page <pager> <n> | refresh <id> | menu <item> | back | push key=value ... | location <lat>,<lng> | start | screen | quit";
+        public const string Help = "commands: type <id> <text> | enter <id> | tap <id or text> | item <list> <n> [child id] | hold <list> <n> | swipe <list> <n> | scroll <list> | select <spinner> <n> | page <pager> <n> | refresh <id> | menu <item> | back | push key=value ... | location <lat>,<lng> | start | screen | quit";
 
         public string Run(string command)
         {
@@ -347,6 +347,9 @@ namespace Android.Hosting
                     return Click(target);
                 case "swipe":
                     return Swipe(args);
+                case "scroll":
+                    Find<RecyclerView>(args[0]).ScrollToEnd();
+                    return null;
                 case "select":
                     var spinner = Find<Spinner>(args[0]);
                     var position = int.Parse(args[1]);
