@@ -15,7 +15,7 @@ namespace Android.Hosting
 {
     public sealed partial class Device
     {
-        public const string Help = "commands: type <id> <text> | enter <id> | tap <id or text> | item <list> <n> [child id] | hold <list> <n> | swipe <list> <n> | select <spinner> <n> | page <pager> <n> | refresh <id> | menu <item> | back | push key=value ... | location <lat>,<lng> | start | screen | quit";
+        public const string Help = "commands: type <id> <text> | enter <id> | tap <id or text> | item <list> <n> [child id] | hold <list> <n> | swipe <list> <n> | scroll <list> | select <spinner> <n> | page <pager> <n> | refresh <id> | menu <item> | back | push key=value ... | location <lat>,<lng> | start | screen | quit";
 
         public string Run(string command)
         {
@@ -138,6 +138,9 @@ namespace Android.Hosting
 
         internal string IdName(View view) => view.Id == 0 ? null : Resources.Table.Name(view.Id);
 
+        // A colour by the name the app's resources give it.
+        string ColorName(int color) => Resources.Table.Colors.FirstOrDefault(c => c.Value == color).Key ?? "#" + color.ToString("X8");
+
         static string Kind(View view) => view.Kind ?? view.GetType().Name;
 
         static string Clean(string text) => text?.Replace("\n", " / ");
@@ -159,7 +162,9 @@ namespace Android.Hosting
                     {
                         var children = LayoutBuilder.Descendants(holder.ItemView).Where(v => v.IsShown && v.HasClickHandlers && IdName(v) != null).Select(v => "{" + IdName(v) + "}");
                         var checks = LayoutBuilder.Descendants(holder.ItemView).Prepend(holder.ItemView).OfType<CompoundButton>().Where(c => c.IsShown).Select(c => c.Checked ? "[x]" : "[ ]");
-                        sb.AppendLine(indent + "  [" + holder.AdapterPosition + "] " + string.Join(" ", checks.Append(Clean(LayoutBuilder.TextOf(holder.ItemView))).Concat(children).Where(s => !string.IsNullOrEmpty(s))));
+                        var tints = LayoutBuilder.Descendants(holder.ItemView).Where(v => v.IsShown && v.Background?.Tint >>> 24 > 0).Select(v => "(" + ColorName(v.Background.Tint.Value) + ")");
+                        var disabled = holder.ItemView.Enabled ? null : "(disabled)";
+                        sb.AppendLine(indent + "  [" + holder.AdapterPosition + "] " + string.Join(" ", checks.Append(Clean(LayoutBuilder.TextOf(holder.ItemView))).Concat(tints).Concat(children).Append(disabled).Where(s => !string.IsNullOrEmpty(s))));
                     }
 
                     return;
@@ -347,6 +352,9 @@ namespace Android.Hosting
                     return Click(target);
                 case "swipe":
                     return Swipe(args);
+                case "scroll":
+                    Find<RecyclerView>(args[0]).ScrollToEnd();
+                    return null;
                 case "select":
                     var spinner = Find<Spinner>(args[0]);
                     var position = int.Parse(args[1]);
