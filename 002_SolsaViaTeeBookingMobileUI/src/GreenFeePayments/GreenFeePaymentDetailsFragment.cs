@@ -1,3 +1,4 @@
+using SolsaVia.Core;
 using SolsaVia.Core.Entities;
 using SolsaVia.Services;
 using SolsaVia.TeeBooking.Mobile.UI.Bookings;
@@ -571,7 +572,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
                 foreach (var entry in errorEntries)
                     if (entry.FailReason != null) _workerFragment.ErrorMessages[entry.Index] = entry.FailReason;
 
-                ((BookingEntryAdapter)_playerRecyclerView.GetAdapter()).SetErrorMessages(_workerFragment.ErrorMessages);
+                ((GreenFeePaymentEntryAdapter)_playerRecyclerView.GetAdapter()).SetErrorMessages(_workerFragment.ErrorMessages);
 
                 return false;
             }
@@ -645,7 +646,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
 
         private void OnBookingFeeTaskStarting()
         {
-            (_playerRecyclerView.GetAdapter() as BookingEntryAdapter)?.SetFeeUpdating(_selectedEntryIndex - 1);
+            (_playerRecyclerView.GetAdapter() as GreenFeePaymentEntryAdapter)?.SetFeeUpdating(_selectedEntryIndex - 1);
             _saveButton.Enabled = false;
         }
 

@@ -28,7 +28,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
 
         public override int GetItemCountInSection(int section)
         {
-            return 2;
+            return 3;
         }
 
         public override int GetItemViewType(int section, int positionInSection)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -58,6 +59,18 @@ namespace SolsaVia.Tests.App
             Assert.Contains("Player 2 | Green fee 9 holes: $30.00", screen);
             Assert.Contains("Total | $60.00", screen);
             Assert.Contains("paid with •••• 1111", screen);
+        }
+
+        [Fact]
+        public void Explore()
+        {
+            using var device = SignIn();
+            var payment = new GreenFeePayment { ClubId = 103, CourseId = 31, Entries = new List<GreenFeePaymentEntry>(), Date = DateTime.UtcNow, IsNineHole = false, MaxPlayerCount = 4 };
+            var log = new System.Text.StringBuilder();
+            log.Append(device.StartActivity(typeof(SecondaryActivity), i => i.PutExtra("ContentFragment", typeof(GreenFeePaymentDetailsFragment).FullName).PutExtra("solsavia.greenFeePayment", JsonConvert.SerializeObject(payment))));
+            foreach (var c in System.IO.File.ReadAllLines("/tmp/w10/cmds.txt"))
+                log.Append("\n>>> " + c + "\n" + device.Run(c));
+            File.WriteAllText("/tmp/w10/explore.txt", log.ToString());
         }
     }
 }
