@@ -229,7 +229,6 @@ namespace SolsaVia.Api
         }
 
         internal static string Page(string page) =>
-            "<html><body><h1>Card payment</h1><form method=\"get\" action=\"" + page + "/return\">" +
-            "<input name=\"card\" placeholder=\"Card number\"/><button type=\"submit\">Pay</button></form></body></html>";
+            "<html><body><h1>Card payment</h1><p>Card 4242 4242 4242 4242</p><a href=\"" + page + "/return?card=4242424242424242\">Pay</a></body></html>";
     }
 }
