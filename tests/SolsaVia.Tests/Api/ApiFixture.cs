@@ -45,6 +45,18 @@ namespace SolsaVia.Tests.Api
             return session;
         }
 
+        // The app on a fresh device, signed in as the member.
+        public Android.Hosting.Device SignInOnDevice(string member)
+        {
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "settings.json"), Newtonsoft.Json.JsonConvert.SerializeObject(Config));
+            var device = new Android.Hosting.Device(Path.Combine(AppContext.BaseDirectory, "SolsaViaTeeBookingMobileUI.dll"), Path.Combine(Path.GetTempPath(), "solsavia-" + Guid.NewGuid().ToString("N")));
+            device.Start();
+            device.Run("type userNameField " + member);
+            device.Run("type passwordField golf" + member);
+            Assert.StartsWith("== MainActivity", device.Run("tap loginButton"));
+            return device;
+        }
+
         public void Dispose() => _server.DisposeAsync().AsTask().Wait();
     }
 

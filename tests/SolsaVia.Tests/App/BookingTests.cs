@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -24,17 +23,6 @@ namespace SolsaVia.Tests.App
 
         public BookingTests(ApiFixture api) => _api = api;
 
-        private Device SignIn(string member)
-        {
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "settings.json"), JsonConvert.SerializeObject(_api.Config));
-            var device = new Device(Path.Combine(AppContext.BaseDirectory, "SolsaViaTeeBookingMobileUI.dll"), Path.Combine(Path.GetTempPath(), "solsavia-booking-" + Guid.NewGuid().ToString("N")));
-            device.Start();
-            device.Run("type userNameField " + member);
-            device.Run("type passwordField golf" + member);
-            Assert.StartsWith("== MainActivity", device.Run("tap loginButton"));
-            return device;
-        }
-
         private static string Open(Device device, Booking booking) => device.StartActivity(typeof(SecondaryActivity), i => i
             .PutExtra("ContentFragment", typeof(MemberBookingFragment).FullName).PutExtra("solsavia.booking", JsonConvert.SerializeObject(booking)));
 
@@ -46,7 +34,7 @@ namespace SolsaVia.Tests.App
         {
             var tee = (await _api.SignIn("1001")).Service<RestTeeBookingService>();
             async Task<Booking> Mine() => (await tee.GetBookingsAndSuggestionsAsync(null, null, None)).Bookings.SingleOrDefault(b => b.ClubId == 101);
-            using var device = SignIn("1001");
+            using var device = _api.SignInOnDevice("1001");
 
             var screen = Open(device, await Mine());
             Assert.Contains("\"Riverbend Golf Club\"", screen);
@@ -92,7 +80,7 @@ namespace SolsaVia.Tests.App
             var tee = (await _api.SignIn("1002")).Service<RestTeeBookingService>();
             DateTime day = DateTime.Today.AddDays(DateTime.Today.AddDays(4).DayOfWeek == DayOfWeek.Monday ? 5 : 4);
             Timeslot slot = (await tee.FindTimeslotsAsync(101, null, day, null, None)).Timeslots.First(t => t.Time.ToLocalTime().Hour == 12);
-            using var device = SignIn("1002");
+            using var device = _api.SignInOnDevice("1002");
 
             var booking = new Booking { ClubId = 101, TimeslotId = slot.Id, Date = slot.Time, IsNineHole = slot.IsNineHole, MaxPlayerCount = slot.MaxPlayerCount, Entries = slot.Entries };
             Assert.Contains("[1] Ben Putter | 18 holes", Open(device, booking));
