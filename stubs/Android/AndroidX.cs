@@ -66,6 +66,15 @@ namespace AndroidX.RecyclerView.Widget
 
         public void AddOnScrollListener(OnScrollListener listener) => _scrollListeners.Add(listener);
 
+        // The user scrolls the list down to its last row.
+        internal void ScrollToEnd()
+        {
+            foreach (var listener in _scrollListeners.ToList())
+            {
+                listener.OnScrolled(this, 0, 1);
+            }
+        }
+
         public int GetChildAdapterPosition(View child) => Holders.FirstOrDefault(h => h.ItemView == child)?.Position ?? NoPosition;
 
         public void GetDecoratedBoundsWithMargins(View view, Rect outBounds) => outBounds.Set(view.Left, view.Top, view.Right, view.Bottom);
@@ -461,6 +470,7 @@ namespace AndroidX.Fragment.App
     {
         readonly FragmentManager _manager;
         FragmentTransaction _transaction;
+        Fragment _primary;
 
         protected FragmentPagerAdapter(FragmentManager fm)
         {
@@ -483,7 +493,20 @@ namespace AndroidX.Fragment.App
                 (_transaction ??= _manager.BeginTransaction()).Add(container.Id, fragment, tag);
             }
 
+            // Only the current page's menu shows.
+            fragment.MenuVisible = fragment == _primary;
             return fragment;
+        }
+
+        public override void SetPrimaryItem(ViewGroup container, int position, Java.Lang.Object @object)
+        {
+            if (_primary != null)
+            {
+                _primary.MenuVisible = false;
+            }
+
+            _primary = (Fragment)@object;
+            _primary.MenuVisible = true;
         }
 
         public override void FinishUpdate(ViewGroup container)
