@@ -57,11 +57,9 @@ namespace SolsaVia.Tests.Api
         }
 
         // The app on a fresh device, signed in as the member.
-        public Android.Hosting.Device SignInOnDevice(string member)
+        public Device SignInOnDevice(string member)
         {
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "settings.json"), Newtonsoft.Json.JsonConvert.SerializeObject(Config));
-            var device = new Android.Hosting.Device(Path.Combine(AppContext.BaseDirectory, "SolsaViaTeeBookingMobileUI.dll"), Path.Combine(Path.GetTempPath(), "solsavia-" + Guid.NewGuid().ToString("N")));
-            device.Start();
+            var device = StartApp();
             device.Run("type userNameField " + member);
             device.Run("type passwordField golf" + member);
             Assert.StartsWith("== MainActivity", device.Run("tap loginButton"));

@@ -1,9 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.Hosting;
-using Newtonsoft.Json;
 using SolsaVia.Api;
 using SolsaVia.Core.Entities;
 using SolsaVia.Services.Rest;
@@ -23,16 +21,7 @@ namespace SolsaVia.Tests.App
 
         public GreenFeeTests(ApiFixture api) => _api = api;
 
-        private Device SignIn()
-        {
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "settings.json"), JsonConvert.SerializeObject(_api.Config));
-            var device = new Device(Path.Combine(AppContext.BaseDirectory, "SolsaViaTeeBookingMobileUI.dll"), Path.Combine(Path.GetTempPath(), "solsavia-greenfee-" + Guid.NewGuid().ToString("N")));
-            device.Start();
-            device.Run("type userNameField 1001");
-            device.Run("type passwordField golf1001");
-            Assert.StartsWith("== MainActivity", device.Run("tap loginButton"));
-            return device;
-        }
+        private Device SignIn() => _api.SignInOnDevice("1001");
 
         [Fact]
         public async Task MemberPagesThroughReceiptsAndOpensOne()

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Android.Hosting;
+using Newtonsoft.Json;
 using SolsaVia.Core.Entities.CheckIns;
 using SolsaVia.Services.Rest;
 using SolsaVia.TeeBooking.Mobile.UI;
