@@ -26,8 +26,6 @@ namespace SolsaVia.Tests.App
         private static string Open(Device device, Booking booking) => device.StartActivity(typeof(SecondaryActivity), i => i
             .PutExtra("ContentFragment", typeof(MemberBookingFragment).FullName).PutExtra("solsavia.booking", JsonConvert.SerializeObject(booking)));
 
-        private static string Message(Device device) => device.TopActivity.GetString(device.TopActivity.Intent.GetIntExtra("solsavia.message", 0));
-
         // Member 1001's booking at Riverbend that the server holds from its start.
         [Fact]
         public async Task MemberEditsABookingAndCancelsIt()
@@ -63,8 +61,9 @@ namespace SolsaVia.Tests.App
             device.Run("tap OK");
 
             device.Run("swipe booking_playerRecycler 7");
-            Assert.StartsWith("== MainActivity", device.Run("tap booking_saveButton"));
-            Assert.Equal("Booking updated", Message(device));
+            screen = device.Run("tap booking_saveButton");
+            Assert.StartsWith("== MainActivity", screen);
+            Assert.Contains("snackbar: Booking updated", screen);
             Assert.Equal(new[] { "Anna Fairway", "Ben Putter" }, (await Mine()).Entries.Select(e => e.PlayerName));
 
             Open(device, await Mine());
@@ -94,8 +93,9 @@ namespace SolsaVia.Tests.App
             var screen = device.Run("tap booking_saveButton");
             Assert.StartsWith("== NewPaymentMethodActivity", screen);
             Billing.Approve(Regex.Match(screen, "/payment/(\\w+)").Groups[1].Value);
-            Assert.StartsWith("== MainActivity", device.Run("tap Pay"));
-            Assert.Equal("Booking confirmed", Message(device));
+            screen = device.Run("tap Pay");
+            Assert.StartsWith("== MainActivity", screen);
+            Assert.Contains("snackbar: Booking confirmed", screen);
 
             Open(device, (await tee.GetBookingsAndSuggestionsAsync(null, null, None)).Bookings.Single(b => b.TimeslotId == slot.Id));
             device.Run("item booking_playerRecycler 7");
