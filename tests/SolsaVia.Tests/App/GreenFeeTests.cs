@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.Hosting;
-using Newtonsoft.Json;
 using SolsaVia.Api;
 using SolsaVia.Core.Entities;
 using SolsaVia.Services.Rest;
@@ -24,17 +23,6 @@ namespace SolsaVia.Tests.App
 
         public GreenFeeTests(ApiFixture api) => _api = api;
 
-        private Device SignIn()
-        {
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "settings.json"), JsonConvert.SerializeObject(_api.Config));
-            var device = new Device(Path.Combine(AppContext.BaseDirectory, "SolsaViaTeeBookingMobileUI.dll"), Path.Combine(Path.GetTempPath(), "solsavia-greenfee-" + Guid.NewGuid().ToString("N")));
-            device.Start();
-            device.Run("type userNameField 1001");
-            device.Run("type passwordField golf1001");
-            Assert.StartsWith("== MainActivity", device.Run("tap loginButton"));
-            return device;
-        }
-
         [Fact]
         public async Task MemberPagesThroughReceiptsAndOpensOne()
         {
@@ -45,7 +33,7 @@ namespace SolsaVia.Tests.App
             payment.PaymentId = state.PaymentId;
             Assert.True((await tee.SaveGreenFeePaymentAsync(payment, state.PaymentGatewayUri + "/return?card=1111", state.Signature, None)).Confirmed);
 
-            using var device = SignIn();
+            using var device = _api.SignInOnDevice("1001");
             var screen = device.StartActivity(typeof(SecondaryActivity), i => i.PutExtra("ContentFragment", typeof(ReceiptsFragment).FullName));
             Assert.Contains("recycler_view (list, 10 rows)", screen);
             Assert.Matches(@"\[0\] Waikato Hills \| Today \d\d:\d\d, 2 players, \$60.00", screen);
@@ -64,7 +52,7 @@ namespace SolsaVia.Tests.App
         [Fact]
         public void Explore()
         {
-            using var device = SignIn();
+            using var device = _api.SignInOnDevice("1001");
             var payment = new GreenFeePayment { ClubId = 103, CourseId = 31, Entries = new List<GreenFeePaymentEntry>(), Date = DateTime.UtcNow, IsNineHole = false, MaxPlayerCount = 4 };
             var log = new System.Text.StringBuilder();
             log.Append(device.StartActivity(typeof(SecondaryActivity), i => i.PutExtra("ContentFragment", typeof(GreenFeePaymentDetailsFragment).FullName).PutExtra("solsavia.greenFeePayment", JsonConvert.SerializeObject(payment))));
