@@ -139,7 +139,8 @@ namespace SolsaVia.Api
                 Club club = s.Club(c.Int("clubId"));
                 bool member = s.Member(c.Int("memberId"))?.HomeClubId == club.Id;
                 bool? eighteen = (bool?) c["isEighteenHoles"];
-                var fees = club.Fees.Where(f => c.Bool("showAllFees") || f.Members == member && (eighteen == null || f.IsEighteenHoles == eighteen));
+                bool open = s.IsOpen(club, Store.LocalDay(c.Date("date") ?? DateTime.Today));
+                var fees = club.Fees.Where(f => open && (c.Bool("showAllFees") || f.Members == member && (eighteen == null || f.IsEighteenHoles == eighteen)));
                 return new { Results = fees.Select(f => new { ClubFeeDetailId = f.Id, f.Name, f.GreenFee, f.IsEighteenHoles }) };
             });
             Post("calculate-playergreenfees", (c, s) =>

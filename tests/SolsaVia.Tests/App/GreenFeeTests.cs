@@ -1,9 +1,8 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.Hosting;
+using Newtonsoft.Json;
 using SolsaVia.Api;
 using SolsaVia.Core.Entities;
 using SolsaVia.Services.Rest;
@@ -49,16 +48,60 @@ namespace SolsaVia.Tests.App
             Assert.Contains("paid with •••• 1111", screen);
         }
 
+        // The green fee screen as the dashboard starts it for a club on a day.
+        private static string Open(Device device, int clubId, DateTime date, params GreenFeePaymentEntry[] entries) => device.StartActivity(typeof(SecondaryActivity), i => i
+            .PutExtra("ContentFragment", typeof(GreenFeePaymentDetailsFragment).FullName)
+            .PutExtra("solsavia.greenFeePayment", JsonConvert.SerializeObject(new GreenFeePayment { ClubId = clubId, Date = date, Entries = entries.ToList(), IsNineHole = false, MaxPlayerCount = 4 })));
+
+        // Member 1001 at Waikato Hills, whose visitor fees are $30 for 9 holes and $45 for 18.
         [Fact]
-        public void Explore()
+        public void MemberPaysGreenFeesThatTheCardServiceDeclinesAndCancels()
         {
             using var device = _api.SignInOnDevice("1001");
-            var payment = new GreenFeePayment { ClubId = 103, CourseId = 31, Entries = new List<GreenFeePaymentEntry>(), Date = DateTime.UtcNow, IsNineHole = false, MaxPlayerCount = 4 };
-            var log = new System.Text.StringBuilder();
-            log.Append(device.StartActivity(typeof(SecondaryActivity), i => i.PutExtra("ContentFragment", typeof(GreenFeePaymentDetailsFragment).FullName).PutExtra("solsavia.greenFeePayment", JsonConvert.SerializeObject(payment))));
-            foreach (var c in System.IO.File.ReadAllLines("/tmp/w10/cmds.txt"))
-                log.Append("\n>>> " + c + "\n" + device.Run(c));
-            File.WriteAllText("/tmp/w10/explore.txt", log.ToString());
+            Assert.Contains("clubNameTextView (TextView) \"Waikato Hills\"", Open(device, 103, DateTime.UtcNow));
+            device.Run("item playerRecyclerView 1");
+            device.Run("item addGreenFeeEntry_feeRecycler 1");
+            Assert.Contains("[0] Green fee 9 holes | 9 holes, $30.00", device.Run("item playerRecyclerView 4"));
+            var screen = device.Run("item addGreenFeeEntry_feeRecycler 0");
+            Assert.Contains("[1] Green fee 18 holes (twice round) | 18 holes | $45.00", screen);
+            Assert.Contains("[4] Green fee 9 holes | 9 holes | $30.00", screen);
+            Assert.Contains("totalValueTextView (TextView) \"$75.00\"", screen);
+            screen = device.Run("swipe playerRecyclerView 4");
+            Assert.Contains("totalValueTextView (TextView) \"$45.00\"", screen);
+            Assert.Contains("snackbar: Player 2 removed [Undo]", screen);
+            Assert.Contains("totalValueTextView (TextView) \"$75.00\"", device.Run("tap Undo"));
+
+            Assert.Contains("A FAIRWAY | Visa **** **** **** 4242", device.Run("tap saveButton"));
+            Assert.Contains("The payment was declined.", device.Run("tap A FAIRWAY"));
+            device.Run("tap OK");
+            device.Run("tap saveButton");
+            Assert.StartsWith("== NewPaymentMethodActivity", device.Run("tap Other"));
+            Assert.Contains("The payment was declined.", device.Run("tap Pay"));
+            device.Run("tap OK");
+
+            device.Run("swipe playerRecyclerView 1");
+            device.Run("swipe playerRecyclerView 4");
+            Assert.Contains("Do you want to cancel this green fee payment?", device.Run("tap cancelButton"));
+            Assert.StartsWith("== MainActivity", device.Run("tap positive"));
+        }
+
+        // A fee of another club is marked on its player; Riverbend is closed on Mondays, so it charges no fees then.
+        [Fact]
+        public void AFeeTheClubDoesNotOfferIsMarkedAndAClosedDayHasNoFees()
+        {
+            using var device = _api.SignInOnDevice("1001");
+            Open(device, 103, DateTime.UtcNow, new GreenFeePaymentEntry { Index = 1, FeeId = 5, Booked = true, ClubFeeDescription = "Visitor 18 holes" });
+            device.Run("item playerRecyclerView 4");
+            device.Run("item addGreenFeeEntry_feeRecycler 0");
+            var screen = device.Run("tap saveButton");
+            Assert.Contains("[2] This fee is not offered by the club.", screen);
+            Assert.DoesNotContain("! error", screen);
+
+            var monday = DateTime.Today.AddDays(((int)DayOfWeek.Monday - (int)DateTime.Today.DayOfWeek + 7) % 7);
+            Open(device, 101, monday);
+            screen = device.Run("item playerRecyclerView 1");
+            Assert.Contains("addGreenFeeEntry_feeRecycler (list, 0 rows)", screen);
+            Assert.Contains("The club has no green fees for this day.", screen);
         }
     }
 }
