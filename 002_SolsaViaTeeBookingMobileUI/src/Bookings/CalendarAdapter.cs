@@ -183,7 +183,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             _dates = dates;
             _firstDayOfWeek = (int)(DateTimeFormatInfo.CurrentInfo?.FirstDayOfWeek ?? DayOfWeek.Sunday);
 
-            // This month from today, then the next month on a row of its own, four weeks in all.
+            // This month from today, then the next month from a new row: four weeks of days in all.
             _currentMonthOffset = ((int)_currentMonthDate.DayOfWeek - _firstDayOfWeek + DaysInWeek) % DaysInWeek;
             _currentMonthDays = Math.Min(DateTime.DaysInMonth(_currentMonthDate.Year, _currentMonthDate.Month) - _currentMonthDate.Day + 1, MaxDays);
 

@@ -134,5 +134,31 @@ namespace SolsaVia.Tests.App
             Assert.StartsWith("== MainActivity", device.Run("tap positive"));
             Assert.Null(Saved());
         }
+
+        [Fact]
+        public void GuestBooksATeeTimeThatThePaymentPageDeclines()
+        {
+            using var device = _api.StartApp();
+            Assert.StartsWith("== MainActivity", device.Run("tap guestButton"));
+            var day = Enumerable.Range(1, 2).Select(d => DateTime.Today.AddDays(d)).First(d => d.DayOfWeek != DayOfWeek.Monday);
+            var screen = device.StartActivity(typeof(SecondaryActivity), i => i.PutExtra("ContentFragment", typeof(TimeslotsFragment).FullName)
+                .PutExtra("solsavia.club", JsonConvert.SerializeObject(new Club { Id = 101, Name = "Riverbend Golf Club" }))
+                .PutExtra("solsavia.date", day.ToUniversalTime().Ticks).PutExtra("solsavia.isNineHole", true));
+            Assert.Contains("[1] [ ] [ ] [ ] [x] [ ] [x] [x] [ ] 1 player | 2 players | 3 players | 4 players | Specials | Regular | 9 holes | 18 holes", screen);
+            Assert.Contains("[2] 15:00 | 0 of 4 booked | $32.00 · special · 9 holes", screen);
+            Assert.Contains("[2] 14:00 | 0 of 4 booked | $52.00 · special", device.Run("item timeslotRecyclerView 1 EighteenHolesFilter") + device.Run("item timeslotRecyclerView 1 SpecialFilter"));
+
+            Assert.Contains("booking_dateText (TextView) \"" + day.ToString("dddd d MMMM yyyy") + ", 14:00\"", device.Run("item timeslotRecyclerView 2"));
+            device.Run("item booking_playerRecycler 1");
+            device.Run("tap OK");
+            Assert.Contains("[2] A player name is required.", device.Run("tap booking_saveButton"));
+            device.Run("swipe booking_playerRecycler 1");
+            device.Run("item booking_playerRecycler 1");
+            device.Run("type firstNameText Gina");
+            device.Run("type lastNameText Green");
+            Assert.Contains("booking_totalValueText (TextView) \"$52.00\"", device.Run("tap OK"));
+            Assert.StartsWith("== NewPaymentMethodActivity", device.Run("tap booking_saveButton"));
+            Assert.Contains("The payment was declined.", device.Run("tap Pay"));
+        }
     }
 }
