@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -30,16 +29,7 @@ namespace SolsaVia.Tests.App
             return session.Service<RestScorecardService>();
         }
 
-        private Device SignIn()
-        {
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "settings.json"), JsonConvert.SerializeObject(_api.Config));
-            var device = new Device(Path.Combine(AppContext.BaseDirectory, "SolsaViaTeeBookingMobileUI.dll"), Path.Combine(Path.GetTempPath(), "solsavia-scorecard-" + Guid.NewGuid().ToString("N")));
-            device.Start();
-            device.Run("type userNameField 1001");
-            device.Run("type passwordField golf1001");
-            Assert.StartsWith("== MainActivity", device.Run("tap loginButton"));
-            return device;
-        }
+        private Device SignIn() => _api.SignInOnDevice("1001");
 
         [Fact]
         public async Task MemberCreatesAScorecardWithAMarker()
