@@ -213,7 +213,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             SetBookingData();
         }
 
-        private void OnSaveBookingTaskResult(BookingState bookingState)
+        // A booking that still needs its payment goes to the payment page, unless it comes back from there.
+        private void OnSaveBookingTaskResult(BookingState bookingState, bool isPaymentResult)
         {
             if (!IsAdded || IsDetached)
             {
@@ -235,7 +236,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                 LocalBroadcastManager.GetInstance(Context).SendBroadcast(intent);
                 Activity.Finish();
             }
-            else if (bookingState.IsPaymentRequired)
+            else if (bookingState.IsPaymentRequired && !isPaymentResult)
             {
                 var intent = new Intent(Context, typeof(NewPaymentMethodActivity))
                     .PutExtra(IntentConstants.BookingState, JsonConvert.SerializeObject(bookingState));
@@ -354,7 +355,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             public async Task CompleteBookingAsync(string paymentUrl, string signature)
             {
                 await RunAsync(token => TeeBookingService.SaveBookingAsync(Booking, paymentUrl, signature, token),
-                    state => ParentFragment?.OnSaveBookingTaskResult(state), () => CompleteBookingAsync(paymentUrl, signature));
+                    state => ParentFragment?.OnSaveBookingTaskResult(state, true), () => CompleteBookingAsync(paymentUrl, signature));
             }
 
             // The tee time (locked for this booking) with its players, and the club's address.
@@ -390,7 +391,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             public async Task SaveBookingAsync()
             {
                 await RunAsync(token => TeeBookingService.SaveBookingAsync(Booking, false, token),
-                    state => ParentFragment?.OnSaveBookingTaskResult(state), SaveBookingAsync);
+                    state => ParentFragment?.OnSaveBookingTaskResult(state, false), SaveBookingAsync);
             }
 
             public async Task SetNineHoleAsync(bool isNineHole)

@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Android.Hosting;
 using Newtonsoft.Json;
+using SolsaVia.Api;
 using SolsaVia.Core.Entities;
 using SolsaVia.Services.Rest;
 using SolsaVia.TeeBooking.Mobile.UI;
@@ -32,15 +33,6 @@ namespace SolsaVia.Tests.App
         private readonly ApiFixture _api;
 
         public NewBookingTests(ApiFixture api) => _api = api;
-
-        private Device SignIn()
-        {
-            var device = _api.StartApp();
-            device.Run("type userNameField 1001");
-            device.Run("type passwordField golf1001");
-            Assert.StartsWith("== MainActivity", device.Run("tap loginButton"));
-            return device;
-        }
 
         // The new booking screen, after its calendar was checked against the server's dates: each of the four weeks
         // from today in its weekday's column, marked by its status.
@@ -71,7 +63,7 @@ namespace SolsaVia.Tests.App
         {
             var service = (await _api.SignIn("1001")).Service<RestTeeBookingService>();
             var other = (await _api.SignIn("1002")).Service<RestTeeBookingService>();
-            using var device = SignIn();
+            using var device = _api.SignInOnDevice("1001");
             var (screen, days) = await OpenCalendar(device, service);
             Assert.Contains("Tee times available", screen);
             var day = days.First(d => d.Status == BookingDateStatus.Available && d.Date > DateTime.Today);
@@ -104,7 +96,7 @@ namespace SolsaVia.Tests.App
         public async Task MemberRequestsChangesAndCancelsAnAutoBooking()
         {
             var service = (await _api.SignIn("1001")).Service<RestTeeBookingService>();
-            using var device = SignIn();
+            using var device = _api.SignInOnDevice("1001");
             var (_, days) = await OpenCalendar(device, service);
             var day = days.First(d => d.Status == BookingDateStatus.AutoBookingAvailable);
 
@@ -136,7 +128,7 @@ namespace SolsaVia.Tests.App
         }
 
         [Fact]
-        public void GuestBooksATeeTimeThatThePaymentPageDeclines()
+        public void GuestBooksATeeTimeThroughThePaymentPage()
         {
             using var device = _api.StartApp();
             Assert.StartsWith("== MainActivity", device.Run("tap guestButton"));
@@ -159,6 +151,12 @@ namespace SolsaVia.Tests.App
             Assert.Contains("booking_totalValueText (TextView) \"$52.00\"", device.Run("tap OK"));
             Assert.StartsWith("== NewPaymentMethodActivity", device.Run("tap booking_saveButton"));
             Assert.Contains("The payment was declined.", device.Run("tap Pay"));
+
+            device.Run("tap OK");
+            Billing.Approve(Regex.Match(device.Run("tap booking_saveButton"), "/payment/(\\w+)").Groups[1].Value);
+            screen = device.Run("tap Pay");
+            Assert.StartsWith("== MainActivity: Clubs", screen);
+            Assert.Contains("snackbar: Booking confirmed", screen);
         }
     }
 }
