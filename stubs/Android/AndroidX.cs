@@ -66,6 +66,9 @@ namespace AndroidX.RecyclerView.Widget
 
         public void AddOnScrollListener(OnScrollListener listener) => _scrollListeners.Add(listener);
 
+        // The user scrolls the list down by dy pixels.
+        internal void Scroll(int dy) => _scrollListeners.ToList().ForEach(l => l.OnScrolled(this, 0, dy));
+
         public int GetChildAdapterPosition(View child) => Holders.FirstOrDefault(h => h.ItemView == child)?.Position ?? NoPosition;
 
         public void GetDecoratedBoundsWithMargins(View view, Rect outBounds) => outBounds.Set(view.Left, view.Top, view.Right, view.Bottom);

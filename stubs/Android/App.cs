@@ -138,6 +138,11 @@ namespace Android.App
         public virtual bool OnPrepareOptionsMenu(IMenu menu) => true;
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
 
+        // The device builds the menu anew each time it shows the screen.
+        public void InvalidateOptionsMenu()
+        {
+        }
+
         protected virtual void OnCreate(Bundle savedInstanceState)
         {
         }

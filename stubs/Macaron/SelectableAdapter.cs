@@ -5,14 +5,23 @@ using AndroidX.RecyclerView.Widget;
 
 namespace Macaron.Widgets
 {
-    // A RecyclerView adapter with one selected item.
+    // A RecyclerView adapter with one selected item, or with several, each selected or deselected in turn.
     public abstract class SelectableAdapter : RecyclerView.Adapter
     {
         readonly List<int> _selectedPositions = new List<int>();
 
         public event EventHandler<SelectedPositionChangedEventArgs> SelectedPositionChanged;
 
+        public bool MultipleSelection { get; set; }
+
         protected IList<int> SelectedPositions => _selectedPositions;
+
+        public void ClearSelection()
+        {
+            _selectedPositions.Clear();
+            NotifyDataSetChanged();
+            SelectedPositionChanged?.Invoke(this, new SelectedPositionChangedEventArgs(_selectedPositions.AsReadOnly()));
+        }
 
         public void SelectItem(int position)
         {
@@ -26,8 +35,15 @@ namespace Macaron.Widgets
         {
             var previous = _selectedPositions.ToArray();
 
-            _selectedPositions.Clear();
-            _selectedPositions.Add(position);
+            if (!MultipleSelection)
+            {
+                _selectedPositions.Clear();
+                _selectedPositions.Add(position);
+            }
+            else if (!_selectedPositions.Remove(position))
+            {
+                _selectedPositions.Add(position);
+            }
 
             foreach (var p in previous)
             {

@@ -1,7 +1,9 @@
 // Replacement of the SolsaVia API server for local runs: sign-in, profile, account, messages, notifications and check-ins.
 using System;
 using System.Linq;
+using System.Net;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 
 namespace SolsaVia.Api
@@ -101,8 +103,18 @@ namespace SolsaVia.Api
             });
             Put("messages/message-types/{id}", (c, s) => SetType(c, s, true));
             ApiServer.Map(app, store, "DELETE", "messages/message-types/{id}", (c, s) => SetType(c, s, false));
-            Post("messages/view/{id}", (c, s) => View(c, s, c.Int("id")));
-            Post("messages/view-email/{id}/{code}", (c, s) => View(c, s, c.Int("id")));
+            Post("messages/view/{id}", (c, s) => View(c, s, c.Int("id"), null));
+            Post("messages/view-email/{id}/{code}", (c, s) => View(c, s, c.Int("id"), c.Int("code")));
+            // An email's page, which its link opens: its code lets anyone who has the link read it.
+            app.MapGet("/email/{id}/{code}", (int id, int code) =>
+            {
+                lock (store)
+                {
+                    MessageRec m = store.Messages.Find(x => x.Id == id && x.Code == code);
+                    return m == null ? Results.NotFound()
+                        : Results.Content($"<html><head><title>{WebUtility.HtmlEncode(m.SenderName)}</title></head><body><p>{WebUtility.HtmlEncode(m.Text)}</p></body></html>", "text/html");
+                }
+            });
             Post("notifications/register", (c, s) =>
             {
                 s.DeviceTokens[c.Str("unique_id") ?? c.ClientId] = c.Str("device_token");
@@ -173,11 +185,14 @@ namespace SolsaVia.Api
             return null;
         }
 
-        static object View(Call c, Store s, int? id)
+        // A message of the list, or an email by its code, which is viewed at its page.
+        static object View(Call c, Store s, int? id, int? emailCode)
         {
             Member user = c.RequireUser();
-            MessageRec message = s.Messages.Find(m => m.Id == id && m.To == user.PassportId) ?? throw Store.NotFound("The message");
+            MessageRec message = s.Messages.Find(m => m.Id == id && m.To == user.PassportId && (emailCode == null || m.Code == emailCode)) ?? throw Store.NotFound("The message");
             message.Read = true;
+            if (emailCode != null)
+                return new { ViewAction = "Url", BaseUrl = $"https://localhost:{s.Port}/", Url = $"email/{message.Id}/{message.Code}", Message = MessageJson(message) };
             return new { ViewAction = "Message", BaseUrl = (string) null, Url = (string) null, Message = MessageJson(message) };
         }
 

@@ -60,7 +60,7 @@ namespace SolsaVia.Api
         public string Name => FirstName + " " + LastName;
     }
 
-    internal class MessageRec { public int Id, To, TypeId, DaysAgo; public string SenderName, Text; public DateTime Created; public bool Read, Deleted; }
+    internal class MessageRec { public int Id, To, TypeId, DaysAgo; public int? Code; public string SenderName, Text; public DateTime Created; public bool Read, Deleted; }
 
     internal class Entry
     {

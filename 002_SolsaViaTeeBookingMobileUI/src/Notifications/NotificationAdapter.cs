@@ -7,7 +7,6 @@ using Android.Widget;
 using SolsaVia.Core.Entities;
 using Macaron.Widgets;
 using AndroidX.RecyclerView.Widget;
-using SolsaVia.TeeBooking.Mobile.UI.UI;
 using SolsaVia.TeeBooking.Mobile.Utils;
 using Java.Util;
 using DateTimeExtensions = Macaron.Utilities.DateTimeExtensions;

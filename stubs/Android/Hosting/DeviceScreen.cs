@@ -15,7 +15,7 @@ namespace Android.Hosting
 {
     public sealed partial class Device
     {
-        public const string Help = "commands: type <id> <text> | enter <id> | tap <id or text> | item <list> <n> [child id] | hold <list> <n> | swipe <list> <n> | select <spinner> <n> | page <pager> <n> | refresh <id> | menu <item> | back | push key=value ... | location <lat>,<lng> | start | screen | quit";
+        public const string Help = "commands: type <id> <text> | enter <id> | tap <id or text> | item <list> <n> [child id] | hold <list> <n> | swipe <list> <n> | scroll <list> | select <spinner> <n> | page <pager> <n> | refresh <id> | menu <item> | back | push key=value ... | location <lat>,<lng> | start | screen | quit";
 
         public string Run(string command)
         {
@@ -159,7 +159,7 @@ namespace Android.Hosting
                     {
                         var children = LayoutBuilder.Descendants(holder.ItemView).Where(v => v.IsShown && v.HasClickHandlers && IdName(v) != null).Select(v => "{" + IdName(v) + "}");
                         var checks = LayoutBuilder.Descendants(holder.ItemView).Prepend(holder.ItemView).OfType<CompoundButton>().Where(c => c.IsShown).Select(c => c.Checked ? "[x]" : "[ ]");
-                        sb.AppendLine(indent + "  [" + holder.AdapterPosition + "] " + string.Join(" ", checks.Append(Clean(LayoutBuilder.TextOf(holder.ItemView))).Concat(children).Where(s => !string.IsNullOrEmpty(s))));
+                        sb.AppendLine(indent + "  [" + holder.AdapterPosition + "] " + (holder.ItemView.Selected ? "(selected) " : "") + string.Join(" ", checks.Append(Clean(LayoutBuilder.TextOf(holder.ItemView))).Concat(children).Where(s => !string.IsNullOrEmpty(s))));
                     }
 
                     return;
@@ -347,6 +347,9 @@ namespace Android.Hosting
                     return Click(target);
                 case "swipe":
                     return Swipe(args);
+                case "scroll":
+                    Find<RecyclerView>(args[0]).Scroll(1000);
+                    return null;
                 case "select":
                     var spinner = Find<Spinner>(args[0]);
                     var position = int.Parse(args[1]);
@@ -435,8 +438,7 @@ namespace Android.Hosting
             var views = Roots().SelectMany(Visible).ToList();
             var view = views.FirstOrDefault(v => string.Equals(IdName(v), what, StringComparison.OrdinalIgnoreCase))
                 ?? views.FirstOrDefault(v => v is TextView t && string.Equals(t.Text?.Trim(), what, StringComparison.OrdinalIgnoreCase))
-                ?? views.FirstOrDefault(v => string.Equals(v.ContentDescription, what, StringComparison.OrdinalIgnoreCase))
-                ?? views.FirstOrDefault(v => v is TextView t && t.Text?.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0);
+                ?? views.FirstOrDefault(v => string.Equals(v.ContentDescription, what, StringComparison.OrdinalIgnoreCase));
             if (view != null)
             {
                 return Click(view);
@@ -490,7 +492,8 @@ namespace Android.Hosting
                 }
             }
 
-            return "nothing to tap: " + what;
+            view = views.FirstOrDefault(v => v is TextView t && t.Text?.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0);
+            return view != null ? Click(view) : "nothing to tap: " + what;
         }
 
         string Swipe(string[] args)

@@ -5,7 +5,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Android.Hosting;
 using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolsaVia.Api;
 using SolsaVia.Core;
@@ -43,6 +45,15 @@ namespace SolsaVia.Tests.Api
             var session = new Session(Config);
             Assert.Equal(LoginResult.Success, await session.LoginAsync(memberNumber, "golf" + memberNumber, CancellationToken.None));
             return session;
+        }
+
+        // Runs the app against this server on a device that keeps its storage in the data folder.
+        public Device StartApp(string dataFolder)
+        {
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "settings.json"), JsonConvert.SerializeObject(Config));
+            var device = new Device(Path.Combine(AppContext.BaseDirectory, "SolsaViaTeeBookingMobileUI.dll"), dataFolder);
+            device.Start();
+            return device;
         }
 
         public void Dispose() => _server.DisposeAsync().AsTask().Wait();

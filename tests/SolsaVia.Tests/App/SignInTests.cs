@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Claims;
 using System.Text;
-using Android.Hosting;
 using Microsoft.IdentityModel.Tokens;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolsaVia.Tests.Api;
 using Xunit;
@@ -21,14 +19,6 @@ namespace SolsaVia.Tests.App
 
         public SignInTests(ApiFixture api) => _api = api;
 
-        private Device StartApp(string dataFolder)
-        {
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "settings.json"), JsonConvert.SerializeObject(_api.Config));
-            var device = new Device(Path.Combine(AppContext.BaseDirectory, "SolsaViaTeeBookingMobileUI.dll"), dataFolder);
-            device.Start();
-            return device;
-        }
-
         // A token of member 1001 that the server issued an hour ago and that has expired since.
         private string ExpiredToken() =>
             new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken("SolsaVia", null,
@@ -42,7 +32,7 @@ namespace SolsaVia.Tests.App
             var data = Path.Combine(Path.GetTempPath(), "solsavia-signin-" + Guid.NewGuid().ToString("N"));
             string preferences;
 
-            using (var device = StartApp(data))
+            using (var device = _api.StartApp(data))
             {
                 Assert.StartsWith("== LoginActivity", device.Screen());
                 device.Run("type userNameField 1001");
@@ -63,7 +53,7 @@ namespace SolsaVia.Tests.App
             token.Value = ExpiredToken();
             File.WriteAllText(preferences, stored.ToString());
 
-            using (var device = StartApp(data))
+            using (var device = _api.StartApp(data))
             {
                 Assert.StartsWith("== MainActivity", device.Screen());
                 Assert.DoesNotContain((string)token.Value, File.ReadAllText(preferences));
@@ -72,10 +62,14 @@ namespace SolsaVia.Tests.App
                 Assert.Contains("userNameField (EditText) \"\"", screen);
             }
 
-            using (var device = StartApp(data))
+            using (var device = _api.StartApp(data))
             {
                 Assert.StartsWith("== LoginActivity", device.Screen());
-                Assert.StartsWith("== MainActivity", device.Run("tap guestButton"));
+                // The guest is on the main screen, whose first tab, for members only, asks to sign in.
+                var screen = device.Run("tap guestButton");
+                Assert.StartsWith("== LoginActivity", screen);
+                Assert.DoesNotContain("guestButton", screen);
+                Assert.StartsWith("== MainActivity", device.Run("back"));
             }
 
             Directory.Delete(data, true);

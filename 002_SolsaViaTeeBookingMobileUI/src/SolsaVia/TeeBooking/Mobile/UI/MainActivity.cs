@@ -7,6 +7,7 @@ using AndroidX.Fragment.App;
 using AndroidX.LocalBroadcastManager.Content;
 using Google.Android.Material.BottomNavigation;
 using SolsaVia.TeeBooking.Mobile.UI.Login;
+using SolsaVia.TeeBooking.Mobile.UI.Notifications;
 using SolsaVia.TeeBooking.Mobile.Utils;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
@@ -17,7 +18,10 @@ namespace SolsaVia.TeeBooking.Mobile.UI
     public class MainActivity : BaseActivity
     {
         // Bottom navigation item, the fragment it shows and the broadcast action that selects it.
-        static readonly List<(int ItemId, Type Fragment, string Action)> Tabs = new List<(int, Type, string)>();
+        static readonly List<(int ItemId, Type Fragment, string Action)> Tabs = new List<(int, Type, string)>
+        {
+            (Resource.Id.navigation_messages, typeof(NotificationsFragment), null),
+        };
 
         BottomNavigationView _bottomNavigation;
         NavigationReceiver _navigationReceiver;
