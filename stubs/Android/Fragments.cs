@@ -133,6 +133,7 @@ namespace AndroidX.Fragment.App
         internal ViewGroup LayoutContainer;
         internal bool Hidden;
         internal bool Detached;
+        internal bool MenuVisible = true;
         FragmentManager _child;
 
         public FragmentActivity Activity => Host;
@@ -160,7 +161,7 @@ namespace AndroidX.Fragment.App
         public void StartActivity(Intent intent) => Device.Current.StartActivity(Host, intent, -1);
         public void StartActivityForResult(Intent intent, int requestCode) => Device.Current.StartActivity(Host, intent, requestCode, this);
         public void RequestPermissions(string[] permissions, int requestCode) => Device.Current.RequestPermissions(Host, this, permissions, requestCode);
-        public bool ShouldShowRequestPermissionRationale(string permission) => false;
+        public bool ShouldShowRequestPermissionRationale(string permission) => Device.Current.ShouldShowRationale(permission);
 
         public virtual void OnAttach(Context context)
         {
@@ -295,7 +296,7 @@ namespace AndroidX.Fragment.App
 
         internal IEnumerable<Fragment> MenuFragments()
         {
-            foreach (var f in Active.Where(f => !f.Hidden && f.State >= Fragment.Created).ToList())
+            foreach (var f in Active.Where(f => !f.Hidden && f.MenuVisible && f.State >= Fragment.Created).ToList())
             {
                 if (f.HasOptionsMenu)
                 {

@@ -13,7 +13,6 @@ using AndroidX.LocalBroadcastManager.Content;
 using SolsaVia.Core.Entities.Scorecards;
 using SolsaVia.TeeBooking.Mobile.Utils;
 using SolsaVia.Services;
-using SolsaVia.TeeBooking.Mobile.UI.Competitions;
 using Newtonsoft.Json;
 using AndroidX.Transitions;
 using static Android.Content.Context;
@@ -127,7 +126,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
         {
             var isAuthenticated = SecurityManager?.User?.Identity?.IsAuthenticated == true;
 
-            var intent = new Intent(isAuthenticated ? (IntentConstants.NavigateToBookings) : IntentConstants.NavigateToClubs);
+            var intent = new Intent(isAuthenticated ? (IntentConstants.NavigateToBookings) : IntentConstants.NavigateToClubs)
+                .PutExtra(IntentConstants.Message, Resource.String.scorecard_created);
 
             LocalBroadcastManager.GetInstance(Context).SendBroadcast(intent);
 
