@@ -56,15 +56,6 @@ namespace SolsaVia.Tests.Api
             return session;
         }
 
-        // Runs the app against this server on a device that keeps its storage in the data folder.
-        public Device StartApp(string dataFolder)
-        {
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "settings.json"), JsonConvert.SerializeObject(Config));
-            var device = new Device(Path.Combine(AppContext.BaseDirectory, "SolsaViaTeeBookingMobileUI.dll"), dataFolder);
-            device.Start();
-            return device;
-        }
-
         public void Dispose() => _server.DisposeAsync().AsTask().Wait();
     }
 

@@ -1,12 +1,10 @@
-using System;
-using System.IO;
 using SolsaVia.Tests.Api;
 using Xunit;
 
 namespace SolsaVia.Tests.App
 {
     // The notifications job through the app's screens on the device, against the API server: member 1001's messages,
-    // page after page, one deleted and back, one read, and a pushed email opened from its notification.
+    // page after page, two deleted and put back, one read, and a pushed email opened from its notification.
     [Collection(DeviceCollection.Name)]
     public class NotificationTests : IClassFixture<ApiFixture>
     {
@@ -17,9 +15,7 @@ namespace SolsaVia.Tests.App
         [Fact]
         public void MemberReadsDeletesAndIsPushedMessages()
         {
-            var data = Path.Combine(Path.GetTempPath(), "solsavia-messages-" + Guid.NewGuid().ToString("N"));
-
-            using (var device = _api.StartApp(data))
+            using (var device = _api.StartApp())
             {
                 device.Run("type userNameField 1001");
                 device.Run("type passwordField golf1001");
@@ -50,8 +46,6 @@ namespace SolsaVia.Tests.App
                 Assert.Contains("messageDetailWebView (WebView) https://localhost:", screen);
                 Assert.Contains("Spring competitions are open for entries.", screen);
             }
-
-            Directory.Delete(data, true);
         }
     }
 }
