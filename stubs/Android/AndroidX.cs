@@ -66,8 +66,14 @@ namespace AndroidX.RecyclerView.Widget
 
         public void AddOnScrollListener(OnScrollListener listener) => _scrollListeners.Add(listener);
 
-        // The user scrolls the list down by dy pixels.
-        internal void Scroll(int dy) => _scrollListeners.ToList().ForEach(l => l.OnScrolled(this, 0, dy));
+        // The user scrolls the list down to its last row.
+        internal void ScrollToEnd()
+        {
+            foreach (var listener in _scrollListeners.ToList())
+            {
+                listener.OnScrolled(this, 0, 1);
+            }
+        }
 
         public int GetChildAdapterPosition(View child) => Holders.FirstOrDefault(h => h.ItemView == child)?.Position ?? NoPosition;
 
