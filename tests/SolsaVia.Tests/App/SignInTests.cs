@@ -65,11 +65,7 @@ namespace SolsaVia.Tests.App
             using (var device = _api.StartApp(data))
             {
                 Assert.StartsWith("== LoginActivity", device.Screen());
-                // The guest is on the main screen, whose first tab, for members only, asks to sign in.
-                var screen = device.Run("tap guestButton");
-                Assert.StartsWith("== LoginActivity", screen);
-                Assert.DoesNotContain("guestButton", screen);
-                Assert.StartsWith("== MainActivity", device.Run("back"));
+                Assert.StartsWith("== MainActivity", device.Run("tap guestButton"));
             }
 
             Directory.Delete(data, true);

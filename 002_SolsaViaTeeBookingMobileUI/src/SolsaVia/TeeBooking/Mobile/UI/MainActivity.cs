@@ -20,6 +20,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI
         // Bottom navigation item, the fragment it shows and the broadcast action that selects it.
         static readonly List<(int ItemId, Type Fragment, string Action)> Tabs = new List<(int, Type, string)>
         {
+            (Resource.Id.clubsTab, typeof(Clubs.ClubsFragment), IntentConstants.NavigateToClubs),
             (Resource.Id.navigation_messages, typeof(NotificationsFragment), null),
         };
 
@@ -65,7 +66,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI
 
             if (Tabs.Count > 0)
             {
-                ShowTab(Tabs[0].ItemId);
+                // A guest starts on the clubs tab.
+                ShowTab(SecurityManager.User.Identity.IsAuthenticated ? Tabs[0].ItemId : Resource.Id.clubsTab);
             }
         }
 
