@@ -33,14 +33,7 @@ namespace SolsaVia.Tests.App
 
         public NewBookingTests(ApiFixture api) => _api = api;
 
-        private Device SignIn()
-        {
-            var device = _api.StartApp();
-            device.Run("type userNameField 1001");
-            device.Run("type passwordField golf1001");
-            Assert.StartsWith("== MainActivity", device.Run("tap loginButton"));
-            return device;
-        }
+        private Device SignIn() => _api.SignInOnDevice("1001");
 
         // The new booking screen, after its calendar was checked against the server's dates: each of the four weeks
         // from today in its weekday's column, marked by its status.
