@@ -56,6 +56,16 @@ namespace SolsaVia.Tests.Api
             return session;
         }
 
+        // The app on a fresh device, signed in as the member.
+        public Device SignInOnDevice(string member)
+        {
+            var device = StartApp();
+            device.Run("type userNameField " + member);
+            device.Run("type passwordField golf" + member);
+            Assert.StartsWith("== MainActivity", device.Run("tap loginButton"));
+            return device;
+        }
+
         public void Dispose() => _server.DisposeAsync().AsTask().Wait();
     }
 
