@@ -164,7 +164,7 @@ namespace Android.Hosting
                         var checks = LayoutBuilder.Descendants(holder.ItemView).Prepend(holder.ItemView).OfType<CompoundButton>().Where(c => c.IsShown).Select(c => c.Checked ? "[x]" : "[ ]");
                         var tints = LayoutBuilder.Descendants(holder.ItemView).Where(v => v.IsShown && v.Background?.Tint >>> 24 > 0).Select(v => "(" + ColorName(v.Background.Tint.Value) + ")");
                         var disabled = holder.ItemView.Enabled ? null : "(disabled)";
-                        sb.AppendLine(indent + "  [" + holder.AdapterPosition + "] " + string.Join(" ", checks.Append(Clean(LayoutBuilder.TextOf(holder.ItemView))).Concat(tints).Concat(children).Append(disabled).Where(s => !string.IsNullOrEmpty(s))));
+                        sb.AppendLine(indent + "  [" + holder.AdapterPosition + "] " + (holder.ItemView.Selected ? "(selected) " : "") + string.Join(" ", checks.Append(Clean(LayoutBuilder.TextOf(holder.ItemView))).Concat(tints).Concat(children).Append(disabled).Where(s => !string.IsNullOrEmpty(s))));
                     }
 
                     return;
@@ -443,8 +443,7 @@ namespace Android.Hosting
             var views = Roots().SelectMany(Visible).ToList();
             var view = views.FirstOrDefault(v => string.Equals(IdName(v), what, StringComparison.OrdinalIgnoreCase))
                 ?? views.FirstOrDefault(v => v is TextView t && string.Equals(t.Text?.Trim(), what, StringComparison.OrdinalIgnoreCase))
-                ?? views.FirstOrDefault(v => string.Equals(v.ContentDescription, what, StringComparison.OrdinalIgnoreCase))
-                ?? views.FirstOrDefault(v => v is TextView t && t.Text?.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0);
+                ?? views.FirstOrDefault(v => string.Equals(v.ContentDescription, what, StringComparison.OrdinalIgnoreCase));
             if (view != null)
             {
                 return Click(view);
@@ -498,7 +497,8 @@ namespace Android.Hosting
                 }
             }
 
-            return "nothing to tap: " + what;
+            view = views.FirstOrDefault(v => v is TextView t && t.Text?.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0);
+            return view != null ? Click(view) : "nothing to tap: " + what;
         }
 
         string Swipe(string[] args)
