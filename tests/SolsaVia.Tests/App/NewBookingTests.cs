@@ -86,7 +86,9 @@ namespace SolsaVia.Tests.App
             screen = device.Run("item timeslotRecyclerView 5");
             Assert.Contains("booking_dateText (TextView) \"" + day.Date.ToString("dddd d MMMM yyyy") + ", 07:30\"", screen);
             Assert.Contains("[1] Anna Fairway | 18 holes", screen);
-            Assert.StartsWith("== MainActivity", device.Run("tap booking_saveButton"));
+            screen = device.Run("tap booking_saveButton");
+            Assert.StartsWith("== MainActivity", screen);
+            Assert.Contains("snackbar: Booking confirmed", screen);
 
             var bookings = (await service.GetBookingsAndSuggestionsAsync(null, null, None)).Bookings;
             Assert.Contains(bookings, b => b.Date == day.Date.AddHours(7.5).ToUniversalTime() && b.Entries.Single().PlayerName == "Anna Fairway");
@@ -107,7 +109,7 @@ namespace SolsaVia.Tests.App
             device.Run("select autoBooking_endSpinner 10");
             device.Run("item autoBooking_playerRecycler 4");
             Assert.Contains("[4] Ben Putter", device.Run("item addBookingEntry_playerRecycler 5"));
-            Assert.StartsWith("== MainActivity", device.Run("tap autoBooking_saveButton"));
+            Assert.Contains("snackbar: Auto booking saved", device.Run("tap autoBooking_saveButton"));
 
             AutoBooking Saved() => service.GetBookingsAndSuggestionsAsync(null, null, None).Result.AutoBookings.SingleOrDefault(a => a.StartDate.ToLocalTime().Date == day.Date);
             var saved = Saved();
