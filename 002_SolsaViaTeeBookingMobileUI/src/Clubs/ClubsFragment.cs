@@ -64,6 +64,24 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
             }
         }
 
+        public override void OnActivityResult(int requestCode, int resultCode, Intent data)
+        {
+            base.OnActivityResult(requestCode, resultCode, data);
+
+            if (requestCode != MapRequest || resultCode != (int)Result.Ok)
+            {
+                return;
+            }
+
+            var clubId = data.GetIntExtra(IntentConstants.ClubId, 0);
+            var availability = _workerFragment.ClubAvailabilities?.FirstOrDefault(a => a.Club.Id == clubId);
+
+            if (availability != null)
+            {
+                NavigateToTimeslots(availability.Club, availability.CourseId, availability.IsNineHole, availability.IsSpecial);
+            }
+        }
+
         public async void OnConnected(Bundle connectionHint)
         {
             var location = LocationServices.FusedLocationApi.GetLastLocation(_googleApiClient);
@@ -119,6 +137,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
             var view = inflater.Inflate(Resource.Layout.fragment_clubs, container, false);
 
             _searchAdapter = new SearchAdapter();
+            _searchAdapter.ClubItemClicked += OnClubItemClicked;
             _searchAdapter.CurrentLocationItemClicked += OnCurrentLocationItemClicked;
             _searchAdapter.PlaceItemClicked += OnPlaceItemClicked;
             _searchAdapter.RegionItemClicked += OnRegionItemClicked;
@@ -217,6 +236,20 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
             StartActivityForResult(intent, MapRequest);
         }
 
+        void OnClubItemClicked(object sender, SearchAdapter.ItemClickedEventArgs e)
+        {
+            var club = _workerFragment.Clubs[e.Index];
+
+            if (club.HasUFP && !club.HasTBP && DateTime.UtcNow >= SelectedDate)
+            {
+                return;
+            }
+            else
+            {
+                NavigateToTimeslots(club, club.CourseId, club.IsNineHole, false);
+            }
+        }
+
         async void OnCurrentLocationItemClicked(object sender, EventArgs e)
         {
             var location = _location;
@@ -310,6 +343,26 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
             }
 
             _errorSnackbar.Show();
+        }
+
+        // The member flow when signed in; a guest's timeslots are filtered as the club's course and price are.
+        void NavigateToTimeslots(Club club, int? courseId, bool? isNineHole, bool? isSpecial)
+        {
+            var isMember = SecurityManager.User.Identity.IsAuthenticated;
+            var intent = new Intent(Context, typeof(SecondaryActivity))
+                .PutExtra(Constants.ContentFragment, typeof(Bookings.TimeslotsFragment).FullName)
+                .PutExtra(IntentConstants.Club, JsonConvert.SerializeObject(club))
+                .PutExtra(IntentConstants.Date, SelectedDate.Ticks)
+                .PutExtra(IntentConstants.IsMember, isMember);
+
+            if (!isMember)
+            {
+                intent.PutExtra(IntentConstants.CourseId, courseId ?? 0)
+                    .PutExtra(IntentConstants.IsNineHole, isNineHole ?? false)
+                    .PutExtra(IntentConstants.IsSpecial, isSpecial ?? false);
+            }
+
+            StartActivity(intent);
         }
 
         class WorkerFragment : BaseFragment
