@@ -7,6 +7,7 @@ using AndroidX.Fragment.App;
 using AndroidX.LocalBroadcastManager.Content;
 using Google.Android.Material.BottomNavigation;
 using SolsaVia.TeeBooking.Mobile.UI.Login;
+using SolsaVia.TeeBooking.Mobile.UI.Notifications;
 using SolsaVia.TeeBooking.Mobile.Utils;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
@@ -20,6 +21,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI
         static readonly List<(int ItemId, Type Fragment, string Action)> Tabs = new List<(int, Type, string)>
         {
             (Resource.Id.clubsTab, typeof(Clubs.ClubsFragment), IntentConstants.NavigateToClubs),
+            (Resource.Id.navigation_messages, typeof(NotificationsFragment), null),
         };
 
         BottomNavigationView _bottomNavigation;
