@@ -242,7 +242,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
 
             if (club.HasUFP && !club.HasTBP && DateTime.UtcNow >= SelectedDate)
             {
-                return;
+                NavigateToGreenFeePaymentDetails(club);
             }
             else
             {
@@ -343,6 +343,23 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
             }
 
             _errorSnackbar.Show();
+        }
+
+        void NavigateToGreenFeePaymentDetails(Club club)
+        {
+            var payment = new GreenFeePayment
+            {
+                ClubId = club.Id,
+                CourseId = club.CourseId ?? 0,
+                Date = SelectedDate,
+                Entries = new List<GreenFeePaymentEntry>(),
+                IsNineHole = false,
+                MaxPlayerCount = 4
+            };
+
+            StartActivity(new Intent(Context, typeof(SecondaryActivity))
+                .PutExtra(IntentConstants.GreenFeePayment, JsonConvert.SerializeObject(payment))
+                .PutExtra(Constants.ContentFragment, typeof(GreenFeePayments.GreenFeePaymentDetailsFragment).FullName));
         }
 
         // The member flow when signed in; a guest's timeslots are filtered as the club's course and price are.
