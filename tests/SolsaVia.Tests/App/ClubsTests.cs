@@ -16,7 +16,8 @@ namespace SolsaVia.Tests.App
         public void MemberFindsAClubByNameAndThroughARegionOnTheMap()
         {
             using var device = _api.SignInOnDevice("1001");
-            var screen = device.Screen();
+            device.Run("tap ContinueButton");
+            var screen = device.Run("tap Clubs");
             Assert.Contains("[0] Current location | Auckland", screen);
             Assert.Contains("[3] Waikato", screen);
 

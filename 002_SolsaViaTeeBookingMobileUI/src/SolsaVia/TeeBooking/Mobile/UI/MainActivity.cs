@@ -6,6 +6,7 @@ using Android.Views;
 using AndroidX.Fragment.App;
 using AndroidX.LocalBroadcastManager.Content;
 using Google.Android.Material.BottomNavigation;
+using SolsaVia.TeeBooking.Mobile.UI.Bookings;
 using SolsaVia.TeeBooking.Mobile.UI.Login;
 using SolsaVia.TeeBooking.Mobile.UI.Notifications;
 using SolsaVia.TeeBooking.Mobile.Utils;
@@ -20,6 +21,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI
         // Bottom navigation item, the fragment it shows and the broadcast action that selects it.
         static readonly List<(int ItemId, Type Fragment, string Action)> Tabs = new List<(int, Type, string)>
         {
+            (Resource.Id.bookingsTab, typeof(BookingsFragment), IntentConstants.NavigateToBookings),
             (Resource.Id.clubsTab, typeof(Clubs.ClubsFragment), IntentConstants.NavigateToClubs),
             (Resource.Id.navigation_messages, typeof(NotificationsFragment), null),
         };
