@@ -15,8 +15,7 @@ namespace SolsaVia.Api
 
             Post("load-active-scorecards", (c, s) =>
             {
-                Member user = c.RequireUser();
-                var cards = s.Scorecards.Where(card => card.OwnerId == user.PassportId && !card.Submitted && (c.Int("ClubId") is not int club || card.Course.Club.Id == club));
+                var cards = s.Scorecards.Where(card => card.OwnerId == c.User?.PassportId && !card.Submitted && (c.Int("ClubId") is not int club || card.Course.Club.Id == club));
                 CheckIn checkIn = s.CheckInOf(c.Owner);
                 return new
                 {
@@ -24,9 +23,9 @@ namespace SolsaVia.Api
                     CheckedInAtClub = checkIn == null ? null : new
                     {
                         ClubId = checkIn.Club.Id,
-                        CanCreateScorecard = checkIn.Purpose == "PLAYING_GOLF",
+                        CanCreateScorecard = checkIn.Purpose == "PLAYING_GOLF" && c.User != null,
                         AppGreenFeePaymentEnabled = checkIn.Club.HasUFP,
-                        Prompt = $"You are checked in at {checkIn.Club.Name}." + (checkIn.Purpose == "PLAYING_GOLF" ? " Start a scorecard for your round." : ""),
+                        Prompt = $"You are checked in at {checkIn.Club.Name}." + (checkIn.Purpose == "PLAYING_GOLF" && c.User != null ? " Start a scorecard for your round." : ""),
                     },
                 };
             });
