@@ -289,12 +289,14 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Login {
         if(id.IsAuthenticated) {
           SecurityManager.Start();
 
-          await _workerFragment.GetUserProfileAsync();
+          await StartAsMemberAsync();
         } else if(id.AccessToken != null) {
           await _workerFragment.AutoLoginAsync();
         }
 
-        await _workerFragment.LoadCheckInStatus();
+        if(!SecurityManager.User.Identity.IsAuthenticated) {
+          await _workerFragment.LoadCheckInStatus();
+        }
       }
     }
 
@@ -379,6 +381,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Login {
     }
 
     async Task StartAsMemberAsync() {
+      await _workerFragment.LoadCheckInStatus();
       await _workerFragment.GetUserProfileAsync();
     }
 
