@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
@@ -188,7 +189,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
                 _clubFeesTaskCancellation?.Cancel();
             }
 
-            // The fees that the club charges the member on the payment's day, for either number of holes.
+            // The fees that the club charges the member, or a guest, on the payment's day, for either number of holes.
             public async Task GetClubFeesAsync()
             {
                 _clubFeesTaskCancellation?.Cancel();
@@ -198,7 +199,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
                 IList<ClubFeeDetail> fees;
                 try
                 {
-                    var memberId = Convert.ToInt32(SecurityManager.User.FindFirst("passportId").Value);
+                    var memberId = SecurityManager.User.FindFirst("passportId") is Claim claim ? Convert.ToInt32(claim.Value) : (int?)null;
                     fees = await Task.Run(() => TeeBookingService.GetClubFeesAsync(GreenFeePayment.Date, GreenFeePayment.ClubId, GreenFeePayment.CourseId,
                         memberId, null, null, null, clubFeesTaskCancellation.Token));
                 }
