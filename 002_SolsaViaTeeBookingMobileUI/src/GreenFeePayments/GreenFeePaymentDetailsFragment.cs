@@ -359,7 +359,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
         {
             if (e.Which != (int)DialogButtonType.Positive) return;
 
-            SetResultAndFinish();
+            SetResultAndFinish(true);
         }
 
         private async void OnHoleRadioCheckedChanged(object sender, Android.Widget.RadioGroup.CheckedChangeEventArgs e)
@@ -457,7 +457,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
             _holeRadio.CheckedChange += OnHoleRadioCheckedChanged;
         }
 
-        private void SetResultAndFinish()
+        private void SetResultAndFinish(bool cancelled)
         {
             var claimsPrincipal = SecurityManager.User;
             Intent result;
@@ -465,7 +465,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
                 result = new Intent("solsavia.navigateToBookings");
             else
                 result = new Intent("solsavia.navigateToClubs");
-            result.PutExtra("solsavia.message", _workerFragment.IsBookingUpdating ? Resource.String.bookings_deleting : Resource.String.bookings_deleting);
+            result.PutExtra("solsavia.message", cancelled ? Resource.String.bookings_deleting : Resource.String.booking_confirmed);
             LocalBroadcastManager.GetInstance(Context).SendBroadcast(result);
             Activity.SetResult(Result.Ok, result);
             Activity.Finish();
@@ -720,7 +720,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
             if (!ValidateEntries(bookingState.Entries)) return;
 
             if (bookingState.Confirmed)
-                SetResultAndFinish();
+                SetResultAndFinish(false);
             else
                 new AlertDialogFragment().SetTitle(Resource.String.bookingFailure).SetMessage(bookingState.Message)
                     .SetPositiveButton(Android.Resource.String.Ok).Show(FragmentManager, BookingAlertDialogTag);
@@ -839,7 +839,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
                     }
                 }
             }
-            else SetResultAndFinish();
+            else SetResultAndFinish(false);
         }
 
         private void OnSaveBookingTaskStarting()
