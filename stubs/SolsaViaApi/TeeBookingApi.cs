@@ -52,7 +52,7 @@ namespace SolsaVia.Api
             {
                 DateTime day = Store.LocalDay(c.Date("Date") ?? DateTime.Today);
                 var results = s.Clubs.Where(club => club.HasUFP && s.IsOpen(club, day))
-                    .Select(club => Availability(s, c, club, club.Courses[0], club.Fees.Where(f => !f.Members).Min(f => f.GreenFee), false, "green fee")).ToList();
+                    .Select(club => Availability(s, c, club, club.Courses[0], club.Fees.Where(f => !f.Members && f.IsEighteenHoles == !club.Courses[0].IsNineHole).Min(f => f.GreenFee), false, "green fee")).ToList();
                 return new { Results = SortByDistance(results) };
             });
             Post("search-slots", (c, s) =>
@@ -65,7 +65,7 @@ namespace SolsaVia.Api
                     s.Tickets.Any(t => t.SlotId == slot.Id && t.Owner == c.Owner) ||
                     s.FreePlaces(slot) >= players && (!c.Bool("Is9holes") || slot.NineHole) && (!c.Bool("IsSpecialPricingOnly") || slot.Discount) &&
                     (!c.Bool("FriendSlotsOnly") || s.Booked(slot).Any(e => c.User != null && e.PlayerId is int id && c.User.Friends.Contains(id))));
-                return new { Slots = slots.Select(slot => s.TimeslotJson(slot, c.Owner)), CanCreateAutoBooking = c.User != null && club.Timesheet.AutoBookingDays > 0 };
+                return new { Slots = slots.Select(slot => s.TimeslotJson(slot, c.Owner)), CanCreateAutoBooking = c.User != null && DateStatus(s, course, day) == "AutobookingAvailable" };
             });
             Post("list-future-and-suggested-dates", (c, s) =>
             {
@@ -256,7 +256,7 @@ namespace SolsaVia.Api
             return new
             {
                 Bookings = bookings.OrderBy(b => b.Slot.Time).Select(b => b.Json),
-                AutoBookings = s.AutoBookings.Where(a => (int) a["OwnerPassportId"] == user.PassportId && (DateTime) a["EndTime"] > DateTime.UtcNow),
+                AutoBookings = s.AutoBookings.Where(a => (int) a["OwnerPassportId"] == user.PassportId && (DateTime) a["EndTime"] > DateTime.UtcNow).OrderBy(a => (DateTime) a["StartTime"]),
                 BookingSuggestions = suggestions,
                 AutoBookingSuggestions = autoSuggestions,
             };
@@ -313,6 +313,8 @@ namespace SolsaVia.Api
                 else if (player != null && others.Concat(entries).Any(x => x != entry && x.PlayerId == player.PassportId))
                     failures[entry] = player.Name + " is already booked at this time.";
             }
+            if (ticket == null && entries.Count == 0)
+                throw new ApiException(400, "BookingValidationException", "Add at least one player to book this tee time.");
             decimal total = entries.Sum(e => s.EntryFee(slot, e)), due = total - (ticket?.Paid ?? 0);
             var state = s.BookingJson(slot, ticket, entries.Select(e => s.EntryJson(e, true).Also(j => j["BookingFailReason"] = failures.GetValueOrDefault(e))));
             state.Merge(new JObject { ["Confirmed"] = false, ["IsPaymentRequired"] = false });
