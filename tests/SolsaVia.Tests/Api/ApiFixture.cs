@@ -91,8 +91,6 @@ namespace SolsaVia.Tests.Api
 
         public T Service<T>() => (T) Activator.CreateInstance(typeof(T), this, this, _config);
 
-        public void Use(SolsaViaIdentity identity) => User = new SolsaViaPrincipal(identity);
-
         public override void Initialize()
         {
         }

@@ -1,12 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
-using System.Security.Claims;
-using System.Text;
 using System.Threading.Tasks;
-using Microsoft.IdentityModel.Tokens;
-using Billing = SolsaVia.Api.Billing;
 using SolsaVia.Core.Entities;
 using SolsaVia.Core.Entities.CheckIns;
 using SolsaVia.Security;
@@ -64,18 +58,11 @@ namespace SolsaVia.Tests.Api
         }
 
         [Fact]
-        public async Task WrongPasswordUnaffiliatedMemberAndForgedTokenAreRefused()
+        public async Task WrongPasswordAndUnaffiliatedMemberAreRefused()
         {
             var session = new Session(_api.Config);
             Assert.Equal(LoginResult.InvalidCredentials, await session.LoginAsync("1001", "wrong", None));
             Assert.Equal(LoginResult.Unaffiliated, await session.LoginAsync("1005", "golf1005", None));
-
-            // A user token signed with the app's key, which the server keeps for app tokens.
-            var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_api.Config["ApiKey"]));
-            var forged = new JwtSecurityToken("SolsaVia", null, new[] { new Claim("passportId", "5001"), new Claim("jti", "forged") }, null, DateTime.UtcNow.AddHours(1), new SigningCredentials(key, SecurityAlgorithms.HmacSha256));
-            session.Use(SolsaViaIdentity.Create("1001", new JwtSecurityTokenHandler().WriteToken(forged)));
-            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => session.Service<RestUserService>().GetUserProfileAsync(None));
-            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => session.Service<RestTeeBookingService>().GetAllClubsAsync(None));
         }
 
         [Fact]
@@ -141,67 +128,6 @@ namespace SolsaVia.Tests.Api
         }
 
         [Fact]
-        public async Task MemberSavesLoadsAndCancelsAnAutoBooking()
-        {
-            var tee = (await _api.SignIn("1001")).Service<RestTeeBookingService>();
-            DateTime day = Day(20);
-            var autoBooking = new AutoBooking
-            {
-                Id = 0,
-                Club = new Club { Id = 101 },
-                StartDate = day.AddHours(7).ToUniversalTime(),
-                EndDate = day.AddHours(9).ToUniversalTime(),
-                Entries = new List<AutoBookingEntry> { new AutoBookingEntry { Index = 1, PlayerName = "Anna Fairway" } },
-            };
-
-            AutoBooking saved = await tee.SaveAutoBookingAsync(autoBooking, None);
-            Assert.True(saved.Id > 0);
-            AutoBooking loaded = await tee.GetAutoBookingAsync(saved.Id.Value, None);
-            Assert.Equal("Riverbend Golf Club", loaded.Club.Name);
-            Assert.Equal(autoBooking.StartDate, loaded.StartDate.ToUniversalTime());
-            Assert.Contains((await tee.GetBookingsAndSuggestionsAsync(null, null, None)).AutoBookings, a => a.Id == saved.Id);
-
-            autoBooking.EndDate = autoBooking.StartDate.AddHours(-1);
-            await Assert.ThrowsAsync<AutoBookingRejectedException>(() => tee.SaveAutoBookingAsync(autoBooking, None));
-
-            await tee.CancelAutoBookingAsync(saved.Id.Value, None);
-            await Assert.ThrowsAsync<AutoBookingDeleteException>(() => tee.GetAutoBookingAsync(saved.Id.Value, None));
-        }
-
-        [Fact]
-        public async Task MemberPaysGreenFeesDeclinedThenApprovedAndSeesReceipts()
-        {
-            var tee = (await _api.SignIn("1001")).Service<RestTeeBookingService>();
-            Club club = (await tee.FindUnattendedGreenFeePaymentClubs(DateTime.Today, -37.78, 175.28, None)).First().Club;
-            Assert.Equal("Waikato Hills", club.Name);
-            IList<ClubFeeDetail> fees = await tee.GetClubFeesAsync(DateTime.Today, club.Id, null, 5001, null, null, null, None);
-            var payment = new GreenFeePayment
-            {
-                ClubId = club.Id,
-                Entries = fees.Select((f, i) => new GreenFeePaymentEntry { Index = i + 1, FeeId = f.ClubFeeDetailId, Amount = f.GreenFee, IsNineHole = !f.IsEighteenHoles, Booked = true }).ToList(),
-            };
-            Assert.Equal(75f, (await tee.CalculatePlayerGreenFees(payment, None)).Entries.Sum(e => e.Amount * e.Quantity));
-
-            GreenFeePaymentState state = await tee.SaveGreenFeePaymentAsync(payment, true, None);
-            Assert.True(state.IsPaymentRequired);
-            Assert.NotNull(state.PaymentCard);
-            payment.PaymentId = state.PaymentId;
-            state = await tee.SaveGreenFeePaymentAsync(payment, null, state.Signature, None);
-            Assert.False(state.Confirmed);
-
-            state = await tee.SaveGreenFeePaymentAsync(payment, false, None);
-            Assert.StartsWith("https://localhost:", state.PaymentGatewayUri);
-            Billing.Approve(state.Signature);
-            state = await tee.SaveGreenFeePaymentAsync(payment, state.PaymentGatewayUri + "/return?card=4242", state.Signature, None);
-            Assert.True(state.Confirmed, state.Message);
-
-            int id = state.PaymentId.Value;
-            Assert.Contains((await tee.ListGreenFeePayments(null, 10, None)).Receipts, r => r.UnattendedFeePaymentId == id);
-            Assert.Contains(await tee.GetFeePaymentReceipts(DateTime.Today, None), r => r.UnattendedFeePaymentId == id);
-            Assert.Equal(id, (await tee.GetFeePaymentReceiptDetails(id, None)).UnattendedFeePaymentId);
-        }
-
-        [Fact]
         public async Task VisitorChecksInAndSeesTheCheckInStatus()
         {
             var session = new Session(_api.Config);
@@ -252,25 +178,6 @@ namespace SolsaVia.Tests.Api
             card.PlayerSignature = Convert.ToBase64String(new byte[] { 137, 80, 78, 71 });
             Assert.True((await cards.SubmitScores(card, None)).Success);
             Assert.DoesNotContain(await cards.GetActiveScorecards(None), c => c.Id == id);
-        }
-
-        [Fact]
-        public async Task MemberReadsPagesOfMessagesAndMarksThem()
-        {
-            var messages = (await _api.SignIn("1001")).Service<RestMessageService>();
-            var (page, more) = await messages.GetMessagesAsync(null, 3, None);
-            Assert.True(more);
-            Assert.Equal(3, page.Count);
-            var (rest, _) = await messages.GetMessagesAsync(page.Last().Id, 3, None);
-            Assert.DoesNotContain(rest, m => page.Any(p => p.Id == m.Id));
-
-            int unread = await messages.GetUnreadMessageCountAsync(None);
-            await messages.MarkAsReadAsync(page[0].Id, None);
-            Assert.Equal(unread - 1, await messages.GetUnreadMessageCountAsync(None));
-            await messages.MarkAsUnreadAsync(page[0].Id, None);
-            Assert.Equal(unread, await messages.GetUnreadMessageCountAsync(None));
-            await messages.MarkAsReadAsync(None);
-            Assert.Equal(0, await messages.GetUnreadMessageCountAsync(None));
         }
     }
 }

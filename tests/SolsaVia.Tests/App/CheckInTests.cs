@@ -39,8 +39,7 @@ namespace SolsaVia.Tests.App
             using var device = _api.StartApp();
             device.Run("type userNameField 1002");
             device.Run("type passwordField golf1002");
-            device.Run("tap loginButton");
-            Assert.True(((BaseActivity)device.TopActivity).SecurityManager.ShowAnnouncement());
+            Assert.Contains("-- dialog: Announcement", device.Run("tap loginButton"));
 
             Assert.Contains("check_in_phone (EditText) \"+64 21 555 0102\"", OpenCheckIn(device));
             Assert.Contains("Please select a club", device.Run("tap check_in_save_button"));
@@ -58,9 +57,12 @@ namespace SolsaVia.Tests.App
             device.Run("select check_in_purpose 1");
             AssertCheckedIn(device, "Waikato Hills, Hills Nine");
 
-            // The next start reads the check-in, so the announcement stays away.
-            device.Run("start");
-            Assert.False(((BaseActivity)device.TopActivity).SecurityManager.ShowAnnouncement());
+            // The next start reads the check-in, and so does a typed sign-in, so the announcement stays away.
+            Assert.DoesNotContain("Announcement", device.Run("start"));
+            device.Run("menu signOutAction");
+            device.Run("type userNameField 1002");
+            device.Run("type passwordField golf1002");
+            Assert.DoesNotContain("Announcement", device.Run("tap loginButton"));
         }
 
         [Fact]
@@ -93,6 +95,7 @@ namespace SolsaVia.Tests.App
 
             device.Run("select check_in_purpose 2");
             AssertCheckedIn(device, "Waikato Hills, Hills Nine");
+            Assert.Contains("You are checked in at Waikato Hills.", device.Run("tap Bookings"));
         }
     }
 }

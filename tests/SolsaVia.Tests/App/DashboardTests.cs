@@ -12,19 +12,14 @@ namespace SolsaVia.Tests.App
         public DashboardTests(ApiFixture api) => _api = api;
 
         [Fact]
-        public void MemberSeesTheDashboardAndCancelsABookingFromIt()
+        public void MemberSeesTheDashboardAndOpensABookingFromIt()
         {
             using var device = _api.SignInOnDevice("1001");
             var screen = device.Screen();
             Assert.Matches(@"\[0\] My bookings\n  \[1\] Championship \| \w+ \d+ \w+, 10:00 \| 1 player\n  \[2\] Auto bookings\n  \[3\] Riverbend Golf Club \|.*\n  \[4\] My payments", screen);
             Assert.Matches(@"Today's prices near Auckland\n  \[\d+\] Riverbend Golf Club \|.*18 holes.*0\.0 km away", screen);
             Assert.Contains("Suggested bookings", screen);
-
             Assert.Contains("booking_dateText (TextView) \"", device.Run("item bookingRecycler 1"));
-            device.Run("tap booking_cancelButton");
-            screen = device.Run("tap Cancel booking");
-            Assert.Contains("snackbar: Booking updated", screen);
-            Assert.Contains("[0] Auto bookings", screen);
         }
     }
 }

@@ -1,16 +1,14 @@
 using System;
 using System.Linq;
-using System.Threading.Tasks;
+using System.Text.RegularExpressions;
 using Android.Hosting;
 using Newtonsoft.Json;
 using SolsaVia.Api;
 using SolsaVia.Core.Entities;
-using SolsaVia.Services.Rest;
 using SolsaVia.TeeBooking.Mobile.UI;
 using SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments;
 using SolsaVia.Tests.Api;
 using Xunit;
-using static System.Threading.CancellationToken;
 
 namespace SolsaVia.Tests.App
 {
@@ -23,17 +21,22 @@ namespace SolsaVia.Tests.App
         public GreenFeeTests(ApiFixture api) => _api = api;
 
         [Fact]
-        public async Task MemberPagesThroughReceiptsAndOpensOne()
+        public void MemberPaysGreenFeesPagesThroughReceiptsAndOpensOne()
         {
-            var tee = (await _api.SignIn("1001")).Service<RestTeeBookingService>();
-            var payment = new GreenFeePayment { ClubId = 103, Entries = new[] { 1, 2 }.Select(i => new GreenFeePaymentEntry { Index = i, FeeId = 8, Booked = true }).ToList() };
-            var state = await tee.SaveGreenFeePaymentAsync(payment, false, None);
-            Billing.Approve(state.Signature);
-            payment.PaymentId = state.PaymentId;
-            Assert.True((await tee.SaveGreenFeePaymentAsync(payment, state.PaymentGatewayUri + "/return?card=1111", state.Signature, None)).Confirmed);
-
             using var device = _api.SignInOnDevice("1001");
-            var screen = device.StartActivity(typeof(SecondaryActivity), i => i.PutExtra("ContentFragment", typeof(ReceiptsFragment).FullName));
+            Open(device, 103, DateTime.UtcNow);
+            foreach (var row in new[] { 1, 4 })
+            {
+                device.Run("item playerRecyclerView " + row);
+                device.Run("item addGreenFeeEntry_feeRecycler 0");
+            }
+            device.Run("tap saveButton");
+            Billing.Approve(Regex.Match(device.Run("tap Other"), "/payment/(\\w+)").Groups[1].Value);
+            var screen = device.Run("tap Pay");
+            Assert.StartsWith("== MainActivity", screen);
+            Assert.Contains("snackbar: Booking confirmed", screen);
+
+            screen = device.StartActivity(typeof(SecondaryActivity), i => i.PutExtra("ContentFragment", typeof(ReceiptsFragment).FullName));
             Assert.Contains("recycler_view (list, 10 rows)", screen);
             Assert.Matches(@"\[0\] Waikato Hills \| Today \d\d:\d\d, 2 players, \$60.00", screen);
             Assert.DoesNotContain("1 player, $85.00", screen);
@@ -45,7 +48,7 @@ namespace SolsaVia.Tests.App
             Assert.StartsWith("== SecondaryActivity: Receipt", screen);
             Assert.Contains("Player 2 | Green fee 9 holes: $30.00", screen);
             Assert.Contains("Total | $60.00", screen);
-            Assert.Contains("paid with •••• 1111", screen);
+            Assert.Contains("paid with •••• 4242", screen);
         }
 
         // The green fee screen as the dashboard starts it for a club on a day.
@@ -53,36 +56,47 @@ namespace SolsaVia.Tests.App
             .PutExtra("ContentFragment", typeof(GreenFeePaymentDetailsFragment).FullName)
             .PutExtra("solsavia.greenFeePayment", JsonConvert.SerializeObject(new GreenFeePayment { ClubId = clubId, Date = date, Entries = entries.ToList(), IsNineHole = false, MaxPlayerCount = 4 })));
 
-        // Member 1001 at Waikato Hills, whose visitor fees are $30 for 9 holes and $45 for 18.
+        // Member 1001, then a guest, at Waikato Hills, whose visitor fees are $30 for 9 holes and $45 for 18.
         [Fact]
-        public void MemberPaysGreenFeesThatTheCardServiceDeclinesAndCancels()
+        public void MemberAndGuestPayGreenFeesThatTheCardServiceDeclines()
         {
-            using var device = _api.SignInOnDevice("1001");
-            Assert.Contains("clubNameTextView (TextView) \"Waikato Hills\"", Open(device, 103, DateTime.UtcNow));
-            device.Run("item playerRecyclerView 1");
-            device.Run("item addGreenFeeEntry_feeRecycler 1");
-            Assert.Contains("[0] Green fee 9 holes | 9 holes, $30.00", device.Run("item playerRecyclerView 4"));
-            var screen = device.Run("item addGreenFeeEntry_feeRecycler 0");
-            Assert.Contains("[1] Green fee 18 holes (twice round) | 18 holes | $45.00", screen);
-            Assert.Contains("[4] Green fee 9 holes | 9 holes | $30.00", screen);
-            Assert.Contains("totalValueTextView (TextView) \"$75.00\"", screen);
-            screen = device.Run("swipe playerRecyclerView 4");
-            Assert.Contains("totalValueTextView (TextView) \"$45.00\"", screen);
-            Assert.Contains("snackbar: Player 2 removed [Undo]", screen);
-            Assert.Contains("totalValueTextView (TextView) \"$75.00\"", device.Run("tap Undo"));
+            using (var device = _api.SignInOnDevice("1001"))
+            {
+                Assert.Contains("clubNameTextView (TextView) \"Waikato Hills\"", Open(device, 103, DateTime.UtcNow));
+                device.Run("item playerRecyclerView 1");
+                device.Run("item addGreenFeeEntry_feeRecycler 1");
+                Assert.Contains("[0] Green fee 9 holes | 9 holes, $30.00", device.Run("item playerRecyclerView 4"));
+                var screen = device.Run("item addGreenFeeEntry_feeRecycler 0");
+                Assert.Contains("[1] Green fee 18 holes (twice round) | 18 holes | $45.00", screen);
+                Assert.Contains("[4] Green fee 9 holes | 9 holes | $30.00", screen);
+                Assert.Contains("totalValueTextView (TextView) \"$75.00\"", screen);
+                screen = device.Run("swipe playerRecyclerView 4");
+                Assert.Contains("totalValueTextView (TextView) \"$45.00\"", screen);
+                Assert.Contains("snackbar: Player 2 removed [Undo]", screen);
+                Assert.Contains("totalValueTextView (TextView) \"$75.00\"", device.Run("tap Undo"));
 
-            Assert.Contains("A FAIRWAY | Visa **** **** **** 4242", device.Run("tap saveButton"));
-            Assert.Contains("The payment was declined.", device.Run("tap A FAIRWAY"));
-            device.Run("tap OK");
-            device.Run("tap saveButton");
-            Assert.StartsWith("== NewPaymentMethodActivity", device.Run("tap Other"));
-            Assert.Contains("The payment was declined.", device.Run("tap Pay"));
-            device.Run("tap OK");
+                Assert.Contains("A FAIRWAY | Visa **** **** **** 4242", device.Run("tap saveButton"));
+                Assert.Contains("The payment was declined.", device.Run("tap A FAIRWAY"));
+                device.Run("tap OK");
+                device.Run("tap saveButton");
+                Assert.StartsWith("== NewPaymentMethodActivity", device.Run("tap Other"));
+                Assert.Contains("The payment was declined.", device.Run("tap Pay"));
+                device.Run("tap OK");
 
-            device.Run("swipe playerRecyclerView 1");
-            device.Run("swipe playerRecyclerView 4");
-            Assert.Contains("Do you want to cancel this green fee payment?", device.Run("tap cancelButton"));
-            Assert.StartsWith("== MainActivity", device.Run("tap positive"));
+                device.Run("swipe playerRecyclerView 1");
+                device.Run("swipe playerRecyclerView 4");
+                Assert.Contains("Do you want to cancel this green fee payment?", device.Run("tap cancelButton"));
+                Assert.StartsWith("== MainActivity", device.Run("tap positive"));
+            }
+
+            using var guest = _api.StartApp();
+            guest.Run("tap guestButton");
+            guest.Run("type searchField Hills");
+            guest.Run("item searchRecyclerView 1");
+            Assert.Contains("[1] Green fee 18 holes (twice round) | 18 holes, $45.00", guest.Run("item playerRecyclerView 1"));
+            Assert.Contains("totalValueTextView (TextView) \"$45.00\"", guest.Run("item addGreenFeeEntry_feeRecycler 1"));
+            Assert.StartsWith("== NewPaymentMethodActivity", guest.Run("tap saveButton"));
+            Assert.Contains("The payment was declined.", guest.Run("tap Pay"));
         }
 
         // A fee of another club is marked on its player; Riverbend is closed on Mondays, so it charges no fees then.

@@ -143,6 +143,8 @@ namespace SolsaVia.Tests.App
             Assert.Contains("[2] 14:00 | 0 of 4 booked | $52.00 · special", device.Run("item timeslotRecyclerView 1 EighteenHolesFilter") + device.Run("item timeslotRecyclerView 1 SpecialFilter"));
 
             Assert.Contains("booking_dateText (TextView) \"" + day.ToString("dddd d MMMM yyyy") + ", 14:00\"", device.Run("item timeslotRecyclerView 2"));
+            Assert.Contains("Add at least one player to book this tee time.", device.Run("tap booking_saveButton"));
+            device.Run("tap OK");
             device.Run("item booking_playerRecycler 1");
             device.Run("tap OK");
             Assert.Contains("[2] A player name is required.", device.Run("tap booking_saveButton"));

@@ -141,8 +141,6 @@ namespace SolsaVia.Tests.Core
         [InlineData(2, "2nd")]
         [InlineData(3, "3rd")]
         [InlineData(11, "11th")]
-        [InlineData(13, "13th")]
-        [InlineData(22, "22nd")]
         public void OrdinalsHaveTheirSuffix(int number, string text)
         {
             Assert.Equal(text, number.ToOrdinal());

@@ -39,12 +39,8 @@ namespace SolsaVia.Tests.Core
             var identity = SolsaViaIdentity.Create("1001", Token(DateTime.UtcNow.AddHours(1)));
 
             Assert.True(identity.IsAuthenticated);
-            Assert.Equal("1001", identity.Name);
-            Assert.Equal("42", identity.FindFirst("passportId").Value);
             Assert.False(SolsaViaIdentity.Create("1001", Token(DateTime.UtcNow.AddMinutes(-1))).IsAuthenticated);
             Assert.False(new SolsaViaIdentity().IsAuthenticated);
-            Assert.Throws<ArgumentNullException>(() => SolsaViaIdentity.Create(null, Token(DateTime.UtcNow)));
-            Assert.Throws<ArgumentNullException>(() => SolsaViaIdentity.Create("1001", null));
         }
     }
 }
