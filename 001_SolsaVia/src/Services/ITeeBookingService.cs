@@ -118,7 +118,7 @@ namespace SolsaVia.Services
         /// <summary>
         /// Gets a list of available courses at a specified club.
         /// </summary>
-        Task<(IList<Course> Courses, bool NineHolesAvailable)> GetCoursesAsync(int clubId, CancellationToken cancellationToken);
+        Task<(IList<Course> Courses, bool IsCourseSelectionAllowed)> GetCoursesAsync(int clubId, CancellationToken cancellationToken);
 
         /// <summary>
         /// Gets friends eligible to be added as playing partners for the specified timeslot.

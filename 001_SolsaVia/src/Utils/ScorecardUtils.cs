@@ -302,7 +302,7 @@ namespace SolsaVia.Utils
                 }
 
                 totalActualGross += hole.HoleScore.GetValueOrDefault();
-                totalAdjustedGross += maxScoreForHole;
+                totalAdjustedGross += Convert.ToInt32((hole.IsPickup ?? hole.HoleScore == 0) || hole.HoleScore > maxScoreForHole ? maxScoreForHole : hole.HoleScore);
                 totalStablefordPoints += GetStablefordPoints(hole);
 
                 if (hole.HoleScore != null)

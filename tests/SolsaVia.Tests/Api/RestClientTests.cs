@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using SolsaVia.Core.Entities;
@@ -63,6 +64,14 @@ namespace SolsaVia.Tests.Api
             var session = new Session(_api.Config);
             Assert.Equal(LoginResult.InvalidCredentials, await session.LoginAsync("1001", "wrong", None));
             Assert.Equal(LoginResult.Unaffiliated, await session.LoginAsync("1005", "golf1005", None));
+        }
+
+        [Fact]
+        public async Task AnErrorWithoutABodyIsAServiceError()
+        {
+            var config = new Dictionary<string, string>(_api.Config) { ["ApiHost"] = _api.Config["ApiHost"] + "/elsewhere" };
+            var tee = new Session(config).Service<RestTeeBookingService>();
+            await Assert.ThrowsAsync<ServiceException>(() => tee.GetCoursesAsync(101, None));
         }
 
         [Fact]

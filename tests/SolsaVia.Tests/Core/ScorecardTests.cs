@@ -45,6 +45,7 @@ namespace SolsaVia.Tests.Core
             Assert.Equal(0, summary.TotalOverPar);
             Assert.Equal("E", summary.TotalOverParText);
             Assert.Equal(8, summary.TotalActualGross);
+            Assert.Equal(5 + 3, summary.TotalAdjustedGross); // the scores as played, an unplayed hole counting none
             Assert.Equal(1 + 4, summary.TotalStablefordPoints);
             Assert.Equal("(5 points)", summary.TotalStablefordPointsText);
             Assert.Equal(2, summary.NumberOfHolesScored);
@@ -64,6 +65,7 @@ namespace SolsaVia.Tests.Core
 
             Assert.Equal(1 + 2, summary.TotalOverPar); // a pick-up counts the hole's maximum
             Assert.Equal("+3", summary.TotalOverParText);
+            Assert.Equal(5 + 5, summary.TotalAdjustedGross);
             Assert.Equal("(1 pt)", summary.TotalStablefordPointsText);
         }
 

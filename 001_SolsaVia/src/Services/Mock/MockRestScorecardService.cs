@@ -281,13 +281,13 @@ namespace SolsaVia.Services.Mock
             return SubmitScores(scorecrd, null, cancellationToken);
         }
 
-        public Task<(bool Success, string ErrorMessage)> SubmitScores(Scorecard scorecrd, string attesterNumberOrName, CancellationToken cancellationToken)
+        public async Task<(bool Success, string ErrorMessage)> SubmitScores(Scorecard scorecrd, string attesterNumberOrName, CancellationToken cancellationToken)
         {
             var rand = new Random();
             int seconds = Convert.ToInt32(rand.Next(3, 5));
-            Thread.Sleep(seconds * 1000);
+            await Task.Delay(seconds * 1000, cancellationToken);
 
-            return Task.FromResult((true, ""));
+            return (true, "");
         }
 
         public async Task<(IList<Scorecard> ScorecardList, CheckInAtClub CheckInRecord)> GetActiveScorecardsAndCheckInRecord(int? clubId, CancellationToken cancellationToken)

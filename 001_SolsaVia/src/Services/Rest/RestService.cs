@@ -101,8 +101,8 @@ namespace SolsaVia.Services.Rest
                     var result = (JObject) _serializer.Deserialize(json);
                     if (response.IsSuccessStatusCode)
                         return result;
-                    var exceptionMessage = result["ExceptionMessage"]?.Value<string>() ?? Strings.GenericError;
-                    var exceptionType = result["ExceptionType"]?.Value<string>();
+                    var exceptionMessage = result?["ExceptionMessage"]?.Value<string>() ?? Strings.GenericError;
+                    var exceptionType = result?["ExceptionType"]?.Value<string>();
                     var innerException = new HttpRequestException(String.Format("{0} ({1})", (int) response.StatusCode, response.ReasonPhrase));
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                         throw new UnauthorizedAccessException(exceptionMessage, innerException);

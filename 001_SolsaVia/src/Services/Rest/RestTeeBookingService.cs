@@ -539,7 +539,7 @@ namespace SolsaVia.Services.Rest
             }
         }
 
-        public async Task<(IList<Course> Courses, bool NineHolesAvailable)> GetCoursesAsync(int clubId, CancellationToken cancellationToken)
+        public async Task<(IList<Course> Courses, bool IsCourseSelectionAllowed)> GetCoursesAsync(int clubId, CancellationToken cancellationToken)
         {
             if (clubId < 0)
                 throw new ArgumentOutOfRangeException("clubId", Strings.ArgNonNegativeNumberRequired);
@@ -562,7 +562,7 @@ namespace SolsaVia.Services.Rest
                 JObject result = await GetResult(response).ConfigureAwait(continueOnCapturedContext: false);
 
                 IList<Course> courses = result["Courses"]?.ToObject<IList<Course>>();
-                bool isCourseSelectionAllowed = result["IsCourseSelectionAllowedForAutoBookings"].Value<bool>();
+                bool isCourseSelectionAllowed = result["IsCourseSelectionAllowedForAutoBookings"]?.Value<bool>() ?? false;
 
                 return (courses, isCourseSelectionAllowed);
             }
