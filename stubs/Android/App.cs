@@ -1,6 +1,7 @@
 // Stand-in for the Android platform, not the platform: Android.App (activities, application, services, dialogs, notifications) and Android.Accounts.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Android.Content;
 using Android.Content.PM;
 using Android.Hosting;
@@ -305,8 +306,26 @@ namespace Android.App
     public class PendingIntent : Java.Lang.Object
     {
         internal Intent Intent;
+        internal int RequestCode;
 
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent { Intent = intent };
+        // As on Android, the pending intent of a shown notification with the same request code, activity and action is
+        // handed out again, and UpdateCurrent puts the new extras in it.
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
+        {
+            var shown = Device.Current.Notifications.Values.Select(n => n.ContentIntent)
+                .FirstOrDefault(p => p != null && p.RequestCode == requestCode && p.Intent.ComponentType == intent.ComponentType && p.Intent.Action == intent.Action);
+            if (shown == null)
+            {
+                return new PendingIntent { Intent = intent, RequestCode = requestCode };
+            }
+
+            if ((flags & PendingIntentFlags.UpdateCurrent) != 0)
+            {
+                shown.Intent.Extras = intent.Extras;
+            }
+
+            return shown;
+        }
     }
 }
 

@@ -155,8 +155,14 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Notifications
         {
             public NotificationViewHolder(View itemView, Action<int> clickHandler, Action<int> longClickHandler) : base(itemView)
             {
-                itemView.Click += (sender, e) => clickHandler(AdapterPosition);
-                itemView.LongClick += (sender, e) => longClickHandler(AdapterPosition);
+                itemView.Click += (sender, e) =>
+                {
+                    if (AdapterPosition != RecyclerView.NoPosition) clickHandler(AdapterPosition);
+                };
+                itemView.LongClick += (sender, e) =>
+                {
+                    if (AdapterPosition != RecyclerView.NoPosition) longClickHandler(AdapterPosition);
+                };
 
                 DateTextView = itemView.FindViewById<TextView>(Resource.Id.messageDate);
                 MessageTextView = itemView.FindViewById<TextView>(Resource.Id.messageBody);

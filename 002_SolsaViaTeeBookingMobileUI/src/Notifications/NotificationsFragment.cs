@@ -153,7 +153,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Notifications
         {
             ShowMessages();
 
-            if (!undo)
+            if (!undo && View != null)
             {
                 _snackbar = Snackbar.Make(View, Resources.GetQuantityString(Resource.Plurals.messages_deleted, messages.Count, messages.Count), Snackbar.LengthLong)
                     .SetAction(Resource.String.global_undo, view => DeleteMessages(messages, true));

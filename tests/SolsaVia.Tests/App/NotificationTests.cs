@@ -42,6 +42,7 @@ namespace SolsaVia.Tests.App
 
                 Assert.DoesNotContain("notification:", device.Run("push body=Teetime"));
                 Assert.Contains("notification: Hi: Teetime", device.Run("push title=Hi body=Teetime type=bulkemail emailId=11 emailCode=4711"));
+                Assert.Contains("notification: Later: News", device.Run("push title=Later body=News type=bulkemail emailId=13 emailCode=4713"));
                 screen = device.Run("tap Hi");
                 Assert.Contains("messageDetailWebView (WebView) https://localhost:", screen);
                 Assert.Contains("Spring competitions are open for entries.", screen);

@@ -58,7 +58,7 @@ namespace SolsaVia.TeeBooking.Mobile.Notifications
                     .PutExtra(IntentConstants.IsBulkEmail, true)
                     .PutExtra(IntentConstants.EmailCode, messageCode)
                     .PutExtra(IntentConstants.EmailId, messageId);
-                bb.SetContentIntent(PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.UpdateCurrent));
+                bb.SetContentIntent(PendingIntent.GetActivity(this, messageId, intent, PendingIntentFlags.UpdateCurrent));
 
                 notificationId = messageId;
             }
