@@ -101,6 +101,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
 
             if (requestCode == AddGreenFeePaymentEntryRequest && resultCode == (int)Result.Ok)
                 OnAddGreenFeePaymentEntryResult(data);
+            else if (requestCode == GoogleApiResolutionRequest && resultCode == (int)Result.Ok)
+                _googleApiClient.Connect();
             else if (requestCode == NewPaymentMethodRequest && resultCode == (int)Result.Ok)
                 OnPaymentCompletedResult(data);
         }
@@ -620,7 +622,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
             if (!IsAdded || IsDetached) return;
 
             _feeGroup.Visibility =
-                _greenFeeGroup.Visibility = _workerFragment.TotalFee <= 0 ? ViewStates.Gone : ViewStates.Visible;
+                _greenFeeGroup.Visibility = _workerFragment.TotalFee == 0 ? ViewStates.Gone : ViewStates.Visible;
             _saveButton.Visibility = _feeGroup.Visibility;
             _cancelButton.Visibility = _feeGroup.Visibility == ViewStates.Visible ? ViewStates.Gone : ViewStates.Visible;
             var feeIsNegative = _workerFragment.TotalFee < 0;
@@ -1030,6 +1032,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
                     catch (ServiceUnreachableException)
                     {
                         ParentFragment?.OnClubAddressTaskError(async () => await GetClubAddressAsync(location));
+                        return;
                     }
                     catch (Exception)
                     {

@@ -45,7 +45,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
             {
                 var iconMarginHorizontal = StyleUtil.GetStyleAttributeDimensionPixelSize(itemView.Context, global::Android.Resource.Attribute.ListPreferredItemPaddingLeft);
                 var iconLeft = itemView.Left + iconMarginHorizontal;
-                backgroundColor.SetBounds(itemView.Left, itemView.Top, itemView.Right + (int)dX, itemView.Bottom);
+                backgroundColor.SetBounds(itemView.Left, itemView.Top, itemView.Left + (int)dX, itemView.Bottom);
                 icon.SetBounds(iconLeft, iconMarginVertical, iconLeft + icon.IntrinsicWidth, iconMarginVertical + icon.IntrinsicHeight);
             }
             else if (dX < 0)

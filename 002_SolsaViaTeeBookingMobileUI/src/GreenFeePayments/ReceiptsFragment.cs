@@ -231,7 +231,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
             var layoutManager = (LinearLayoutManager)_greenFeePaymentRecyclerView.GetLayoutManager();
             if (layoutManager.FindLastVisibleItemPosition() == (layoutManager.ItemCount - 1))
             {
-                await _workerFragment.GetReceiptsAsync(false);
+                await _workerFragment.GetReceiptsAsync(false, true);
             }
         }
 
@@ -379,7 +379,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
                 _feePaymentsTaskCancellation?.Cancel();
             }
 
-            public async Task GetReceiptsAsync(bool showProgress)
+            // Loads the first page again, or with nextPage the page after the loaded receipts.
+            public async Task GetReceiptsAsync(bool showProgress, bool nextPage = false)
             {
                 if ((_getPaymentsTask?.IsCompleted == false)
                     && _feePaymentsTaskCancellation?.IsCancellationRequested == false) return;
@@ -391,7 +392,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
 
                 try
                 {
-                    _getPaymentsTask = Task.Run(() => TeeBookingService.ListGreenFeePayments(showProgress ? null : FeePayments?.LastOrDefault()?.UnattendedFeePaymentId, pageSize, feePaymentsTaskCancellation.Token));
+                    _getPaymentsTask = Task.Run(() => TeeBookingService.ListGreenFeePayments(nextPage ? FeePayments?.LastOrDefault()?.UnattendedFeePaymentId : null, pageSize, feePaymentsTaskCancellation.Token));
                     var result = await _getPaymentsTask;
 
                     var list = result.Item1;
@@ -399,7 +400,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
 
                     if (list != null)
                     {
-                        if ((FeePayments == null) || showProgress)
+                        if ((FeePayments == null) || !nextPage)
                         {
                             this.FeePayments = list;
                         }
@@ -417,12 +418,12 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
                 }
                 catch (SolsaVia.Services.UnauthorizedAccessException)
                 {
-                    SecurityManager.RequireLogin(async () => await GetReceiptsAsync(showProgress));
+                    SecurityManager.RequireLogin(async () => await GetReceiptsAsync(showProgress, nextPage));
                     return;
                 }
                 catch (ServiceUnreachableException)
                 {
-                    ParentFragment?.OnFeePaymentsTaskError(async () => await GetReceiptsAsync(showProgress));
+                    ParentFragment?.OnFeePaymentsTaskError(async () => await GetReceiptsAsync(showProgress, nextPage));
                     return;
                 }
                 catch (Exception)

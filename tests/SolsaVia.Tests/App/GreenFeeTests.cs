@@ -40,6 +40,9 @@ namespace SolsaVia.Tests.App
             Assert.Contains("recycler_view (list, 10 rows)", screen);
             Assert.Matches(@"\[0\] Waikato Hills \| Today \d\d:\d\d, 2 players, \$60.00", screen);
             Assert.DoesNotContain("1 player, $85.00", screen);
+            screen = device.Run("refresh swipe_refresh_layout");
+            Assert.Contains("recycler_view (list, 10 rows)", screen);
+            Assert.DoesNotContain("1 player, $85.00", screen);
             screen = device.Run("scroll recycler_view");
             Assert.Contains("recycler_view (list, 13 rows)", screen);
             Assert.Contains("1 player, $85.00", screen);
