@@ -227,6 +227,8 @@ namespace Android.Gms.Maps
             return marker;
         }
 
+        public void Clear() => Markers.Clear();
+
         public void MoveCamera(CameraUpdate update) => Camera = update.Target;
 
         internal void ClickMarker(Marker marker) => InfoWindowClick?.Invoke(this, new InfoWindowClickEventArgs(marker));

@@ -170,6 +170,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
             base.OnDestroyView();
 
             _errorSnackbar?.Dismiss();
+            _googleApiClient.Disconnect();
         }
 
         public override void OnHiddenChanged(bool hidden)
@@ -460,6 +461,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
             CancellationToken NewSearch()
             {
                 _search?.Cancel();
+                _search?.Dispose();
                 _search = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
                 return _search.Token;
             }

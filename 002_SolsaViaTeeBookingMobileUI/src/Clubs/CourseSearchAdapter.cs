@@ -241,9 +241,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
             }
         }
 
-        bool IsClubsSection(int section) => section == 0 && _courses?.Count is not null and not 0;
+        bool IsClubsSection(int section) => !string.IsNullOrEmpty(_query) && section == 0 && _courses?.Count is not null and not 0;
 
-        bool IsPlacesSection(int section) => _places?.Count is not null and not 0 && (!IsClubsSection(section) || section == 1);
+        bool IsPlacesSection(int section) => !string.IsNullOrEmpty(_query) && _places?.Count is not null and not 0 && (!IsClubsSection(section) || section == 1);
 
         public event EventHandler<ItemClickedEventArgs> ClubItemClicked;
         public event EventHandler CurrentLocationItemClicked;

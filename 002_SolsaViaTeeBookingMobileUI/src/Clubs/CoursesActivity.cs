@@ -168,6 +168,12 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
             if (string.IsNullOrEmpty(query))
             {
                 _workerFragment.Cancel();
+
+                // A search or a pick may have cancelled the regions' load of OnStart.
+                if (_workerFragment.Regions == null)
+                {
+                    await _workerFragment.LoadRegionsAsync();
+                }
             }
             else
             {

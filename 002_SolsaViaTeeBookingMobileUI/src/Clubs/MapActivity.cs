@@ -166,6 +166,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
         _isMapSetUp = true;
       }
 
+      map.Clear();
       _markerClubMap.Clear();
 
       if (_workerFragment.Clubs != null)
