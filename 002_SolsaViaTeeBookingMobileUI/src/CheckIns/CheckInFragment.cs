@@ -369,6 +369,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.CheckIns
                 }
                 catch (Exception)
                 {
+                    ParentFragment.ShowError("Failed to check-in. Please try again.");
                     return;
                 }
                 finally
