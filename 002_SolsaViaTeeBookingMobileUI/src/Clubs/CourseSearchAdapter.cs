@@ -252,6 +252,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
 
         void OnItemClick(int position)
         {
+            if (position == RecyclerView.NoPosition)
+                return;
+
             var (positionInSection, section) = GetPositionInSection(position);
             if (IsClubsSection(section))
                 ClubItemClicked?.Invoke(this, new ItemClickedEventArgs(positionInSection - 1));
