@@ -124,6 +124,7 @@ namespace AndroidX.RecyclerView.Widget
         public abstract class Adapter : Java.Lang.Object
         {
             internal readonly List<RecyclerView> Observers = new List<RecyclerView>();
+            readonly List<AdapterDataObserver> _dataObservers = new List<AdapterDataObserver>();
 
             public abstract int ItemCount { get; }
 
@@ -140,13 +141,28 @@ namespace AndroidX.RecyclerView.Widget
             }
 
             public void NotifyDataSetChanged() => Changed();
-            public void NotifyItemChanged(int position) => Changed();
-            public void NotifyItemRangeChanged(int positionStart, int itemCount) => Changed();
+            public void NotifyItemChanged(int position) => NotifyItemRangeChanged(position, 1);
+
+            public void NotifyItemRangeChanged(int positionStart, int itemCount)
+            {
+                _dataObservers.ForEach(o => o.OnItemRangeChanged(positionStart, itemCount));
+                Changed();
+            }
+
+            public void RegisterAdapterDataObserver(AdapterDataObserver observer) => _dataObservers.Add(observer);
             public void NotifyItemInserted(int position) => Changed();
             public void NotifyItemRangeInserted(int positionStart, int itemCount) => Changed();
             public void NotifyItemRemoved(int position) => Changed();
             public void NotifyItemRangeRemoved(int positionStart, int itemCount) => Changed();
             public void NotifyItemMoved(int fromPosition, int toPosition) => Changed();
+        }
+
+        // Told of the items that an adapter reports changed.
+        public abstract class AdapterDataObserver : Java.Lang.Object
+        {
+            public virtual void OnItemRangeChanged(int positionStart, int itemCount)
+            {
+            }
         }
 
         public abstract class ViewHolder : Java.Lang.Object

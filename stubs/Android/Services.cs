@@ -172,7 +172,9 @@ namespace Android.Gms.Location
 
         sealed class FusedLocation : IFusedLocationProviderApi
         {
-            public Android.Locations.Location GetLastLocation(Android.Gms.Common.Apis.GoogleApiClient client) => Device.Current.LastLocation();
+            // As on a device, a client that is not connected yet cannot give a location.
+            public Android.Locations.Location GetLastLocation(Android.Gms.Common.Apis.GoogleApiClient client) =>
+                client.IsConnected ? Device.Current.LastLocation() : throw new Java.Lang.Exception("GoogleApiClient is not connected yet.");
         }
     }
 }

@@ -322,7 +322,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                     }
 
                     span.SetSpan(new StyleSpan(Android.Graphics.TypefaceStyle.Bold),
-                        club.PriceAnnotation?.Length + 1 ?? 0, priceText.Length,
+                        string.IsNullOrWhiteSpace(club.PriceAnnotation) ? 0 : club.PriceAnnotation.Length + 1, priceText.Length,
                         SpanTypes.ExclusiveExclusive);
                     clubHolder.PriceText.SetText(span, TextView.BufferType.Spannable);
 
@@ -592,7 +592,10 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
         public void SetLocation(string location)
         {
             _location = location;
-            NotifyItemChanged(1);
+            if ((_greenFeeClubs?.Count ?? 0) != 0)
+            {
+                NotifyItemChanged(GetGlobalPosition(CountShown(_bookings?.Count, _autoBookings?.Count, _greenFeePayments?.Count), 0));
+            }
         }
 
         private void OnGreenFeeClubItemClick(int position)

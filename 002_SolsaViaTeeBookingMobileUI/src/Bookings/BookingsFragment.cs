@@ -638,7 +638,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
                 return;
 
             // Initialise UI
-            var lastLocation = LocationServices.FusedLocationApi.GetLastLocation(_googleApiClient);
+            var lastLocation = _googleApiClient.IsConnected ? LocationServices.FusedLocationApi.GetLastLocation(_googleApiClient) : null;
             _selectedCoords = (lastLocation == null) ? null : new LatLng(lastLocation.Latitude, lastLocation.Longitude);
             SetLocation(_currentLocation);
 

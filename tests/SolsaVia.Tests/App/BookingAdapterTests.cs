@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SolsaVia.Core.Entities;
 using SolsaVia.Core.Entities.Scorecards;
+using AndroidX.RecyclerView.Widget;
 using SolsaVia.TeeBooking.Mobile.UI.Bookings;
 using Xunit;
 
@@ -39,6 +40,28 @@ namespace SolsaVia.Tests.App
 
             adapter.SetData(new List<Booking> { new Booking() }, null, null, null, new List<ClubAvailability> { new ClubAvailability() }, null, new CheckInAtClub());
             Assert.Equal("HB HG HF _", Sections(adapter));
+        }
+
+        private class ChangedItems : RecyclerView.AdapterDataObserver
+        {
+            public readonly List<int> Positions = new List<int>();
+
+            public override void OnItemRangeChanged(int positionStart, int itemCount) => Positions.AddRange(Enumerable.Range(positionStart, itemCount));
+        }
+
+        // The location is shown in the header of today's prices, wherever that section is.
+        [Fact]
+        public void ANewLocationRefreshesTheHeaderOfTodaysPrices()
+        {
+            var adapter = new BookingAdapter();
+            var changed = new ChangedItems();
+            adapter.RegisterAdapterDataObserver(changed);
+
+            adapter.SetData(new List<Booking> { new Booking() }, null, null, null, new List<ClubAvailability> { new ClubAvailability() });
+            adapter.SetLocation("Auckland");
+            adapter.SetData(new List<Booking>(), null, null, null, new List<ClubAvailability> { new ClubAvailability() });
+            adapter.SetLocation("Hamilton");
+            Assert.Equal(new[] { 2, 0 }, changed.Positions);
         }
     }
 }

@@ -1,3 +1,8 @@
+using System.Collections.Generic;
+using AndroidX.RecyclerView.Widget;
+using SolsaVia.Core.Entities;
+using SolsaVia.TeeBooking.Mobile;
+using SolsaVia.TeeBooking.Mobile.UI.Bookings;
 using SolsaVia.Tests.Api;
 using Xunit;
 
@@ -20,6 +25,17 @@ namespace SolsaVia.Tests.App
             Assert.Matches(@"Today's prices near Auckland\n  \[\d+\] Riverbend Golf Club \|.*18 holes.*0\.0 km away", screen);
             Assert.Contains("Suggested bookings", screen);
             Assert.Contains("booking_dateText (TextView) \"", device.Run("item bookingRecycler 1"));
+        }
+
+        [Fact]
+        public void APriceWithABlankAnnotationIsShown()
+        {
+            using var device = _api.SignInOnDevice("1001");
+            var activity = device.TopActivity;
+            var club = new ClubAvailability { Club = new Club { Name = "Riverbend Golf Club" }, Holes = 18, Price = "$5", PriceAnnotation = "  " };
+            activity.RunOnUiThread(() => ((BookingAdapter)activity.FindViewById<RecyclerView>(Resource.Id.bookingRecycler).GetAdapter())
+                .SetData(new List<Booking>(), null, null, null, new List<ClubAvailability> { club }));
+            Assert.Matches(@"\[1\] Riverbend Golf Club \|.*18 holes.*\$5 \| Play now", device.Run("screen"));
         }
     }
 }

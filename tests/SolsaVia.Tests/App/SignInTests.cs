@@ -43,7 +43,9 @@ namespace SolsaVia.Tests.App
                 Assert.Contains("passwordField (EditText) \"\"", screen);
                 device.Run("tap OK");
                 device.Run("type passwordField golf1001");
-                Assert.StartsWith("== MainActivity", device.Run("tap loginButton"));
+                screen = device.Run("tap loginButton");
+                Assert.StartsWith("== MainActivity", screen);
+                Assert.DoesNotContain("! error", screen);
                 preferences = Directory.GetFiles(data, "solsavia.preferences*", SearchOption.AllDirectories).Single();
                 Assert.Contains("anna.fairway@example.com", File.ReadAllText(preferences));
             }
