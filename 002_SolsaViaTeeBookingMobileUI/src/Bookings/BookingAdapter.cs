@@ -541,6 +541,11 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
         private void OnItemClick(int position)
         {
+            if (position < 0)
+            {
+                return;
+            }
+
             var (positionInSection, section) = GetPositionInSection(position);
             if (IsBookingsSection(section))
             {

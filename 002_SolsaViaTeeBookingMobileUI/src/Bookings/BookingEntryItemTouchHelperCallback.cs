@@ -39,7 +39,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             //**** ADJUST FOR NO-BOOKING ROW ****
             section += 1;
             var isEditable = _bookingEntries?.SingleOrDefault(e => e.Index == section && e.Booked)?.IsEditable == true ||
-                             _autoBookingEntries?.SingleOrDefault(e => e.Index == section && !e.Deleted)?.IsEditable == true;
+                             _autoBookingEntries?.SingleOrDefault(e => e.Index == section && !e.Deleted)?.IsEditable == true ||
+                             _greenFeePaymentEntries?.SingleOrDefault(e => e.Index == section)?.Booked == true;
             if (position == (int)BookingEntryAdapter.ItemType.BookingEntry && isEditable)
             {
                 return base.GetSwipeDirs(recyclerView, viewHolder);
@@ -61,7 +62,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             { //left
                 var horizontalMargin = (int)StyleUtil.GetStyleAttributeDimensionPixelSize(itemView.Context, global::Android.Resource.Attribute.ListPreferredItemPaddingLeft);
                 var iconHorizontalMarginLeft = itemView.Left + horizontalMargin;
-                background.SetBounds(itemView.Left, itemView.Top, itemView.Right + (int)dX, itemView.Bottom);
+                background.SetBounds(itemView.Left, itemView.Top, itemView.Left + (int)dX, itemView.Bottom);
                 icon.SetBounds(iconHorizontalMarginLeft, iconMargin, iconHorizontalMarginLeft + icon.IntrinsicWidth, iconMargin + icon.IntrinsicHeight);
             }
             else if (dX < 0)

@@ -46,7 +46,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             int dependencyBottom = (int) Math.Round(dependency.Height - dependency.TranslationY);
 
             childView.SetPadding(
-                childView.PaddingStart, childView.PaddingTop, childView.PaddingEnd,
+                childView.PaddingLeft, childView.PaddingTop, childView.PaddingRight,
                 _originalPaddingBottom.GetValueOrDefault() + dependencyBottom);
             return true;
         }

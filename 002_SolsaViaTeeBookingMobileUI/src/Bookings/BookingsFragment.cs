@@ -233,7 +233,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
                 CourseId = courseId ?? default(int),
                 Entries = new List<GreenFeePaymentEntry>(),
                 Date = _date,
-                IsNineHole = false,
+                IsNineHole = isNineHole ?? false,
                 MaxPlayerCount = 4
             };
             var intent = new Intent(Context, typeof(SecondaryActivity))
@@ -409,8 +409,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
                     ParentFragment?.OnBookingsTaskError();
                     return;
                 } finally {
-                    if (gfClubsTaskCancellation == _bookingsTaskCancellation)
-                        _bookingsTaskCancellation = null;
+                    if (gfClubsTaskCancellation == _gfClubsTaskCancellation)
+                        _gfClubsTaskCancellation = null;
 
                     gfClubsTaskCancellation.Dispose();
 
@@ -606,7 +606,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
 
             switch (requestCode) {
                 case LocationPermissionRequest:
-                    if (grantResults?[0] == Permission.Granted) {
+                    if (grantResults?.Length > 0 && grantResults[0] == Permission.Granted) {
                         SetProgressBarVisibility(true);
                         // Permission accepted, connect google api client
                         _googleApiClient.Connect();

@@ -65,7 +65,10 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
         void OnItemClick(int position)
         {
-            ItemClicked?.Invoke(this, new ItemClickedEventArgs(_paymentMethods[position]));
+            if (position >= 0)
+            {
+                ItemClicked?.Invoke(this, new ItemClickedEventArgs(_paymentMethods[position]));
+            }
         }
 
         public class ItemClickedEventArgs : EventArgs

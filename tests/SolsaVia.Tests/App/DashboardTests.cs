@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using AndroidX.RecyclerView.Widget;
 using SolsaVia.Core.Entities;
 using SolsaVia.TeeBooking.Mobile;
+using SolsaVia.TeeBooking.Mobile.UI.Adapters;
 using SolsaVia.TeeBooking.Mobile.UI.Bookings;
 using SolsaVia.Tests.Api;
 using Xunit;
@@ -36,6 +38,21 @@ namespace SolsaVia.Tests.App
             activity.RunOnUiThread(() => ((BookingAdapter)activity.FindViewById<RecyclerView>(Resource.Id.bookingRecycler).GetAdapter())
                 .SetData(new List<Booking>(), null, null, null, new List<ClubAvailability> { club }));
             Assert.Matches(@"\[1\] Riverbend Golf Club \|.*18 holes.*\$5 \| Play now", device.Run("screen"));
+        }
+
+        // A row whose place in the list is not known yet, as while the list is replaced, opens nothing when tapped.
+        [Fact]
+        public void ATeeTimeTappedWhileTheListIsReplacedOpensNothing()
+        {
+            using var device = _api.SignInOnDevice("1001");
+            var adapter = new TimeslotAdapter(true, DateTime.Today, new List<int> { 0 });
+            var opened = 0;
+            adapter.ItemClicked += (sender, e) => opened++;
+            adapter.SetTimeslots(new List<Timeslot> { new Timeslot() });
+            var row = adapter.OnCreateViewHolder(new RecyclerView(device.TopActivity), adapter.GetItemViewType(2));
+
+            row.ItemView.PerformClick();
+            Assert.Equal(0, opened);
         }
     }
 }

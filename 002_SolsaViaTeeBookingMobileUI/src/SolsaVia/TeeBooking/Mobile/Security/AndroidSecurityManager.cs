@@ -59,16 +59,20 @@ namespace SolsaVia.TeeBooking.Mobile.Security
         {
             if (autoLogin && ((SolsaViaIdentity)User.Identity).AccessToken != null)
             {
+                var renewed = false;
+
                 try
                 {
-                    if (await AutoLoginAsync(CancellationToken.None))
-                    {
-                        callback();
-                        return;
-                    }
+                    renewed = await AutoLoginAsync(CancellationToken.None);
                 }
                 catch (Exception)
                 {
+                }
+
+                if (renewed)
+                {
+                    callback();
+                    return;
                 }
             }
 

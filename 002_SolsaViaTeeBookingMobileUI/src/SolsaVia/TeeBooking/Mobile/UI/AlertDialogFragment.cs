@@ -9,12 +9,21 @@ namespace SolsaVia.TeeBooking.Mobile.UI
     // An alert with a title, a message and up to two buttons; the handler receives the clicks of both buttons.
     public class AlertDialogFragment : BaseDialogFragment
     {
+        const string MessageKey = "solsavia.alert.message";
+        const string MessageIdKey = "solsavia.alert.messageId";
+        const string NegativeButtonIdKey = "solsavia.alert.negativeButtonId";
+        const string PositiveButtonIdKey = "solsavia.alert.positiveButtonId";
+        const string TitleIdKey = "solsavia.alert.titleId";
+
         EventHandler<DialogClickEventArgs> _handler;
-        string _message;
-        int _messageId;
-        int _negativeButtonId;
-        int _positiveButtonId;
-        int _titleId;
+
+        // The alert's texts and buttons are kept in the arguments and the handler in the retained instance, so that
+        // the alert is shown again as it was when the activity is re-created.
+        public AlertDialogFragment()
+        {
+            Arguments = new Bundle();
+            RetainInstance = true;
+        }
 
         public static AlertDialogFragment Create(string message) => new AlertDialogFragment().SetMessage(message);
 
@@ -22,28 +31,28 @@ namespace SolsaVia.TeeBooking.Mobile.UI
         {
             var builder = new AlertDialog.Builder(Activity);
 
-            if (_titleId != 0)
+            if (Arguments.GetInt(TitleIdKey) != 0)
             {
-                builder.SetTitle(_titleId);
+                builder.SetTitle(Arguments.GetInt(TitleIdKey));
             }
 
-            if (_messageId != 0)
+            if (Arguments.GetInt(MessageIdKey) != 0)
             {
-                builder.SetMessage(_messageId);
+                builder.SetMessage(Arguments.GetInt(MessageIdKey));
             }
-            else if (_message != null)
+            else if (Arguments.GetString(MessageKey) != null)
             {
-                builder.SetMessage(_message);
-            }
-
-            if (_positiveButtonId != 0)
-            {
-                builder.SetPositiveButton(_positiveButtonId, OnButtonClick);
+                builder.SetMessage(Arguments.GetString(MessageKey));
             }
 
-            if (_negativeButtonId != 0)
+            if (Arguments.GetInt(PositiveButtonIdKey) != 0)
             {
-                builder.SetNegativeButton(_negativeButtonId, OnButtonClick);
+                builder.SetPositiveButton(Arguments.GetInt(PositiveButtonIdKey), OnButtonClick);
+            }
+
+            if (Arguments.GetInt(NegativeButtonIdKey) != 0)
+            {
+                builder.SetNegativeButton(Arguments.GetInt(NegativeButtonIdKey), OnButtonClick);
             }
 
             return builder.Create();
@@ -57,31 +66,31 @@ namespace SolsaVia.TeeBooking.Mobile.UI
 
         public AlertDialogFragment SetMessage(int resId)
         {
-            _messageId = resId;
+            Arguments.PutInt(MessageIdKey, resId);
             return this;
         }
 
         public AlertDialogFragment SetMessage(string message)
         {
-            _message = message;
+            Arguments.PutString(MessageKey, message);
             return this;
         }
 
         public AlertDialogFragment SetNegativeButton(int resId)
         {
-            _negativeButtonId = resId;
+            Arguments.PutInt(NegativeButtonIdKey, resId);
             return this;
         }
 
         public AlertDialogFragment SetPositiveButton(int resId)
         {
-            _positiveButtonId = resId;
+            Arguments.PutInt(PositiveButtonIdKey, resId);
             return this;
         }
 
         public AlertDialogFragment SetTitle(int resId)
         {
-            _titleId = resId;
+            Arguments.PutInt(TitleIdKey, resId);
             return this;
         }
 

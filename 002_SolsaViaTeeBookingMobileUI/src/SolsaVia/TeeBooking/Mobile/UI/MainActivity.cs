@@ -26,6 +26,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI
             (Resource.Id.navigation_messages, typeof(NotificationsFragment), null),
         };
 
+        const string SelectedTabKey = "solsavia.selectedTab";
+
         BottomNavigationView _bottomNavigation;
         NavigationReceiver _navigationReceiver;
         int _selectedItemId;
@@ -68,8 +70,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI
 
             if (Tabs.Count > 0)
             {
-                // A guest starts on the clubs tab.
-                ShowTab(SecurityManager.User.Identity.IsAuthenticated ? Tabs[0].ItemId : Resource.Id.clubsTab);
+                // A guest starts on the clubs tab; a re-created activity on the tab it showed.
+                ShowTab(savedInstanceState?.GetInt(SelectedTabKey) ?? (SecurityManager.User.Identity.IsAuthenticated ? Tabs[0].ItemId : Resource.Id.clubsTab));
             }
         }
 
@@ -78,6 +80,12 @@ namespace SolsaVia.TeeBooking.Mobile.UI
             LocalBroadcastManager.GetInstance(this).UnregisterReceiver(_navigationReceiver);
 
             base.OnDestroy();
+        }
+
+        protected override void OnSaveInstanceState(Bundle outState)
+        {
+            base.OnSaveInstanceState(outState);
+            outState.PutInt(SelectedTabKey, _selectedItemId);
         }
 
         void OnNavigate(Intent intent)

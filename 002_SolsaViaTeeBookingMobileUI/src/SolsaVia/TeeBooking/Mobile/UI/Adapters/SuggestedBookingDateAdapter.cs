@@ -32,7 +32,13 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Adapters
         {
             var view = LayoutInflater.FromContext(parent.Context).Inflate(Resource.Layout.listitem_default_two_line, parent, false);
 
-            return new SuggestedDateViewHolder(view, position => ItemClicked?.Invoke(this, new ItemClickedEventArgs(_suggestedDates[position])));
+            return new SuggestedDateViewHolder(view, position =>
+            {
+                if (position >= 0)
+                {
+                    ItemClicked?.Invoke(this, new ItemClickedEventArgs(_suggestedDates[position]));
+                }
+            });
         }
 
         public void SetSuggestedDates(IList<SuggestedBookingDateInfo> suggestedDates)

@@ -142,8 +142,13 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Adapters
                     return new LoadingViewHolder(inflater.Inflate(Resource.Layout.listitem_default_dark, parent, false));
 
                 default:
-                    return new TimeslotViewHolder(inflater.Inflate(Resource.Layout.item_timeslot, parent, false),
-                        position => ItemClicked?.Invoke(this, new ItemClickedEventArgs(_timeslots[position - HeaderCount])));
+                    return new TimeslotViewHolder(inflater.Inflate(Resource.Layout.item_timeslot, parent, false), position =>
+                    {
+                        if (position >= HeaderCount)
+                        {
+                            ItemClicked?.Invoke(this, new ItemClickedEventArgs(_timeslots[position - HeaderCount]));
+                        }
+                    });
             }
         }
 
