@@ -114,7 +114,20 @@ namespace Android.Gms.Common.Apis
         public void Disconnect() => IsConnected = false;
         public void UnregisterConnectionCallbacks(IConnectionCallbacks listener) => Callbacks.Remove(listener);
 
+        // As on Android, a listener that is registered already is not registered again.
+        public void RegisterConnectionCallbacks(IConnectionCallbacks listener)
+        {
+            if (!Callbacks.Contains(listener))
+            {
+                Callbacks.Add(listener);
+            }
+        }
+
         // The connection never fails here, so failure listeners are never called.
+        public void RegisterConnectionFailedListener(IOnConnectionFailedListener listener)
+        {
+        }
+
         public void UnregisterConnectionFailedListener(IOnConnectionFailedListener listener)
         {
         }

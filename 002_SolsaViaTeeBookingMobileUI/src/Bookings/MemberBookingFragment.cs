@@ -273,6 +273,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
         {
             base.OnStart();
 
+            _googleApiClient.RegisterConnectionCallbacks(this);
+            _googleApiClient.RegisterConnectionFailedListener(this);
             _dateTextView.Text = GetString(Resource.String.booking_timeslotDate,
                 _workerFragment.Booking.Date.ToAppTime().ToJavaDate());
 
@@ -528,6 +530,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
         private void SetHoleData()
         {
+            _holeRadio.CheckedChange -= OnHoleRadioCheckedChanged;
             if (_workerFragment.CanChangeHoles)
             {
                 _holeRadio.Check(_workerFragment.Booking.IsNineHole == true
@@ -769,9 +772,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             _cancelButton.Visibility = _workerFragment.IsBookingUpdating ? ViewStates.Visible : ViewStates.Gone;
             _saveButton.Visibility = ViewStates.Visible;
 
-            _feeGroup.Visibility = _greenFeeGroup.Visibility = _workerFragment.TotalFee > 0 ? ViewStates.Visible : ViewStates.Gone;
+            _feeGroup.Visibility = _greenFeeGroup.Visibility = _workerFragment.TotalFee != 0 ? ViewStates.Visible : ViewStates.Gone;
             var reimbursement = _workerFragment.TotalFee < 0;
-            _saveButton.SetText(_feeGroup.Visibility == ViewStates.Gone
+            _saveButton.SetText(_feeGroup.Visibility == ViewStates.Gone || reimbursement
                 ? Resource.String.booking_confirmButton
                 : Resource.String.booking_payButton);
 
@@ -936,6 +939,24 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             {
                 dialog.Show(FragmentManager, TimeslotAlertDialogTag);
             }
+        }
+
+        private void OnTimeslotTaskError(Exception ex)
+        {
+            if (!IsAdded || IsDetached || IsHidden)
+            {
+                return;
+            }
+            ShowBookingError(ex.Message, -1);
+        }
+
+        private void OnTimeslotTaskError(Action callback)
+        {
+            if (!IsAdded || IsDetached || IsHidden)
+            {
+                return;
+            }
+            ShowNetworkError(callback);
         }
 
         private async void OnTimeslotTaskResult()
@@ -1160,7 +1181,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             {
                 if (_bookingFeeTask?.IsCompleted == false)
                 {
-                    return;
+                    _bookingFeeTaskCancellation?.Cancel();
                 }
                 var bookingFeeTaskCancellation = _bookingFeeTaskCancellation = new CancellationTokenSource();
                 ParentFragment?.OnBookingFeeTaskStarting();
@@ -1283,6 +1304,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                 catch (ServiceUnreachableException)
                 {
                     ParentFragment?.OnClubAddressTaskError(async () => await GetClubAddressAsync(location));
+                    return;
                 }
                 catch (Exception)
                 {
@@ -1334,8 +1356,14 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                     ParentFragment?.OnTimeslotTaskError();
                     return;
                 }
-                catch (Exception)
+                catch (ServiceUnreachableException)
                 {
+                    ParentFragment?.OnTimeslotTaskError(async () => await GetTimeslotAsync());
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    ParentFragment?.OnTimeslotTaskError(ex);
                     return;
                 }
                 finally
@@ -1472,7 +1500,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                                     PlayerId = userId,
                                     PlayerName = SecurityManager.User.Profile.Name
                                 });
-                                ParentFragment._selectedEntryIndex = i;
+                                ParentFragment?._selectedEntryIndex = i;
                                 break;
                             }
                         }

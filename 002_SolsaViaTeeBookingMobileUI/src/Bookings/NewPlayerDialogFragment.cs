@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using Android.App;
 using Android.Content;
@@ -92,7 +93,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             }
             else
             {
-                if (float.TryParse(_handicapEditText.Text, out var value))
+                if (float.TryParse(_handicapEditText.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                 {
                     handicapIndex = value;
                     valid = value <= 54.4f;

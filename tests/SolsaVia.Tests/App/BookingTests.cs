@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -87,7 +88,17 @@ namespace SolsaVia.Tests.App
             device.Run("item addBookingEntry_playerRecycler 3");
             device.Run("type firstNameText Vic");
             device.Run("type lastNameText Visitor");
-            Assert.Contains("[4] Vic Visitor | 18 holes | $65.00", device.Run("tap OK"));
+            // A handicap typed with a dot on a device whose numbers use a decimal comma.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                device.Run("type handicapText 5.4");
+                Assert.Contains("[4] Vic Visitor | 5,4 | 18 holes | $65,00", device.Run("tap OK"));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
             Assert.Contains("booking_totalValueText (TextView) \"$40.00\"", device.Run("tap booking_hole9Button"));
 
             var screen = device.Run("tap booking_saveButton");
@@ -104,6 +115,35 @@ namespace SolsaVia.Tests.App
             Assert.Contains("[7] Ad hoc player | 9 holes | $40.00", screen);
             Assert.Contains("booking_greenFeeValueText (TextView) \"$40.00\"", screen);
             Assert.Contains("booking_totalValueText (TextView) \"$40.00\"", screen);
+        }
+
+        // A member who refused the location allows it later, after adding a player on the way.
+        [Fact]
+        public async Task TheClubAddressLoadsWhenLocationIsAllowedLater()
+        {
+            var tee = (await _api.SignIn("1001")).Service<RestTeeBookingService>();
+            var booking = (await tee.GetBookingsAndSuggestionsAsync(null, null, None)).Bookings.Single(b => b.ClubId == 101);
+            using var device = _api.StartApp();
+            device.SetSetting("permissions", "deny");
+            device.Run("type userNameField 1001");
+            device.Run("type passwordField golf1001");
+            device.Run("tap loginButton");
+
+            var screen = Open(device, booking);
+            Assert.Contains("booking_clubAddressText (TextView) \"\"", screen);
+            device.Run("item booking_playerRecycler 4");
+            device.Run("back");
+            device.SetSetting("permissions", "grant");
+            Assert.Contains("\"12 River Road, Remuera, Auckland 1050, 0.0 km away\"", device.Run("tap OK"));
+        }
+
+        // A booking whose tee time the server no longer has: the screen says so instead of loading for ever.
+        [Fact]
+        public void ATeeTimeThatCannotBeLoadedIsReported()
+        {
+            using var device = _api.SignInOnDevice("1001");
+            var screen = Open(device, new Booking { ClubId = 101, TimeslotId = 10001, Date = DateTime.UtcNow.AddDays(3), MaxPlayerCount = 4 });
+            Assert.Contains("-- dialog --\n  The course was not found.", screen);
         }
     }
 }
