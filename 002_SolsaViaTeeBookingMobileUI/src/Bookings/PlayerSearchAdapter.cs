@@ -75,6 +75,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
                     if (section == 0)
                     {
+                        playerHolder.ItemView.Clickable = playerHolder.PlayerText.Enabled = true;
                         playerHolder.PlayerText.Text = _userName;
                         return;
                     }
