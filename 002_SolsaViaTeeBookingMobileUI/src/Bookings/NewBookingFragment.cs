@@ -177,7 +177,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             {
                 if (_workerFragment.Dates == null)
                 {
-                    if (!_workerFragment.IsRunning)
+                    if (!_workerFragment.IsRunning && _workerFragment.SelectedClub != null)
                     {
                         await _workerFragment.GetBookingDatesAsync();
                     }
@@ -410,7 +410,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             {
                 if (_bookingDatesTask?.IsCompleted == false)
                 {
-                    return;
+                    _bookingDatesTaskCancellation?.Cancel();
                 }
 
                 var bookingDatesTaskCancellation = _bookingDatesTaskCancellation = new CancellationTokenSource();

@@ -195,6 +195,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             {
                 base.OnDestroy();
                 _saveBookingTaskCancellation?.Cancel();
+                _saveGreenFeePaymentTaskCancellation?.Cancel();
             }
 
             public async Task SaveBookingAsync()
@@ -283,15 +284,15 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                     }
                     finally
                     {
-                        if (saveGreenFeePaymentTaskCancellation == _saveBookingTaskCancellation)
+                        if (saveGreenFeePaymentTaskCancellation == _saveGreenFeePaymentTaskCancellation)
                         {
-                            _saveBookingTaskCancellation = null;
+                            _saveGreenFeePaymentTaskCancellation = null;
                         }
                         saveGreenFeePaymentTaskCancellation.Dispose();
                         Activity?.OnSaveBookingTaskCompleted();
                     }
 
-                    if (GreenFeePaymentState != null)
+                    if (result != null)
                     {
                         GreenFeePaymentState.PaymentGatewayUri = result.PaymentGatewayUri;
                         GreenFeePaymentState.Signature = result.Signature;

@@ -204,6 +204,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                 {
                     fragment.Show(FragmentManager, TimeslotAlertDialog);
                 }
+                return;
             }
 
             OnTimeslotsTaskResult();
