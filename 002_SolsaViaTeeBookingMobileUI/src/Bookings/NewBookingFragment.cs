@@ -249,7 +249,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
         private void OnBookingDatesTaskCompleted()
         {
-            if (!IsAdded || IsDetached)
+            if (!IsAdded || IsDetached || _workerFragment.IsRunning)
             {
                 return;
             }
@@ -348,8 +348,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
         private void SetProgressBarVisibility(bool visible)
         {
             _progressBar.Visibility = visible ? ViewStates.Visible : ViewStates.Gone;
-            _calendarGroup.Visibility =
-            _suggestedDateGroup.Visibility = visible ? ViewStates.Gone : ViewStates.Visible;
+            _calendarGroup.Visibility = visible ? ViewStates.Gone : ViewStates.Visible;
+            _suggestedDateGroup.Visibility = visible || (_suggestedDateRecyclerView.GetAdapter()?.ItemCount ?? 0) == 0 ? ViewStates.Gone : ViewStates.Visible;
         }
 
         #endregion
