@@ -75,8 +75,10 @@ namespace Android.App
         internal Result ResultCode = Result.Canceled;
         internal Intent ResultData;
         internal bool NoHistory;
-        internal readonly Window OwnWindow = new Window();
+        internal readonly Window OwnWindow;
         string _title;
+
+        public Activity() => OwnWindow = new Window(this);
 
         internal bool IsFinishing;
         internal bool IsDestroyed;

@@ -62,8 +62,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
                 new ScoreEntryPageAdapter.ScoreUpdatedEventArgs(
                     _entryId,
                     _holeNo,
-                    (ushort)0,
-                    true));
+                    _isPickup ? (ushort?)null : (ushort)0,
+                    !_isPickup));
         }
 
         private void _clearScoreButton_Click(object sender, System.EventArgs e)

@@ -194,9 +194,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
                 holeScore.HoleScore = (ushort?)(--par);
             else
             {
-                var score = UInt16.Parse(strScore);
+                var score = Int32.Parse(strScore);
                 score--;
-                holeScore.HoleScore = score <= 0 ? (ushort?)null : score;
+                holeScore.HoleScore = score <= 0 ? (ushort?)null : (ushort)score;
             }
 
             viewHolder.Pickup = false;

@@ -455,7 +455,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
             public void ToggleSideMatch()
             {
-                this.Scorecard.IsSideMatchOn = this.Scorecard.IsSideMatchOn == null ? (bool?)null : !this.Scorecard.IsSideMatchOn;
+                this.Scorecard.IsSideMatchOn = !this.Scorecard.IsSideMatchOn.GetValueOrDefault();
             }
 
             public Scorecard Scorecard

@@ -98,9 +98,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
                 {
                     Activity?.ShowSaveScoreError(ex.Message);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    Activity?.OnSaveScoreTaskError(ex);
                 }
                 finally
                 {

@@ -147,5 +147,53 @@ namespace SolsaVia.Tests.App
             Assert.True(submitted.Returned);
             Assert.StartsWith("iVBOR", submitted.PlayerSignature);
         }
+    
+
+        private async Task<(RestScorecardService, SolsaVia.Core.Entities.Scorecards.Scorecard, Device)> ScoreEntry(Action<SolsaVia.Core.Entities.Scorecards.Scorecard> change = null)
+        {
+            var cards = await CheckIn();
+            var marker = (await cards.GetMarkers(None)).Markers.Single(m => m.Name == "White");
+            var card = await cards.GetPlayerScorecard((await cards.CreateCard(marker.CourseId, new int[0], marker.MarkerId, None)).ScoreCardId, None);
+            card = await cards.SaveRoundSetup(card, false, None);
+            change?.Invoke(card);
+            var device = SignIn();
+            Assert.Contains("page 0 of 18", device.StartActivity(typeof(ScoreEntryViewPagerActivity), i => i.PutExtra("solsavia.scorecard", JsonConvert.SerializeObject(card))));
+            return (cards, card, device);
+        }
+
+        [Fact]
+        public async Task PlayerUndoesAPickUpWithTheMinusButtonOrTheHoleOptions()
+        {
+            var (cards, card, device) = await ScoreEntry();
+            using var _ = device;
+            device.Run("item score_entry_page_recycler_view 0 holeOptionsButton");
+            Assert.Contains("Anna Fairway | PH 13 | 1 stroke | − | 0 |", device.Run("tap Pick up"));
+            Assert.Contains("Anna Fairway | PH 13 | 1 stroke | − | + |", device.Run("item score_entry_page_recycler_view 0 minusButton"));
+            device.Run("item score_entry_page_recycler_view 0 holeOptionsButton");
+            device.Run("tap Pick up");
+            device.Run("item score_entry_page_recycler_view 0 holeOptionsButton");
+            Assert.Contains("Anna Fairway | PH 13 | 1 stroke | − | + |", device.Run("tap Undo pick up"));
+            device.Run("tap next_button");
+            Assert.Null((await cards.GetPlayerScorecard(card.Id, None)).Entries[0].Holes[0].HoleScore);
+        }
+
+        [Fact]
+        public async Task PlayerTurnsTheSideMatchOnWhenTheCardHasNoSideMatchSetting()
+        {
+            var (cards, card, device) = await ScoreEntry(c => c.IsSideMatchOn = null);
+            using var _ = device;
+            device.Run("menu More");
+            Assert.Contains("Won | Lost | Halved", device.Run("tap Turn side match on"));
+            Assert.True((await cards.GetPlayerScorecard(card.Id, None)).IsSideMatchOn);
+        }
+
+        [Fact]
+        public async Task AScoreThatCannotBeSavedIsReported()
+        {
+            var (cards, card, device) = await ScoreEntry(c => c.Id = 999999);
+            using var _ = device;
+            device.Run("type score 5");
+            Assert.Contains("snackbar: Error saving score", device.Run("tap next_button"));
+        }
     }
 }
