@@ -11,12 +11,17 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
     {
         #region Constructors
 
+        public PlayerHoleOptionsDialogFragment()
+        {
+        }
+
         public PlayerHoleOptionsDialogFragment(int entryId, int holeNo, string playerName, bool isPickup)
         {
-            _entryId = entryId;
-            _holeNo = holeNo;
-            _playerName = playerName;
-            _isPickup = isPickup;
+            Arguments = new Bundle();
+            Arguments.PutInt("solsavia.entryId", entryId);
+            Arguments.PutInt("solsavia.holeNo", holeNo);
+            Arguments.PutString("solsavia.playerName", playerName);
+            Arguments.PutBoolean("solsavia.isPickup", isPickup);
         }
 
         #endregion
@@ -25,6 +30,11 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
         public override Android.App.Dialog OnCreateDialog(Bundle savedInstanceState)
         {
+            _entryId = Arguments.GetInt("solsavia.entryId");
+            _holeNo = Arguments.GetInt("solsavia.holeNo");
+            _playerName = Arguments.GetString("solsavia.playerName");
+            _isPickup = Arguments.GetBoolean("solsavia.isPickup");
+
             var contentView = View.Inflate(Context, Resource.Layout.scorecard_player_hole_options, null);
 
             _pickupButton = contentView.FindViewById<Button>(Resource.Id.pickupButton);
@@ -82,9 +92,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
         #region Fields
 
-        private readonly int _entryId;
-        private readonly int _holeNo;
-        private readonly string _playerName;
+        private int _entryId;
+        private int _holeNo;
+        private string _playerName;
 
         private bool _isPickup;
         private Button _pickupButton;

@@ -258,7 +258,10 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
         void SetOverallScore(PlayerScoreEntryViewHolder viewHolder, PlayerScoreSummaryRec scoreSummary)
         {
             if (scoreSummary.LastEnteredScoreAtHoleNo == 0)
+            {
+                viewHolder.OverallScores.Text = String.Empty;
                 return;
+            }
 
             viewHolder.OverallScores.Text = viewHolder.ItemView.Context.GetString(Resource.String.player_score_summary,
                scoreSummary.TotalOverParText, scoreSummary.NumberOfHolesScored, scoreSummary.TotalStablefordPointsText);

@@ -191,6 +191,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
                 _workerFragment = new WorkerFragment();
                 SupportFragmentManager.BeginTransaction().Add(_workerFragment, WorkerTag).Commit();
             }
+            else
+                OnScorecardTaskComplete(); // A retained worker is not created again.
         }
 
         protected override void OnStart()
@@ -282,6 +284,10 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
         /// </summary>
         private void OnScorecardTaskComplete()
         {
+            // A restored worker is created before OnCreate finds it; OnCreate then calls this itself.
+            if (_workerFragment == null)
+                return;
+
             var adapter = new ScoreEntryViewPagerAdapter(SupportFragmentManager, _workerFragment.Scorecard);
             adapter.ScoreButtonClicked -= OnScoreButtonClicked;
             adapter.ScoreButtonClicked += OnScoreButtonClicked;
@@ -538,7 +544,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
             var fragment = ScoreEntryPageFragment.NewInstance(position + 1, _scorecard);
             fragment.SetScorecard(_scorecard);
-            fragment.ViewScorecardClicked += ScoreButtonClicked;
+            fragment.ViewScorecardClicked += RaiseScoreButtonclicked;
             _pages.Add(currentHoleNo, fragment);
 
             return fragment;

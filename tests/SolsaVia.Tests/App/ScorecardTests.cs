@@ -94,7 +94,7 @@ namespace SolsaVia.Tests.App
             device.Run("item score_entry_page_recycler_view 3 holeOptionsButton");
             Assert.Contains("Gus Guest | PH 22 | 1 stroke | − | 0 | + | … | 0 | +3 after 1 holes", device.Run("tap Pick up"));
             device.Run("item score_entry_page_recycler_view 3 holeOptionsButton");
-            Assert.Contains("Gus Guest | PH 22 | 1 stroke | − | + | … | +3", device.Run("tap Clear score"));
+            Assert.Contains("Gus Guest | PH 22 | 1 stroke | − | + | … {minusButton}", device.Run("tap Clear score"));
             Assert.Contains("[x] [ ] [ ] Won | Lost | Halved | 1 up", device.Run("item score_entry_page_recycler_view 4 matchWon"));
 
             // Leaving the page saves the card; the review goes back to a hole.
