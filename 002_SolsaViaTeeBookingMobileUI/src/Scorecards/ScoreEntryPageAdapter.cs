@@ -194,9 +194,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
                 holeScore.HoleScore = (ushort?)(--par);
             else
             {
-                var score = UInt16.Parse(strScore);
+                var score = Int32.Parse(strScore);
                 score--;
-                holeScore.HoleScore = score <= 0 ? (ushort?)null : score;
+                holeScore.HoleScore = score <= 0 ? (ushort?)null : (ushort)score;
             }
 
             viewHolder.Pickup = false;
@@ -258,7 +258,10 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
         void SetOverallScore(PlayerScoreEntryViewHolder viewHolder, PlayerScoreSummaryRec scoreSummary)
         {
             if (scoreSummary.LastEnteredScoreAtHoleNo == 0)
+            {
+                viewHolder.OverallScores.Text = String.Empty;
                 return;
+            }
 
             viewHolder.OverallScores.Text = viewHolder.ItemView.Context.GetString(Resource.String.player_score_summary,
                scoreSummary.TotalOverParText, scoreSummary.NumberOfHolesScored, scoreSummary.TotalStablefordPointsText);
