@@ -189,6 +189,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
 		private async void OnSaveButtonClick(object sender, EventArgs e)
 		{
+			_restartRound = false;
 			await SaveChanges();
 		}
 
@@ -290,6 +291,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
 				var startTeeAdapter = new StartTeeAdapter(Context, scorecard.StartTees);
 				_startingHoleSpinner.Adapter = startTeeAdapter;
+				_startingHoleSpinner.SetSelection(Math.Max(0, scorecard.StartTees.ToList().FindIndex(t => t.Id == scorecard.StartTeeId)));
+				_startingHoleSpinner.ItemSelected -= _startingHoleSpinner_ItemSelected;
 				_startingHoleSpinner.ItemSelected += _startingHoleSpinner_ItemSelected;
 				_sideMatchSwitch.Checked = scorecard.IsSideMatchOn ?? false;
 
@@ -486,6 +489,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
 		private void OnSaveRoundSetupTaskError()
 		{
+			SetProgressBarVisibility(false);
 		}
 
 		private void OnSaveRoundSetupTaskResult()
@@ -675,7 +679,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 					}
 					finally
 					{
-						if (saveScorecardTaskCancellation == _getScorecardTaskCancellation)
+						if (saveScorecardTaskCancellation == _saveScorecardTaskCancellation)
 						{
 							_saveScorecardTaskCancellation = null;
 						}

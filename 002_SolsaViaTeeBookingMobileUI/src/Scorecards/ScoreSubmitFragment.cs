@@ -171,7 +171,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
         private void SubmitScoresAlertDialogHandler(object sender, DialogClickEventArgs e)
         {
-            if (e.Which != (int)DialogButtonType.Positive)
+            if (e.Which == (int)DialogButtonType.Positive)
             {
                 var intent = new Intent("solsavia.navigateToBookings").PutExtra("solsavia.message", Resource.String.message_submit_scores);
                 LocalBroadcastManager.GetInstance(Context).SendBroadcast(intent);

@@ -31,6 +31,74 @@ namespace SolsaVia.Tests.App
 
         private Device SignIn() => _api.SignInOnDevice("1001");
 
+        // A round of the White tees started on the server from the given tee.
+        private static async Task<SolsaVia.Core.Entities.Scorecards.Scorecard> StartRound(RestScorecardService cards, int startTeeId)
+        {
+            var marker = (await cards.GetMarkers(None)).Markers.Single(m => m.Name == "White");
+            var card = await cards.GetPlayerScorecard((await cards.CreateCard(marker.CourseId, new int[0], marker.MarkerId, None)).ScoreCardId, None);
+            card.StartTeeId = startTeeId;
+            return await cards.SaveRoundSetup(card, false, None);
+        }
+
+        private static string RoundSetup(Device device, SolsaVia.Core.Entities.Scorecards.Scorecard card, bool editMode) => device.StartActivity(typeof(SecondaryActivity), i => i.PutExtra("ContentFragment", typeof(RoundSetupFragment).FullName)
+            .PutExtra("solsavia.scorecard", JsonConvert.SerializeObject(card)).PutExtra("solsavia.scorecard.isEditMode", editMode));
+
+        [Fact]
+        public async Task RoundSetupKeepsTheStartTeeAndRestartsOnlyWhenAsked()
+        {
+            var cards = await CheckIn();
+            var card = await StartRound(cards, 10);
+            card.Entries[0].Holes[0].HoleScore = 4;
+            await cards.SaveScorecard(card, None);
+            using var device = SignIn();
+            Assert.Contains("startingHoleSpinner (Spinner) \"Hole 10\"", RoundSetup(device, card, true));
+
+            // A guest added here while three partners join the card elsewhere: the save and restart is refused.
+            device.Run("item roundSetupRecyclerView 3");
+            device.Run("item playerRecyclerView 1");
+            device.Run("type firstNameText Gus");
+            device.Run("type lastNameText Guest");
+            device.Run("type handicapText 20.5");
+            device.Run("tap OK");
+            card = await cards.GetPlayerScorecard(card.Id, None);
+            foreach (var name in new[] { "Ann", "Bob", "Cy" })
+                card.Entries.Add(new SolsaVia.Core.Entities.Scorecards.Scorecard.ScoreEntryRec { PlayerName = name, IsGuest = true, Gender = "M", HandicapIndex = 10 });
+            await cards.SaveRoundSetup(card, false, None);
+            Assert.Contains("saveAndRestartButton", device.Run("tap saveAndRestartButton"));
+
+            // Two of them leave again: the ordinary save keeps the scores and the start tee.
+            card = await cards.GetPlayerScorecard(card.Id, None);
+            foreach (var entry in card.Entries.Where(e => e.PlayerName == "Bob" || e.PlayerName == "Cy"))
+                entry.Delete = true;
+            await cards.SaveRoundSetup(card, false, None);
+            Assert.Contains("page 0 of 18", device.Run("tap saveButton"));
+            var saved = await cards.GetPlayerScorecard(card.Id, None);
+            Assert.Equal((ushort?)4, saved.Entries[0].Holes[0].HoleScore);
+            Assert.Equal(10, saved.StartTeeId);
+            Assert.Contains("Gus Guest", saved.Entries.Select(e => e.PlayerName));
+        }
+
+        [Fact]
+        public async Task BookingsAfterTheSubmissionShowsTheBookings()
+        {
+            var cards = await CheckIn();
+            var card = await StartRound(cards, 1);
+            foreach (var hole in card.Entries[0].Holes)
+                hole.HoleScore = (ushort)hole.Par;
+            await cards.SaveScorecard(card, None);
+            using var device = SignIn();
+            Assert.Contains("page 0 of 18", RoundSetup(device, card, false));
+            device.Run("page scorecard_view 17");
+            device.Run("tap score_entry_finish_round_button");
+            device.Run("tap submitScoresButton");
+            device.Run("item recyclerView 1 ScoreSubmitView_SignaturePad");
+            device.Run("type scoreAttesterDetail 1002");
+            Assert.Contains("Your scores have been submitted.", device.Run("tap scoreSubmitButton"));
+            var screen = device.Run("tap Bookings");
+            Assert.StartsWith("== MainActivity: Bookings", screen);
+            Assert.DoesNotContain("opened:", screen);
+        }
+
         [Fact]
         public async Task MemberCreatesAScorecardWithAMarker()
         {
