@@ -29,6 +29,11 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
         private void OnItemClicked(int position)
         {
+            if (position < 0)
+            {
+                return;
+            }
+
             var marker = _markers[position];
 
             MarkerSelected?.Invoke(this,

@@ -397,7 +397,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 			}
 
 			_selectedEntryIndex = section;
-			_removedEntryIndex = section;
+			_removedEntryIndex = item;
 
 			adapter.NotifySectionChanged(item);
 			
@@ -502,7 +502,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 		{
 			base.OnSaveInstanceState(outState);
 
-			outState.PutInt(BookingProgressBarVisibilityKey, (int)_clubProgressBar.Visibility);
+			outState.PutInt(BookingProgressBarVisibilityKey, (int)_progressGroup.Visibility);
 			outState.PutString("solsavia.scorecard", JsonConvert.SerializeObject(_workerFragment.Scorecard));
 		}
 
@@ -727,15 +727,17 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 				{
 					SecurityManager.RequireLogin(async () => await LoadPlayingPartnerInfo(memberOrNonAffiliateId, markerId, partnerScorecardId, player));
 				}
-				catch (ServiceUnreachableException)
+				catch (ServiceUnreachableException ex)
 				{
+					ParentFragment?.OnLoadPlayerInfoTaskError(ex.Message);
 				}
 				catch (PlayerNotAllowedException ex)
 				{
 					ParentFragment?.OnLoadPlayerInfoTaskError(ex.Message);
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					ParentFragment?.OnLoadPlayerInfoTaskError(ex.Message);
 				}
 				finally
 				{

@@ -35,7 +35,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
             {
                 int iconMarginLeft = StyleUtil.GetStyleAttributeDimensionPixelSize(itemView.Context, Android.Resource.Attribute.ListPreferredItemPaddingLeft);
                 int iconLeft = itemView.Left + iconMarginLeft;
-                background.SetBounds(itemView.Left, itemView.Top, itemView.Right + (int) dX, itemView.Bottom);
+                background.SetBounds(itemView.Left, itemView.Top, itemView.Left + (int) dX, itemView.Bottom);
                 icon.SetBounds(iconLeft, iconMarginTop, iconLeft + icon.IntrinsicWidth, iconMarginTop + icon.IntrinsicHeight);
             }
             else if (dX < 0)
