@@ -53,8 +53,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
         public override int GetSwipeDirs(RecyclerView recyclerView, RecyclerView.ViewHolder viewHolder)
         {
             var adapter = (RoundSetupAdapter) recyclerView.GetAdapter();
-            var (entryIndex, _) = adapter.GetPositionInSection(viewHolder.AdapterPosition);
-            if (_scorecard.EntryIsEditable(entryIndex))
+            var (entryIndex, section) = adapter.GetPositionInSection(viewHolder.AdapterPosition);
+            if (section == 1 && entryIndex > 0 && _scorecard.EntryIsEditable(entryIndex))
                 return base.GetSwipeDirs(recyclerView, viewHolder);
             return 0;
         }

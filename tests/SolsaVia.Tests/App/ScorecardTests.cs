@@ -53,13 +53,16 @@ namespace SolsaVia.Tests.App
             using var device = SignIn();
             Assert.Contains("startingHoleSpinner (Spinner) \"Hole 10\"", RoundSetup(device, card, true));
 
-            // A guest added here while three partners join the card elsewhere: the save and restart is refused.
+            // A guest added here (only the partner rows can be swiped away) while three partners join the card elsewhere: the save and restart is refused.
             device.Run("item roundSetupRecyclerView 3");
             device.Run("item playerRecyclerView 1");
             device.Run("type firstNameText Gus");
             device.Run("type lastNameText Guest");
             device.Run("type handicapText 20.5");
             device.Run("tap OK");
+            Assert.Contains("row 0 cannot be swiped", device.Run("swipe roundSetupRecyclerView 0"));
+            Assert.Contains("row 1 cannot be swiped", device.Run("swipe roundSetupRecyclerView 1"));
+            Assert.Contains("row 2 cannot be swiped", device.Run("swipe roundSetupRecyclerView 2"));
             card = await cards.GetPlayerScorecard(card.Id, None);
             foreach (var name in new[] { "Ann", "Bob", "Cy" })
                 card.Entries.Add(new SolsaVia.Core.Entities.Scorecards.Scorecard.ScoreEntryRec { PlayerName = name, IsGuest = true, Gender = "M", HandicapIndex = 10 });
