@@ -189,6 +189,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
 		private async void OnSaveButtonClick(object sender, EventArgs e)
 		{
+			_restartRound = false;
 			await SaveChanges();
 		}
 
@@ -290,6 +291,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
 				var startTeeAdapter = new StartTeeAdapter(Context, scorecard.StartTees);
 				_startingHoleSpinner.Adapter = startTeeAdapter;
+				_startingHoleSpinner.SetSelection(Math.Max(0, scorecard.StartTees.ToList().FindIndex(t => t.Id == scorecard.StartTeeId)));
+				_startingHoleSpinner.ItemSelected -= _startingHoleSpinner_ItemSelected;
 				_startingHoleSpinner.ItemSelected += _startingHoleSpinner_ItemSelected;
 				_sideMatchSwitch.Checked = scorecard.IsSideMatchOn ?? false;
 
@@ -394,7 +397,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 			}
 
 			_selectedEntryIndex = section;
-			_removedEntryIndex = section;
+			_removedEntryIndex = item;
 
 			adapter.NotifySectionChanged(item);
 			
@@ -486,6 +489,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
 		private void OnSaveRoundSetupTaskError()
 		{
+			SetProgressBarVisibility(false);
 		}
 
 		private void OnSaveRoundSetupTaskResult()
@@ -498,7 +502,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 		{
 			base.OnSaveInstanceState(outState);
 
-			outState.PutInt(BookingProgressBarVisibilityKey, (int)_clubProgressBar.Visibility);
+			outState.PutInt(BookingProgressBarVisibilityKey, (int)_progressGroup.Visibility);
 			outState.PutString("solsavia.scorecard", JsonConvert.SerializeObject(_workerFragment.Scorecard));
 		}
 
@@ -675,7 +679,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 					}
 					finally
 					{
-						if (saveScorecardTaskCancellation == _getScorecardTaskCancellation)
+						if (saveScorecardTaskCancellation == _saveScorecardTaskCancellation)
 						{
 							_saveScorecardTaskCancellation = null;
 						}
@@ -723,15 +727,17 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 				{
 					SecurityManager.RequireLogin(async () => await LoadPlayingPartnerInfo(memberOrNonAffiliateId, markerId, partnerScorecardId, player));
 				}
-				catch (ServiceUnreachableException)
+				catch (ServiceUnreachableException ex)
 				{
+					ParentFragment?.OnLoadPlayerInfoTaskError(ex.Message);
 				}
 				catch (PlayerNotAllowedException ex)
 				{
 					ParentFragment?.OnLoadPlayerInfoTaskError(ex.Message);
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					ParentFragment?.OnLoadPlayerInfoTaskError(ex.Message);
 				}
 				finally
 				{

@@ -35,7 +35,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
             {
                 int iconMarginLeft = StyleUtil.GetStyleAttributeDimensionPixelSize(itemView.Context, Android.Resource.Attribute.ListPreferredItemPaddingLeft);
                 int iconLeft = itemView.Left + iconMarginLeft;
-                background.SetBounds(itemView.Left, itemView.Top, itemView.Right + (int) dX, itemView.Bottom);
+                background.SetBounds(itemView.Left, itemView.Top, itemView.Left + (int) dX, itemView.Bottom);
                 icon.SetBounds(iconLeft, iconMarginTop, iconLeft + icon.IntrinsicWidth, iconMarginTop + icon.IntrinsicHeight);
             }
             else if (dX < 0)
@@ -53,8 +53,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
         public override int GetSwipeDirs(RecyclerView recyclerView, RecyclerView.ViewHolder viewHolder)
         {
             var adapter = (RoundSetupAdapter) recyclerView.GetAdapter();
-            var (entryIndex, _) = adapter.GetPositionInSection(viewHolder.AdapterPosition);
-            if (_scorecard.EntryIsEditable(entryIndex))
+            var (entryIndex, section) = adapter.GetPositionInSection(viewHolder.AdapterPosition);
+            if (section == 1 && entryIndex > 0 && _scorecard.EntryIsEditable(entryIndex))
                 return base.GetSwipeDirs(recyclerView, viewHolder);
             return 0;
         }
