@@ -82,27 +82,6 @@ namespace SolsaVia.Tests.App
         }
 
         [Fact]
-        public async Task BookingsAfterTheSubmissionShowsTheBookings()
-        {
-            var cards = await CheckIn();
-            var card = await StartRound(cards, 1);
-            foreach (var hole in card.Entries[0].Holes)
-                hole.HoleScore = (ushort)hole.Par;
-            await cards.SaveScorecard(card, None);
-            using var device = SignIn();
-            Assert.Contains("page 0 of 18", RoundSetup(device, card, false));
-            device.Run("page scorecard_view 17");
-            device.Run("tap score_entry_finish_round_button");
-            device.Run("tap submitScoresButton");
-            device.Run("item recyclerView 1 ScoreSubmitView_SignaturePad");
-            device.Run("type scoreAttesterDetail 1002");
-            Assert.Contains("Your scores have been submitted.", device.Run("tap scoreSubmitButton"));
-            var screen = device.Run("tap Bookings");
-            Assert.StartsWith("== MainActivity: Bookings", screen);
-            Assert.DoesNotContain("opened:", screen);
-        }
-
-        [Fact]
         public async Task MemberCreatesAScorecardWithAMarker()
         {
             var cards = await CheckIn();
@@ -131,11 +110,9 @@ namespace SolsaVia.Tests.App
             var marker = (await cards.GetMarkers(None)).Markers.Single(m => m.Name == "White");
             var card = await cards.GetPlayerScorecard((await cards.CreateCard(marker.CourseId, new int[0], marker.MarkerId, None)).ScoreCardId, None);
             using var device = SignIn();
-            string RoundSetup(bool editMode) => device.StartActivity(typeof(SecondaryActivity), i => i.PutExtra("ContentFragment", typeof(RoundSetupFragment).FullName)
-                .PutExtra("solsavia.scorecard", JsonConvert.SerializeObject(card)).PutExtra("solsavia.scorecard.isEditMode", editMode));
 
             // Round setup: the start tee, a friend, a guest, a removal undone and the side match.
-            var screen = RoundSetup(false);
+            var screen = RoundSetup(device, card, false);
             Assert.Contains("startingHoleSpinner (Spinner) \"Hole 1\" of [Hole 1, Hole 10]", screen);
             device.Run("select startingHoleSpinner 1");
             device.Run("item roundSetupRecyclerView 3");
@@ -197,7 +174,7 @@ namespace SolsaVia.Tests.App
             foreach (var hole in card.Entries[0].Holes.Take(17))
                 hole.HoleScore = (ushort)(hole.Par + 1);
             await cards.SaveScorecard(card, None);
-            Assert.Contains("page 0 of 18", RoundSetup(false));
+            Assert.Contains("page 0 of 18", RoundSetup(device, card, false));
             device.Run("page scorecard_view 17");
             Assert.Contains("Total | 72 | 84 (", device.Run("tap score_entry_finish_round_button"));
             device.Run("tap submitScoresButton");
@@ -213,19 +190,18 @@ namespace SolsaVia.Tests.App
             device.Run("item recyclerView 1 ScoreSubmitView_SignaturePad");
             device.Run("type scoreAttesterDetail 1002");
             Assert.Contains("Your scores have been submitted.", device.Run("tap scoreSubmitButton"));
-            Assert.StartsWith("== MainActivity", device.Run("tap Close"));
+            screen = device.Run("tap Bookings");
+            Assert.StartsWith("== MainActivity: Bookings", screen);
+            Assert.DoesNotContain("opened:", screen);
             var submitted = await cards.GetPlayerScorecard(card.Id, None);
             Assert.True(submitted.Returned);
             Assert.StartsWith("iVBOR", submitted.PlayerSignature);
         }
-    
 
         private async Task<(RestScorecardService, SolsaVia.Core.Entities.Scorecards.Scorecard, Device)> ScoreEntry(Action<SolsaVia.Core.Entities.Scorecards.Scorecard> change = null)
         {
             var cards = await CheckIn();
-            var marker = (await cards.GetMarkers(None)).Markers.Single(m => m.Name == "White");
-            var card = await cards.GetPlayerScorecard((await cards.CreateCard(marker.CourseId, new int[0], marker.MarkerId, None)).ScoreCardId, None);
-            card = await cards.SaveRoundSetup(card, false, None);
+            var card = await StartRound(cards, 1);
             change?.Invoke(card);
             var device = SignIn();
             Assert.Contains("page 0 of 18", device.StartActivity(typeof(ScoreEntryViewPagerActivity), i => i.PutExtra("solsavia.scorecard", JsonConvert.SerializeObject(card))));
