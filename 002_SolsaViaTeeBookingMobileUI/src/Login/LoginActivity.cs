@@ -283,6 +283,11 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Login {
         SecurityManager.Unauthenticated += OnSecurityManagerUnauthenticated;
 
         SetProgressBarVisibilityInternal(true);
+
+        // The sign-out may have ended before this screen started.
+        if(((SolsaViaIdentity)SecurityManager.User.Identity).AccessToken == null) {
+          OnSecurityManagerUnauthenticated(this, EventArgs.Empty);
+        }
       } else {
         var id = (SolsaViaIdentity)SecurityManager.User.Identity;
 
