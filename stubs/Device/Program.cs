@@ -7,7 +7,7 @@ namespace SolsaVia.Device
 {
     static class Program
     {
-        const string DefaultApp = "002_SolsaViaTeeBookingMobileUI/bin/Debug/net10.0/SolsaViaTeeBookingMobileUI.dll";
+        const string DefaultApp = "SolsaViaTeeBookingMobileUI/bin/Debug/net10.0/SolsaViaTeeBookingMobileUI.dll";
 
         static int Main(string[] args)
         {
