@@ -54,7 +54,7 @@ namespace SolsaVia.Services
         /// <param name="clubId">The selected club identifier for timeslots</param>
         /// <param name="courseId">The selected course identifier for timeslots</param>
         /// <param name="date">The date to search for timeslots</param>
-        Task<(IList<Timeslot> Timeslots, bool EnableBookingFilters)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date,
+        Task<(IList<Timeslot> Timeslots, bool IsAutoBookingAvailable)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date,
             bool? friendSlotsOnly, CancellationToken cancellationToken);
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace SolsaVia.Services
         /// <param name="playerCount">The current number of players in this round</param>
         /// <param name="specialsOnly">Returns only timeslots that are flagged as a special</param>
         /// <param name="nineHolesOnly">Returns only timeslots where the availability is for 9 holes only</param>
-        Task<(IList<Timeslot> Timeslots, bool EnableBookingFilters)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date,
+        Task<(IList<Timeslot> Timeslots, bool IsAutoBookingAvailable)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date,
             int playerCount, bool specialsOnly, bool nineHolesOnly, CancellationToken cancellationToken);
 
         /// <summary>

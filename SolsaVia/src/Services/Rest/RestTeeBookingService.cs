@@ -253,7 +253,7 @@ namespace SolsaVia.Services.Rest
             }
         }
 
-        public Task<(IList<Timeslot> Timeslots, bool EnableBookingFilters)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date, bool? friendSlotsOnly, CancellationToken cancellationToken)
+        public Task<(IList<Timeslot> Timeslots, bool IsAutoBookingAvailable)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date, bool? friendSlotsOnly, CancellationToken cancellationToken)
         {
             if (clubId < 0)
                 throw new ArgumentOutOfRangeException("clubId", Strings.ArgNonNegativeNumberRequired);
@@ -273,7 +273,7 @@ namespace SolsaVia.Services.Rest
             return FindTimeslotsAsync(parameters, cancellationToken);
         }
 
-        public Task<(IList<Timeslot> Timeslots, bool EnableBookingFilters)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date, int playerCount, bool specialsOnly, bool nineHolesOnly, CancellationToken cancellationToken)
+        public Task<(IList<Timeslot> Timeslots, bool IsAutoBookingAvailable)> FindTimeslotsAsync(int clubId, int? courseId, DateTime date, int playerCount, bool specialsOnly, bool nineHolesOnly, CancellationToken cancellationToken)
         {
             if (clubId < 0)
                 throw new ArgumentOutOfRangeException("clubId", Strings.ArgNonNegativeNumberRequired);
@@ -874,7 +874,7 @@ namespace SolsaVia.Services.Rest
             }
         }
 
-        private async Task<(IList<Timeslot> Timeslots, bool EnableBookingFilters)> FindTimeslotsAsync(object parameters, CancellationToken cancellationToken)
+        private async Task<(IList<Timeslot> Timeslots, bool IsAutoBookingAvailable)> FindTimeslotsAsync(object parameters, CancellationToken cancellationToken)
         {
             string json = JsonConvert.SerializeObject(parameters);
 
