@@ -284,7 +284,7 @@ namespace SolsaVia.Services.Mock
         public async Task<(bool Success, string ErrorMessage)> SubmitScores(Scorecard scorecrd, string attesterNumberOrName, CancellationToken cancellationToken)
         {
             var rand = new Random();
-            int seconds = Convert.ToInt32(rand.Next(3, 5));
+            int seconds = rand.Next(3, 5);
             await Task.Delay(seconds * 1000, cancellationToken);
 
             return (true, "");

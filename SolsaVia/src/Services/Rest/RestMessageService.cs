@@ -40,9 +40,7 @@ namespace SolsaVia.Services.Rest
             {
                 JObject result = await GetResult(response).ConfigureAwait(false);
 
-                IList<MessageCategoryInfo> categories = result["PassportMessageTypes"]?.ToObject<IList<MessageCategoryInfo>>();
-
-                return categories;
+                return result["PassportMessageTypes"]?.ToObject<IList<MessageCategoryInfo>>();
             }
         }
 

@@ -53,8 +53,7 @@ namespace SolsaVia.Services.Rest
             using (response)
             {
                 var result = await GetResult(response);
-                var scorecards = result["Results"]?.ToObject<IList<Scorecard>>();
-                return scorecards;
+                return result["Results"]?.ToObject<IList<Scorecard>>();
             }
         }
 
@@ -118,8 +117,7 @@ namespace SolsaVia.Services.Rest
             using (response)
             {
                 var result = await GetResult(response);
-                var course = result["Course"]?.ToObject<CourseInfo>();
-                return course;
+                return result["Course"]?.ToObject<CourseInfo>();
             }
         }
 
@@ -146,8 +144,7 @@ namespace SolsaVia.Services.Rest
             using (response)
             {
                 var result = await GetResult(response);
-                var players = result["Results"]?.ToObject<IList<ScorecardPlayer>>();
-                return players;
+                return result["Results"]?.ToObject<IList<ScorecardPlayer>>();
             }
         }
 
@@ -438,8 +435,7 @@ namespace SolsaVia.Services.Rest
             using (response)
             {
                 var result = await GetResult(response);
-                var player = result["Player"]?.ToObject<Scorecard.PlayerRec>();
-                return player;
+                return result["Player"]?.ToObject<Scorecard.PlayerRec>();
             }
         }
 

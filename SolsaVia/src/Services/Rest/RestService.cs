@@ -121,8 +121,7 @@ namespace SolsaVia.Services.Rest
             {
                 try
                 {
-                    var response = await Client.PostAsync(apiMethod, content, cancellationToken).ConfigureAwait(false);
-                    return response;
+                    return await Client.PostAsync(apiMethod, content, cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {

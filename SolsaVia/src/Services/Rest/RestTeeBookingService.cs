@@ -952,8 +952,7 @@ namespace SolsaVia.Services.Rest
             using (HttpResponseMessage response = await PostJsonContent("search-greenfeepaymentclubs", json, cancellationToken))
             {
                 JObject result = await GetResult(response).ConfigureAwait(false);
-                IList<ClubAvailability> results = result["Results"]?.ToObject<IList<ClubAvailability>>();
-                return results;
+                return result["Results"]?.ToObject<IList<ClubAvailability>>();
             }
         }
         private static IEnumerable<object> ToEntryObjects(IEnumerable<BookingEntry> entries)
@@ -991,8 +990,7 @@ namespace SolsaVia.Services.Rest
             using (HttpResponseMessage response = await PostJsonContent("list-greenfees", json, cancellationToken).ConfigureAwait(false))
             {
                 JObject result = await GetResult(response).ConfigureAwait(false);
-                IList<ClubFeeDetail> results = result["Results"]?.ToObject<IList<ClubFeeDetail>>();
-                return results;
+                return result["Results"]?.ToObject<IList<ClubFeeDetail>>();
             }
         }
         public async Task<CalculateGreenFeePayment> CalculatePlayerGreenFees(GreenFeePayment booking, CancellationToken cancellationToken)
@@ -1009,8 +1007,7 @@ namespace SolsaVia.Services.Rest
             using (HttpResponseMessage response = await PostJsonContent("calculate-playergreenfees", json, cancellationToken))
             {
                 JObject result = await GetResult(response).ConfigureAwait(false);
-                CalculateGreenFeePayment results = result.ToObject<CalculateGreenFeePayment>();
-                return results;
+                return result.ToObject<CalculateGreenFeePayment>();
             }
         }
         private static IEnumerable<object> ToGreenFeePaymentEntryObjects(IEnumerable<GreenFeePaymentEntry> entries)
@@ -1045,8 +1042,7 @@ namespace SolsaVia.Services.Rest
             {
                 JObject result = await GetResult(response).ConfigureAwait(false);
 
-                GreenFeePaymentState gfps = result.ToObject<GreenFeePaymentState>();
-                return gfps;
+                return result.ToObject<GreenFeePaymentState>();
             }
         }
         public async Task<GreenFeePaymentState> SaveGreenFeePaymentAsync(GreenFeePayment
@@ -1073,8 +1069,7 @@ namespace SolsaVia.Services.Rest
             {
                 JObject result = await GetResult(response).ConfigureAwait(false);
 
-                GreenFeePaymentState gfps = result.ToObject<GreenFeePaymentState>();
-                return gfps;
+                return result.ToObject<GreenFeePaymentState>();
             }
         }
         public async Task<IList<FeePaymentReceipt>> GetFeePaymentReceipts(DateTime date, CancellationToken cancellationToken)
@@ -1090,8 +1085,7 @@ namespace SolsaVia.Services.Rest
             using (HttpResponseMessage response = await PostJsonContent("list-greenfee-payments", json, cancellationToken))
             {
                 JObject result = await GetResult(response).ConfigureAwait(false);
-                IList<FeePaymentReceipt> gfps = result["Results"]?.ToObject<IList<FeePaymentReceipt>>();
-                return gfps;
+                return result["Results"]?.ToObject<IList<FeePaymentReceipt>>();
             }
         }
         public async Task<(IList<FeePaymentReceipt> Receipts, bool HasNextPage)> ListGreenFeePayments(int? rangeFromPaymentId, int pageSize, CancellationToken cancellationToken)
@@ -1141,8 +1135,7 @@ namespace SolsaVia.Services.Rest
             {
                 JObject result = await GetResult(response).ConfigureAwait(false);
 
-                FeePaymentReceipt gfps = result.ToObject<FeePaymentReceipt>();
-                return gfps;
+                return result.ToObject<FeePaymentReceipt>();
             }
         }
     }
