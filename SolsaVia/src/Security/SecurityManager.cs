@@ -6,7 +6,7 @@ using SolsaVia.Services;
 using SolsaVia.Core.Entities;
 using SolsaVia.Core.Entities.Scorecards;
 using UnauthorizedAccessException = SolsaVia.Services.UnauthorizedAccessException;
-using TimerTimer = System.Timers.Timer;
+using Timer = System.Timers.Timer;
 using ElapsedEventArgs = System.Timers.ElapsedEventArgs;
 
 using System.Diagnostics.CodeAnalysis;
@@ -26,7 +26,7 @@ namespace SolsaVia.Security
         protected abstract void DeleteCurrentIdentity();
         protected abstract SolsaViaIdentity GetCurrentIdentity();
         protected abstract void SaveCurrentIdentity();
-        private readonly TimerTimer _timer = new TimerTimer { AutoReset = false };
+        private readonly Timer _timer = new Timer { AutoReset = false };
 
         protected SecurityManager() => _timer.Elapsed += OnTimerElapsed;
 
