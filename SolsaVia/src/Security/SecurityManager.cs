@@ -177,7 +177,7 @@ namespace SolsaVia.Security
 
             SolsaViaIdentity identity = SolsaViaIdentity.Create(User.Identity.Name, accessToken);
 
-            var user = User = new SolsaViaPrincipal(identity)
+            User = new SolsaViaPrincipal(identity)
             {
                 Profile = User.Profile,
             };
