@@ -18,11 +18,11 @@ namespace SolsaVia.Security
             var handler = new JwtSecurityTokenHandler();
 
             JwtSecurityToken token = handler.ReadJwtToken(accessToken);
-            var identity = new SolsaViaIdentity(token.Claims, "SolsaVia", "solsavia:membernumber")
+            var identity = new SolsaViaIdentity(token.Claims, "SolsaVia", ClaimTypes.UserName)
             {
                 BootstrapContext = token
             };
-            identity.AddClaim(new Claim("solsavia:membernumber", userName, ClaimValueTypes.Integer64));
+            identity.AddClaim(new Claim(ClaimTypes.UserName, userName, ClaimValueTypes.Integer64));
 
             return identity;
         }

@@ -22,7 +22,7 @@ namespace SolsaVia.Security
 
         public CheckInStatus CheckInStatus { get; set; }
 
-        public string UserId => this?.Claims?.FirstOrDefault(x => x.Type == "passportId")?.Value;
+        public string UserId => this?.Claims?.FirstOrDefault(x => x.Type == ClaimTypes.UserId)?.Value;
 
         public string UserName => this?.Identity?.Name;
     }
