@@ -13,7 +13,7 @@ namespace SolsaVia.Ads
 
         private DateTime _expiry;
 
-        protected abstract Task<(IList<AdInfo> ad, DateTime expiry)> GetAdsAsync(CancellationToken cancellationToken);
+        protected abstract Task<(IList<AdInfo> ads, DateTime expiry)> GetAdsAsync(CancellationToken cancellationToken);
 
         public async Task<IList<AdInfo>> GetAdsAsync(string adId, CancellationToken cancellationToken)
         {
@@ -21,7 +21,7 @@ namespace SolsaVia.Ads
             {
                 var result = await GetAdsAsync(cancellationToken).ConfigureAwait(false);
 
-                _ads = result.ad;
+                _ads = result.ads;
                 _expiry = result.expiry;
             }
 
