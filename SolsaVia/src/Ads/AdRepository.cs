@@ -25,11 +25,9 @@ namespace SolsaVia.Ads
                 _expiry = result.expiry;
             }
 
-            var ads = adId != null
+            return adId != null
                 ? _ads.Where(ad => ad.Id == adId).ToList()
                 : _ads;
-
-            return ads;
         }
     }
 }

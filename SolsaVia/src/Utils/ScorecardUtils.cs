@@ -147,10 +147,8 @@ namespace SolsaVia.Utils
                 ? scorecard.Entries?.FirstOrDefault(p => p.IsPrimary)?.Holes
                 : scorecard.Entries?.FirstOrDefault(p => !p.IsPrimary)?.Holes;
 
-            var hasNoScore = primaryPlayer.Where(h => h.HoleIndex > startHoleIndex && h.HoleIndex <= lastHoleIndex)
+            return primaryPlayer.Where(h => h.HoleIndex > startHoleIndex && h.HoleIndex <= lastHoleIndex)
                             .Any(h => h.IsPickup == true || h.HoleScore == 0);
-
-            return hasNoScore;
         }
 
         [Obsolete("This method is deprecated. Please use GetTotalGrossForPlayer.", error: true)]
@@ -315,7 +313,7 @@ namespace SolsaVia.Utils
 
             var playerStablefordPointsText = totalStablefordPoints > 0 ? totalStablefordPoints > 1 ? $"({totalStablefordPoints} points)" : $"({totalStablefordPoints} pt)" : "(0 points)";
 
-            var playerScoreSummary = new PlayerScoreSummaryRec()
+            return new PlayerScoreSummaryRec()
             {
                 EntryId = entryId,
                 OverallMatchScore = sideMatchTotal,
@@ -328,8 +326,6 @@ namespace SolsaVia.Utils
                 LastEnteredScoreAtHoleNo = lastEnteredScoreAtHoleNo,
                 NumberOfHolesScored = numberOfPlayedHoles
             };
-
-            return playerScoreSummary;
         }
 
         /// <summary>

@@ -11,13 +11,11 @@ namespace SolsaVia.Core.Entities.CheckIns
 
         public static IList<PurposeOfVisit> GetDefaultOptions()
         {
-            var result = new List<PurposeOfVisit>
+            return new List<PurposeOfVisit>
             {
                 new PurposeOfVisit { Key = "PLAYING_GOLF", Description = "I am playing golf" },
                 new PurposeOfVisit { Key = "VISITING_CLUB_FACILITIES", Description = "I am just visiting the club facilities" },
             };
-
-            return result;
         }
     }
 }
