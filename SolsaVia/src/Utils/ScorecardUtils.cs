@@ -345,9 +345,9 @@ namespace SolsaVia.Utils
                     .Where(se => se.IsPrimary)
                     .Select(se => se.Holes).FirstOrDefault();
 
-                var validHoleCount = holes.Where(h => h.HoleIndex >= startIndex && h.HoleIndex < endIndex && h.HoleScore == null && !h.IsPickup.GetValueOrDefault()).Count();
+                var unplayedHoleCount = holes.Where(h => h.HoleIndex >= startIndex && h.HoleIndex < endIndex && h.HoleScore == null && !h.IsPickup.GetValueOrDefault()).Count();
 
-                return validHoleCount == 0;
+                return unplayedHoleCount == 0;
             }
             else
             {
@@ -355,9 +355,9 @@ namespace SolsaVia.Utils
                                              .Select(se => se.Holes)
                                              .FirstOrDefault();
 
-                var validHoleCount = holes.Where(h => h.HoleScore == null && !h.IsPickup.GetValueOrDefault()).Count();
+                var unplayedHoleCount = holes.Where(h => h.HoleScore == null && !h.IsPickup.GetValueOrDefault()).Count();
 
-                return validHoleCount <= 8;
+                return unplayedHoleCount <= 8;
             }
         }
 
