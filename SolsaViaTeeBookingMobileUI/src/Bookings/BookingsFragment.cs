@@ -60,7 +60,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
         }
 
         private async void OnBookingUpdateResult(Intent data) {
-            Snackbar.Make(View, data.GetIntExtra("solsavia.message", 0), (int)Snackbar.LengthLong).Show();
+            Snackbar.Make(View, data.GetIntExtra("solsavia.message", 0), Snackbar.LengthLong).Show();
             // Update bookings on success
             await _workerFragment.GetBookingsAsync();
         }
@@ -142,7 +142,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
             if (!IsAdded || IsDetached || IsHidden)
                 return;
 
-            _errorSnackbar = Snackbar.Make(View, Resource.String.errorGetBookings, (int)Snackbar.LengthShort);
+            _errorSnackbar = Snackbar.Make(View, Resource.String.errorGetBookings, Snackbar.LengthShort);
             _errorSnackbar.Show();
         }
 
@@ -152,7 +152,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
 
             int message = (((BaseActivity)Activity).IsConnected) ? Resource.String.errorGetBookings : Resource.String.connectionError;
 
-            _errorSnackbar = Snackbar.Make(View, message, (int)Snackbar.LengthLong)
+            _errorSnackbar = Snackbar.Make(View, message, Snackbar.LengthLong)
                 .SetAction(Resource.String.retry, (View view) => callback())
                 .SetActionTextColor(ContextCompat.GetColor(Context, Resource.Color.colorAccent));
 
@@ -199,7 +199,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
 
             int message = (((BaseActivity)Activity).IsConnected) ? Resource.String.errorGetBookings : Resource.String.connectionError;
 
-            _errorSnackbar = Snackbar.Make(View, message, (int)Snackbar.LengthLong)
+            _errorSnackbar = Snackbar.Make(View, message, Snackbar.LengthLong)
                 .SetAction(Resource.String.retry, (View view) => callback())
                 .SetActionTextColor(ContextCompat.GetColor(Context, Resource.Color.colorAccent));
 
@@ -332,14 +332,12 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
                                                                              ParentFragment._selectedCoords?.Latitude,
                                                                              ParentFragment._selectedCoords?.Longitude,
                                                                              cancellationToken: gfClubsTaskCancellation.Token));
-                    var greenFeeClubs = await _gfClubsTask;
-                    GreenFeeClubs = greenFeeClubs;
+                    GreenFeeClubs = await _gfClubsTask;
 
                     _feePaymentsTask = Task.Run(() => 
                         TeeBookingService.GetFeePaymentReceipts(ParentFragment._date,
                                                                 cancellationToken: feePaymentsTaskCancellation.Token));
-                    var payments = await _feePaymentsTask;
-                    GreenFeePayments = payments;
+                    GreenFeePayments = await _feePaymentsTask;
 
                     _activeScorecardsTask = Task.Run(() =>
                         ScorecardService.GetActiveScorecardsAndCheckInRecord(
@@ -393,8 +391,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
                                                                              ParentFragment._selectedCoords?.Latitude,
                                                                              ParentFragment._selectedCoords?.Longitude,
                                                                              cancellationToken: gfClubsTaskCancellation.Token));
-                    var greenFeeClubs = await _gfClubsTask;
-                    GreenFeeClubs = greenFeeClubs;
+                    GreenFeeClubs = await _gfClubsTask;
 
                 } catch (OperationCanceledException) {
                     // Task was cancelled deliberately.
@@ -477,7 +474,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
                 // Should we show an explanation?
                 if (ShouldShowRequestPermissionRationale(Manifest.Permission.AccessFineLocation)) {
                     // Show an Android Material Snackbar with the rationale
-                    _locationRationaleSnackbar = Snackbar.Make(View, Resource.String.locationPermissionRationale, (int)Snackbar.LengthIndefinite)
+                    _locationRationaleSnackbar = Snackbar.Make(View, Resource.String.locationPermissionRationale, Snackbar.LengthIndefinite)
                                                          .SetAction(Android.Resource.String.Ok, (View view) =>
                                                           {
                                                               RequestPermissions(new string[] { Manifest.Permission.AccessFineLocation }, LocationPermissionRequest);
