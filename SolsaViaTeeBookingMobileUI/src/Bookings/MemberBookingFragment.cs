@@ -87,9 +87,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
         public override void OnActivityCreated(Bundle savedInstanceState)
         {
             base.OnActivityCreated(savedInstanceState);
-            ((Activity)Activity).SetTitle(Resource.String.booking_title);
+            Activity.SetTitle(Resource.String.booking_title);
 
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 EnterTransition = new Slide(GravityFlags.End);
                 ExitTransition = new Slide(GravityFlags.Start);
