@@ -59,7 +59,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             int left;
             int right;
 
-            if ((int) Build.VERSION.SdkInt < 21 || parent.ClipToPadding)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Lollipop || parent.ClipToPadding)
             {
                 left = parent.PaddingLeft;
                 right = parent.Width - parent.PaddingRight;
