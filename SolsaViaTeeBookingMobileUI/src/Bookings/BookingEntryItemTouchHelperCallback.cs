@@ -60,14 +60,14 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             DrawableCompat.SetTint(icon, (int) StyleUtil.GetStyleAttributeColor(itemView.Context, global::Android.Resource.Attribute.ColorForeground));
             if (dX > 0)
             { //left
-                var horizontalMargin = (int)StyleUtil.GetStyleAttributeDimensionPixelSize(itemView.Context, global::Android.Resource.Attribute.ListPreferredItemPaddingLeft);
+                var horizontalMargin = StyleUtil.GetStyleAttributeDimensionPixelSize(itemView.Context, global::Android.Resource.Attribute.ListPreferredItemPaddingLeft);
                 var iconHorizontalMarginLeft = itemView.Left + horizontalMargin;
                 background.SetBounds(itemView.Left, itemView.Top, itemView.Left + (int)dX, itemView.Bottom);
                 icon.SetBounds(iconHorizontalMarginLeft, iconMargin, iconHorizontalMarginLeft + icon.IntrinsicWidth, iconMargin + icon.IntrinsicHeight);
             }
             else if (dX < 0)
             { //right
-                var horizontalMargin = (int)StyleUtil.GetStyleAttributeDimensionPixelSize(itemView.Context, global::Android.Resource.Attribute.ListPreferredItemPaddingRight);
+                var horizontalMargin = StyleUtil.GetStyleAttributeDimensionPixelSize(itemView.Context, global::Android.Resource.Attribute.ListPreferredItemPaddingRight);
                 var iconHorizontalMarginRight = itemView.Right - horizontalMargin;
                 background.SetBounds(itemView.Right + (int)dX, itemView.Top, itemView.Right, itemView.Bottom);
                 icon.SetBounds(iconHorizontalMarginRight - icon.IntrinsicWidth, iconMargin, iconHorizontalMarginRight, iconMargin + icon.IntrinsicHeight);
