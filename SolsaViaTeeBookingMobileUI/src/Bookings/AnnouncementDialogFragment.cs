@@ -46,8 +46,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             _continueButton.Click += OnContinueButtonClick;
 
 
-            var dialog = builder.Create();
-            return dialog;
+            return builder.Create();
         }
 
         private void OnPositiveButtonClick(object sender, EventArgs e)
