@@ -134,8 +134,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                 return new FooterViewHolder(itemView);
             }
 
-            var itemView2 = layoutInflater.Inflate(Resource.Layout.item_player_header, parent, false);
-            return new HeaderViewHolder(itemView2);
+            var headerItemView = layoutInflater.Inflate(Resource.Layout.item_player_header, parent, false);
+            return new HeaderViewHolder(headerItemView);
         }
 
         private void OnItemClick(int position)
