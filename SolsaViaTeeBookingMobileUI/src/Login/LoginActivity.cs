@@ -130,7 +130,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Login {
           UserProfile profile = null;
 
           try {
-            profile = await (_userProfileTask = Task.Run(() => UsrService.GetUserProfileAsync(userProfileTaskCancellation.Token)));
+            profile = await (_userProfileTask = Task.Run(() => UserService.GetUserProfileAsync(userProfileTaskCancellation.Token)));
           } catch (OperationCanceledException) {
             return;
           } catch (Exception ex) {
@@ -160,7 +160,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Login {
         SecurityManager.User.CheckInStatus = status;
       }
 
-      public IUserService UsrService {
+      public IUserService UserService {
         get; set;
       }
     }
@@ -401,7 +401,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Login {
 
       if(ex is ServiceUnreachableException) {
         dialog.SetMessage(IsConnected ? Resource.String.serviceNotReachable : Resource.String.networkNotAvailable).SetNegativeButton(Android.Resource.String.Cancel).SetPositiveButton(Resource.String.tryAgain).SetHandler(async delegate (object sender, DialogClickEventArgs e) {
-          if(e.Which == -1) {
+          if(e.Which == (int)DialogButtonType.Positive) {
             await _workerFragment.AutoLoginAsync();
           } else {
             await LogoutAsync();
@@ -485,7 +485,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Login {
 
       if(ex is ServiceUnreachableException) {
         dialog.SetMessage(IsConnected ? Resource.String.serviceNotReachable : Resource.String.networkNotAvailable).SetNegativeButton(Android.Resource.String.Cancel).SetPositiveButton(Resource.String.tryAgain).SetHandler(async delegate (object sender, DialogClickEventArgs e) {
-          if(e.Which == -1) {
+          if(e.Which == (int)DialogButtonType.Positive) {
             await _workerFragment.GetUserProfileAsync();
           } else {
             await LogoutAsync();
