@@ -51,7 +51,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
         private Group _contentGroup;
         private Android.Widget.TextView _dateTextView;
         private Group _feeGroup;
-        private Android.Widget.TextView _feeLabelTtextView;
+        private Android.Widget.TextView _feeLabelTextView;
         private Android.Widget.TextView _feeValueTextView;
         private Group _greenFeeGroup;
         private Android.Widget.TextView _greenFeeValueTextView;
@@ -75,7 +75,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
             base.OnActivityCreated(savedInstanceState);
             Activity.SetTitle(Resource.String.greenfee_title);
 
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 EnterTransition = new Slide((int)GravityFlags.End);
                 ExitTransition = new Slide((int)GravityFlags.Start);
@@ -137,7 +137,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
             _contentGroup = view.FindViewById<Group>(Resource.Id.contentGroup);
             _dateTextView = view.FindViewById<Android.Widget.TextView>(Resource.Id.dateTextView);
             _feeGroup = view.FindViewById<Group>(Resource.Id.feeGroup);
-            _feeLabelTtextView = view.FindViewById<Android.Widget.TextView>(Resource.Id.feeLabelTextView);
+            _feeLabelTextView = view.FindViewById<Android.Widget.TextView>(Resource.Id.feeLabelTextView);
             _feeValueTextView = view.FindViewById<Android.Widget.TextView>(Resource.Id.feeValueTextView);
             _greenFeeGroup = view.FindViewById<Group>(Resource.Id.greenFeeGroup);
             _greenFeeValueTextView = view.FindViewById<Android.Widget.TextView>(Resource.Id.greenFeeValueTextView);
@@ -241,7 +241,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
                 _removedEntryIndex = savedInstanceState.GetInt(RemovedIndexKey, -1);
                 _selectedEntryIndex = savedInstanceState.GetInt(SelectedIndexKey, -1);
 
-                if (_removedEntryIndex != -1) ShowUndoSnackbar(-1, null);
+                if (_removedEntryIndex != -1) ShowUndoSnackbar(Google.Android.Material.Snackbar.Snackbar.LengthShort, null);
             }
 
             _saveButton.Visibility = _workerFragment.GreenFeePayment?.Entries?.Count > 0 ? ViewStates.Visible : ViewStates.Gone;
@@ -632,7 +632,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
 
             var format = GetString(Resource.String.money_format);
 
-            _feeLabelTtextView.SetText(feeIsNegative ? Resource.String.greenfee_refund : Resource.String.greenfee_fee);
+            _feeLabelTextView.SetText(feeIsNegative ? Resource.String.greenfee_refund : Resource.String.greenfee_fee);
             _feeValueTextView.Text = (feeIsNegative ? Math.Abs(_workerFragment.TotalFee) : (_workerFragment.BookingFee.Fee ?? 0)).ToString(format);
             _totalValueTextView.Text = (feeIsNegative ? 0 : _workerFragment.TotalFee).ToString(format);
 
