@@ -183,7 +183,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
             _errorSnackbar.Show();
         }
 
-        private void OnNotificationsTaskError(Action callback)
+        private void OnFeePaymentReceiptTaskError(Action callback)
         {
             if (!IsAdded || IsDetached || IsHidden)
                 return;
@@ -213,7 +213,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
             }
         }
 
-        private void OnNotificationsTaskStarting()
+        private void OnFeePaymentReceiptTaskStarting()
         {
             if (_workerFragment.FeePaymentReceipt == null)
                 SetProgressBarVisibility(true);
@@ -235,14 +235,13 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
             public async Task GetReceiptDetailsAsync(bool reload)
             {
                 var feePaymentReceiptTaskCancellation = _feePaymentReceiptTaskCancellation = new CancellationTokenSource();
-                ParentFragment?.OnNotificationsTaskStarting();
+                ParentFragment?.OnFeePaymentReceiptTaskStarting();
 
                 try
                 {
                     var feePaymentReceiptFromIntent = JsonConvert.DeserializeObject<FeePaymentReceipt>(Activity.Intent.GetStringExtra("solsavia.greenFeePayment.receipt"));
                     _feePaymentReceiptTask = Task.Run(() => TeeBookingService.GetFeePaymentReceiptDetails(feePaymentReceiptFromIntent.UnattendedFeePaymentId, feePaymentReceiptTaskCancellation.Token));
-                    var feePaymentReceiptResult = await _feePaymentReceiptTask;
-                    FeePaymentReceipt = feePaymentReceiptResult;
+                    FeePaymentReceipt = await _feePaymentReceiptTask;
                 }
                 catch (OperationCanceledException)
                 {
@@ -255,7 +254,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
                 }
                 catch (ServiceUnreachableException)
                 {
-                    ParentFragment?.OnNotificationsTaskError(async () => await GetReceiptDetailsAsync(reload));
+                    ParentFragment?.OnFeePaymentReceiptTaskError(async () => await GetReceiptDetailsAsync(reload));
                     return;
                 }
                 catch (Exception)
@@ -274,7 +273,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
                 ParentFragment?.OnFeePaymentReceiptTaskResult();
             }
 
-            public bool IsMarkAllTaskRunning
+            public bool IsFeePaymentReceiptTaskRunning
             {
                 get { return _feePaymentReceiptTask?.IsCompleted == false; }
             }
