@@ -71,7 +71,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
         {
             base.OnActivityCreated(savedInstanceState);
 
-            ((Activity)Activity).SetTitle(Resource.String.menu_feepayments);
+            Activity.SetTitle(Resource.String.menu_feepayments);
         }
 
         public override void OnCreate(Bundle savedInstanceState)
@@ -141,7 +141,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
             }
             else
             {
-                ((Activity)Activity).SetTitle(Resource.String.menu_feepayments);
+                Activity.SetTitle(Resource.String.menu_feepayments);
 
                 // only show loading indicator if empty
                 // typically this only happens when navigating back from a child fragment and at most 10 records are being reloaded
