@@ -66,7 +66,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.CheckIns
             
             Activity.SetTitle(Resource.String.CheckInTitle);
 
-            if ((int) Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 EnterTransition = new Slide((int) GravityFlags.End);
                 ExitTransition = new Slide((int) GravityFlags.Start);
@@ -338,13 +338,13 @@ namespace SolsaVia.TeeBooking.Mobile.UI.CheckIns
                     return;
                 }
 
-                var saveBookingTaskCancellation = _checkInTaskCancellation = new CancellationTokenSource();
+                var checkInTaskCancellation = _checkInTaskCancellation = new CancellationTokenSource();
 
                 var success = false;
 
                 try
                 {
-                    _checkinTask = Task.Run(() => { return RegistrationService.CheckIn(ParentFragment._guest, saveBookingTaskCancellation.Token); });
+                    _checkinTask = Task.Run(() => { return RegistrationService.CheckIn(ParentFragment._guest, checkInTaskCancellation.Token); });
 
                     success = await _checkinTask;
                 }
@@ -375,12 +375,12 @@ namespace SolsaVia.TeeBooking.Mobile.UI.CheckIns
                 finally
                 {
                     // Avoid setting it to null if it's been re-set.
-                    if (saveBookingTaskCancellation == _checkInTaskCancellation)
+                    if (checkInTaskCancellation == _checkInTaskCancellation)
                     {
                         _checkInTaskCancellation = null;
                     }
 
-                    saveBookingTaskCancellation.Dispose();
+                    checkInTaskCancellation.Dispose();
                 }
 
                 if (!success)
