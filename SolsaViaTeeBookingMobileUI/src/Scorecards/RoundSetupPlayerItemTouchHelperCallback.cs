@@ -29,7 +29,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
             var background = new ColorDrawable(new Color(ContextCompat.GetColor(itemView.Context, Resource.Color.design_default_color_error)));
             var icon = DrawableCompat.Wrap(ContextCompat.GetDrawable(itemView.Context, Resource.Drawable.outline_delete_white_24));
             var iconMarginTop = (itemView.Top + itemView.Bottom - icon.IntrinsicHeight) / 2;
-            DrawableCompat.SetTint(icon, (int) StyleUtil.GetStyleAttributeColor(itemView.Context, 16842809));
+            DrawableCompat.SetTint(icon, (int) StyleUtil.GetStyleAttributeColor(itemView.Context, Android.Resource.Attribute.TextColorPrimaryInverse));
 
             if (dX > 0)
             {
