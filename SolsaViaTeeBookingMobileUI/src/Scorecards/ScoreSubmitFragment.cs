@@ -175,7 +175,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
             {
                 var intent = new Intent("solsavia.navigateToBookings").PutExtra("solsavia.message", Resource.String.message_submit_scores);
                 LocalBroadcastManager.GetInstance(Context).SendBroadcast(intent);
-                Activity.SetResult((Android.App.Result)(-1), intent);
+                Activity.SetResult(Android.App.Result.Ok, intent);
                 Activity.Finish();
             }
             else
