@@ -40,7 +40,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
                 RetainInstance = true;
                 _scorecard = GetScorecardFromIntent();
 
-                (Activity as ScoreEntryViewPagerActivity)?.OnScorecardTaskComplete();
+                Activity?.OnScorecardTaskComplete();
             }
 
             public override void OnSaveInstanceState(Bundle outState)
@@ -109,7 +109,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
                     saveScorecardTaskCancellation.Dispose();
 
-                    (Activity as ScoreEntryViewPagerActivity)?.OnSaveScoreTaskResult();
+                    Activity?.OnSaveScoreTaskResult();
                 }
             }
 
