@@ -140,8 +140,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
             if (data == null) return;
 
             var markerJson = data.GetStringExtra("solsavia.marker");
-            var selectedMarker = JsonConvert.DeserializeObject<GetMarkersResponse.MarkerRec>(markerJson);
-            _selectedMarker = selectedMarker;
+            _selectedMarker = JsonConvert.DeserializeObject<GetMarkersResponse.MarkerRec>(markerJson);
             _selectMarkerEditText.Text = _selectedMarker.Name;
             _saveButton.Enabled = _selectedMarker != null;
         }
