@@ -135,7 +135,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 			Activity.SetTitle(Resource.String.round_setup_pageTitle);
 
 			// API 21 and up only
-			if ((int)Build.VERSION.SdkInt >= 21)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
 			{
 				EnterTransition = new Slide((int)GravityFlags.End);
 				ExitTransition = new Slide((int)GravityFlags.Start);
@@ -304,8 +304,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
 		private void _startingHoleSpinner_ItemSelected(object sender, AdapterView.ItemSelectedEventArgs e)
 		{
-			var AddPlayingPartnerRequest = _workerFragment.Scorecard.StartTees[e.Position];
-			_workerFragment.Scorecard.StartTeeId = AddPlayingPartnerRequest.Id;
+			var startTee = _workerFragment.Scorecard.StartTees[e.Position];
+			_workerFragment.Scorecard.StartTeeId = startTee.Id;
 		}
 
 		private void OnStartTeeItemSelected(object sender, StartTeeAdapter.StartTeeItemSelectedEventArgs e)
@@ -369,7 +369,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 				adapter.ItemClicked += OnAddPlayingPartnerItemClicked;
 				_roundSetupRecyclerView.SetAdapter(adapter);
 
-				var callback = new RoundSetupPlayerItemTouchHelperCallback(_workerFragment.Scorecard, 0, 48);
+				var callback = new RoundSetupPlayerItemTouchHelperCallback(_workerFragment.Scorecard, 0, ItemTouchHelper.Start | ItemTouchHelper.End);
 				callback.PlayerEntryItemSwiped += OnPlayerEntryItemSwiped;
 
 				var helper = new ItemTouchHelper(callback);
@@ -386,20 +386,20 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 			CommitBookingEntryRemovalIfAny();
 
 			var adapter = (RoundSetupAdapter)_roundSetupRecyclerView.GetAdapter();
-			var (section, item) = adapter.GetPositionInSection(e.AdapterPosition);
-			var playerEntry = _workerFragment.Scorecard.GetEntryByPlayerNumber(section);
+			var (positionInSection, section) = adapter.GetPositionInSection(e.AdapterPosition);
+			var playerEntry = _workerFragment.Scorecard.GetEntryByPlayerNumber(positionInSection);
 			
 			if (playerEntry != null)
 			{
-				_workerFragment.ErrorMessages?.Remove(item);
+				_workerFragment.ErrorMessages?.Remove(section);
 				_workerFragment.Scorecard.DeletePlayingPartner(playerEntry);
 				_workerFragment.LastRemovedPlayerEntry = playerEntry;
 			}
 
-			_selectedEntryIndex = section;
-			_removedEntryIndex = item;
+			_selectedEntryIndex = positionInSection;
+			_removedEntryIndex = section;
 
-			adapter.NotifySectionChanged(item);
+			adapter.NotifySectionChanged(section);
 			
 			if (playerEntry != null)
 			{
