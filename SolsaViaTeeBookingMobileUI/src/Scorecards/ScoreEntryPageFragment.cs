@@ -335,7 +335,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
             var intent = new Intent(this.Context, typeof(SecondaryActivity));
             intent.PutExtra("solsavia.scorecard", JsonConvert.SerializeObject(this._workerFragment.Scorecard));
             intent.PutExtra("solsavia.scorecard.isEditMode", true);
-            intent.PutExtra(nameof(Constants.ContentFragment), typeof(RoundSetupFragment).FullName);
+            intent.PutExtra(Constants.ContentFragment, typeof(RoundSetupFragment).FullName);
             this.Activity.Finish();
             this.StartActivityForResult(intent, RoundSetupRequest);
         }
