@@ -33,7 +33,7 @@ namespace SolsaVia.TeeBooking.Mobile.Notifications
             
             int notificationId = 0;
 
-            var bb = new NotificationCompat.Builder(this, GetString(Resource.String.notification_channel_def_id))
+            var builder = new NotificationCompat.Builder(this, GetString(Resource.String.notification_channel_def_id))
                 .SetAutoCancel(true)
                 .SetColor(ContextCompat.GetColor(this, Resource.Color.primaryColor_Green))
                 .SetContentText(body)
@@ -42,7 +42,7 @@ namespace SolsaVia.TeeBooking.Mobile.Notifications
 
             if ((int)Build.VERSION.SdkInt < 26)
             {
-                bb.SetDefaults((int)(NotificationDefaults.Sound | NotificationDefaults.Vibrate))
+                builder.SetDefaults((int)(NotificationDefaults.Sound | NotificationDefaults.Vibrate))
                     .SetLights(ContextCompat.GetColor(this, Resource.Color.primaryColor_Green), 500, 500)
                     .SetPriority((int)NotificationPriority.Default);
             }
@@ -58,7 +58,7 @@ namespace SolsaVia.TeeBooking.Mobile.Notifications
                     .PutExtra(IntentConstants.IsBulkEmail, true)
                     .PutExtra(IntentConstants.EmailCode, messageCode)
                     .PutExtra(IntentConstants.EmailId, messageId);
-                bb.SetContentIntent(PendingIntent.GetActivity(this, messageId, intent, PendingIntentFlags.UpdateCurrent));
+                builder.SetContentIntent(PendingIntent.GetActivity(this, messageId, intent, PendingIntentFlags.UpdateCurrent));
 
                 notificationId = messageId;
             }
@@ -66,10 +66,10 @@ namespace SolsaVia.TeeBooking.Mobile.Notifications
             {
                 var intent = PackageManager.GetLaunchIntentForPackage(PackageName)
                     .AddFlags(ActivityFlags.ClearTop);
-                bb.SetContentIntent(PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.UpdateCurrent));
+                builder.SetContentIntent(PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.UpdateCurrent));
             }
 
-            _notificationManager.Notify(notificationId, bb.Build());
+            _notificationManager.Notify(notificationId, builder.Build());
         }
 
         public new App Application
