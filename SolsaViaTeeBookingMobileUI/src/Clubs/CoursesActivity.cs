@@ -21,6 +21,7 @@ using Java.Util;
 using Newtonsoft.Json;
 using SolsaVia.Core.Entities;
 using SolsaVia.Services;
+using SolsaVia.TeeBooking.Mobile.Utils;
 using UnauthorizedAccessException = SolsaVia.Services.UnauthorizedAccessException;
 
 namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
@@ -183,7 +184,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
 
         private void OnCourseItemClicked(object sender, CourseSearchAdapter.ItemClickedEventArgs e)
         {
-            var intent = new Intent().PutExtra("solsavia.course", JsonConvert.SerializeObject(_workerFragment.Courses[e.Index]));
+            var intent = new Intent().PutExtra(IntentConstants.Course, JsonConvert.SerializeObject(_workerFragment.Courses[e.Index]));
 
             SetResult(Result.Ok, intent);
             Finish();

@@ -18,6 +18,7 @@ using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using SolsaVia.Core.Entities;
 using SolsaVia.Services;
+using SolsaVia.TeeBooking.Mobile.Utils;
 using Fragment = AndroidX.Fragment.App.Fragment;
 using UnauthorizedAccessException = SolsaVia.Services.UnauthorizedAccessException;
 
@@ -62,9 +63,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
       InitializeToolbar();
 
       _clubAvailabilities = JsonConvert.DeserializeObject<IList<ClubAvailability>>(
-        Intent.GetStringExtra("solsavia.clubAvailabilities"));      
+        Intent.GetStringExtra(IntentConstants.ClubAvailabilities));      
 
-      _location = (LatLng) Intent.GetParcelableExtra("solsavia.location") ??
+      _location = (LatLng) Intent.GetParcelableExtra(IntentConstants.Location) ??
                        new LatLng(-36.8626926, 174.5845973);
 
       _mainLayout = FindViewById<ViewGroup>(Resource.Id.mainLayout);
@@ -207,7 +208,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
         return;
       }
 
-      var intent = new Intent().PutExtra("solsavia.clubId", clubId);
+      var intent = new Intent().PutExtra(IntentConstants.ClubId, clubId);
       SetResult(Result.Ok, intent);
       Finish();
     }
