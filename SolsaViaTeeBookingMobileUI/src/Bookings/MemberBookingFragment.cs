@@ -61,7 +61,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
         private Group _contentGroup;
         private TextView _dateTextView;
         private Group _feeGroup;
-        private TextView _feeLabelTtextView;
+        private TextView _feeLabelTextView;
         private TextView _feeValueTextView;
         private Group _greenFeeGroup;
         private TextView _greenFeeValueTextView;
@@ -173,7 +173,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             _dateTextView = (TextView)view.FindViewById(Resource.Id.booking_dateText);
 
             _feeGroup = (Group)view.FindViewById(Resource.Id.booking_feeGroup);
-            _feeLabelTtextView = (TextView)view.FindViewById(Resource.Id.booking_feeLabelText);
+            _feeLabelTextView = (TextView)view.FindViewById(Resource.Id.booking_feeLabelText);
             _feeValueTextView = (TextView)view.FindViewById(Resource.Id.booking_feeValueText);
 
             _greenFeeGroup = (Group)view.FindViewById(Resource.Id.booking_greenFeeGroup);
@@ -783,7 +783,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
                 return;
             }
             var priceFormat = GetString(Resource.String.priceFormat);
-            _feeLabelTtextView.SetText(reimbursement ? Resource.String.booking_reimbursementLabel : Resource.String.booking_bookingFeeLabel);
+            _feeLabelTextView.SetText(reimbursement ? Resource.String.booking_reimbursementLabel : Resource.String.booking_bookingFeeLabel);
             _feeValueTextView.Text = (reimbursement
                     ? Math.Abs(_workerFragment.TotalFee)
                     : _workerFragment.BookingFee.Fee ?? default(float)).ToString(priceFormat);

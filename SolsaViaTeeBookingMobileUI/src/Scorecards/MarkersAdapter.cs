@@ -82,9 +82,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
         {
             var layoutInflater = LayoutInflater.FromContext(parent.Context);
             var layout = layoutInflater.Inflate(Resource.Layout.scorecard_marker_list_item, parent, false);
-            var viewHolder = new ItemViewHolder(layout, OnItemClicked);
-
-            return viewHolder;
+            return new ItemViewHolder(layout, OnItemClicked);
         }
 
         #endregion

@@ -38,7 +38,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
         public override void OnActivityCreated(Bundle savedInstanceState)
         {
             base.OnActivityCreated(savedInstanceState);
-            ((Activity)Activity).SetTitle(Resource.String.memberscorecards_name);
+            Activity.SetTitle(Resource.String.memberscorecards_name);
             if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 EnterTransition = new Slide(GravityFlags.End);
