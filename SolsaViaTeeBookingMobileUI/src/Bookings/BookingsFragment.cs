@@ -168,8 +168,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
                 adapter = new BookingAdapter();
                 adapter.AutoBookingItemClicked += OnBookingAdapterAutoBookingItemClicked;
                 adapter.BookingItemClicked += OnBookingAdapterBookingItemClicked;
-                adapter.GreenFeeClubItemClicked += OnClubAdapterGreenFeeClubItemClicked;
-                adapter.ViewGreenFeePaymentItemsClicked += OnClubAdapterViewPaymentsItemClicked;
+                adapter.GreenFeeClubItemClicked += OnBookingAdapterGreenFeeClubItemClicked;
+                adapter.ViewGreenFeePaymentItemsClicked += OnBookingAdapterViewPaymentsItemClicked;
                 adapter.ActiveScorecardItemClicked += OnActiveScorecardItemClicked;
                 adapter.ActionButtonClicked += OnActionButtonClicked;
                 adapter.SetLocation(_selectedLocation);
@@ -206,7 +206,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
             _errorSnackbar.Show();
         }
         
-        private void OnClubAdapterGreenFeeClubItemClicked(object sender, BookingAdapter.ItemClickedEventArgs e) {
+        private void OnBookingAdapterGreenFeeClubItemClicked(object sender, BookingAdapter.ItemClickedEventArgs e) {
             var club = _workerFragment.GreenFeeClubs[e.Position];
             if (club == null)
                 // This should never happen.
@@ -218,7 +218,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings {
             NavigateToGreenFeePaymentDetails(club.Club, club.CourseId, club.IsNineHole, club.IsSpecial);
         }
 
-        private void OnClubAdapterViewPaymentsItemClicked(object sender, BookingAdapter.ViewPaymentsClickedEventArgs e) {
+        private void OnBookingAdapterViewPaymentsItemClicked(object sender, BookingAdapter.ViewPaymentsClickedEventArgs e) {
             NavigateToGreenFeePayments();
         }
 
