@@ -358,8 +358,7 @@ namespace SolsaVia.Services.Mock
         public async Task<(IList<Scorecard> ScorecardList, CheckInAtClub CheckInRecord)> GetActiveScorecardsAndCheckInRecord(CancellationToken cancellationToken)
         {
             (IList<Scorecard> activeScorecards, CheckInAtClub checkInRec) result = default;
-            var activeScorecards = await GetActiveScorecards(0, cancellationToken);
-            result.activeScorecards = activeScorecards;
+            result.activeScorecards = await GetActiveScorecards(0, cancellationToken);
             result.checkInRec = null;
 
             return await Task.FromResult(result);
