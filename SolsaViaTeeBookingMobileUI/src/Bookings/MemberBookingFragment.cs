@@ -318,7 +318,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
 
                 if (_removedEntryIndex != -1)
                 {
-                    ShowUndoSnackbar(-1, null);
+                    ShowUndoSnackbar(Snackbar.LengthShort, null);
                 }
             }
         }
