@@ -40,7 +40,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             _secondaryText.Text = "I am not visiting a golf club, I am just using the app.";
 
             _checkInButton = view.FindViewById<Button>(Resource.Id.SaveButton);
-            _checkInButton.Click +=  OnSaveButtonClick;
+            _checkInButton.Click +=  OnCheckInButtonClick;
 
             _continueButton = view.FindViewById<Button>(Resource.Id.ContinueButton);
             _continueButton.Click += OnContinueButtonClick;
@@ -54,7 +54,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Bookings
             _handler?.Invoke(true);
         }
 
-        private void OnSaveButtonClick(object sender, EventArgs e)
+        private void OnCheckInButtonClick(object sender, EventArgs e)
         {
             _handler?.Invoke(true);
         }
