@@ -165,11 +165,11 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
                 UpdateScore(viewHolder, entry.ScoreEntryStageId, false, viewHolder.ScoreField.Text.ToString());
                 viewHolder.StablefordPoints.Text = holeScore.GetStablefordPoints().ToString();
 
-                if (Int16.TryParse(viewHolder.ScoreField.Text, out var minScore) && minScore != 1) // Dismiss Keyboard only when user enters score that is not equal to 1.
+                if (Int16.TryParse(viewHolder.ScoreField.Text, out var score) && score != 1) // Dismiss Keyboard only when user enters score that is not equal to 1.
                 {
                     // Dismiss Keyboard
                     var mgr = (InputMethodManager)context.GetSystemService(Context.InputMethodService);
-                    mgr.HideSoftInputFromWindow(viewHolder.ScoreField.WindowToken, 0);
+                    mgr.HideSoftInputFromWindow(viewHolder.ScoreField.WindowToken, HideSoftInputFlags.None);
                 }
 
             }
