@@ -221,7 +221,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 			await _workerFragment.SaveScorecardAsync(_restartRound);
 		}
 
-		private void SetResultAndFinish()
+		private void StartScoreEntryAndFinish()
 		{
 			var scoreEntryIntent = new Intent(Context, typeof(ScoreEntryViewPagerActivity))								
 				.PutExtra("solsavia.scorecard", JsonConvert.SerializeObject(_workerFragment.Scorecard));
@@ -259,7 +259,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 		{
 		}
 
-		private void OnScorecardTaskError(Func<Task> p)
+		private void OnScorecardTaskError(Func<Task> callback)
 		{
 		}
 
@@ -273,7 +273,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 			{
 				if (!_workerFragment.IsEditMode && _workerFragment.RoundHasStarted)
 				{
-					SetResultAndFinish();
+					StartScoreEntryAndFinish();
 				}
 				else
 				{
@@ -289,8 +289,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 				var holes = scorecard.NineHole ? "9" : "18";
 				_clubNameTextView.Text = GetString(Resource.String.round_setup_clubInfo, courseName, markerName, holes);
 
-				var startTeeAdapter = new StartTeeAdapter(Context, scorecard.StartTees);
-				_startingHoleSpinner.Adapter = startTeeAdapter;
+				_startingHoleSpinner.Adapter = new StartTeeAdapter(Context, scorecard.StartTees);
 				_startingHoleSpinner.SetSelection(Math.Max(0, scorecard.StartTees.ToList().FindIndex(t => t.Id == scorecard.StartTeeId)));
 				_startingHoleSpinner.ItemSelected -= _startingHoleSpinner_ItemSelected;
 				_startingHoleSpinner.ItemSelected += _startingHoleSpinner_ItemSelected;
@@ -383,7 +382,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
 		private void OnPlayerEntryItemSwiped(object sender, RoundSetupPlayerItemTouchHelperCallback.PlayerEntryItemSwipedArgs e)
 		{
-			CommitBookingEntryRemovalIfAny();
+			CommitPlayerEntryRemovalIfAny();
 
 			var adapter = (RoundSetupAdapter)_roundSetupRecyclerView.GetAdapter();
 			var (positionInSection, section) = adapter.GetPositionInSection(e.AdapterPosition);
@@ -454,7 +453,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 				return; // Holders[0] is the scorecard owner. No support for editing yet.
 			}
 
-			CommitBookingEntryRemovalIfAny();
+			CommitPlayerEntryRemovalIfAny();
 			_selectedEntryIndex = e.Position;
 
 			var scorecardPlayerIntent = new Intent(Context, typeof(AddPlayingPartnerActivity))
@@ -463,7 +462,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 			StartActivityForResult(scorecardPlayerIntent, AddPlayingPartnerRequest);
 		}
 
-		private void CommitBookingEntryRemovalIfAny()
+		private void CommitPlayerEntryRemovalIfAny()
 		{
 			if (_removedEntryIndex == -1)
 			{
@@ -494,7 +493,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
 
 		private void OnSaveRoundSetupTaskResult()
 		{
-			SetResultAndFinish();
+			StartScoreEntryAndFinish();
 		}
 		#endregion
 		#region Activity state
