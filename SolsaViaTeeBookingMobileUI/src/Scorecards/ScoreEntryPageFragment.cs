@@ -425,9 +425,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
             private Scorecard _scorecard;
             private Bundle _bundle;
 
-            public WorkerFragment(Bundle savedInstanceState)
+            public WorkerFragment(Bundle arguments)
             {
-                this._bundle = savedInstanceState;
+                this._bundle = arguments;
             }
 
             public override void OnCreate(Bundle savedInstanceState)

@@ -141,7 +141,7 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
             SetScoreSubmitProgressBarVisibility(false);
         }
 
-        public void OnSubmitScoresTaskError(System.Func<System.Threading.Tasks.Task> p)
+        public void OnSubmitScoresTaskError(System.Func<System.Threading.Tasks.Task> callback)
         {            
             SetScoreSubmitProgressBarVisibility(false);
         }
@@ -204,9 +204,9 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Scorecards
             private bool _submitScoresSuccessful;
             private string _submitScoresFailedReason;
 
-            public WorkerFragment(Bundle savedInstanceState)
+            public WorkerFragment(Bundle arguments)
             {
-                _bundle = savedInstanceState;
+                _bundle = arguments;
             }
 
             public override void OnCreate(Bundle savedInstanceState)
