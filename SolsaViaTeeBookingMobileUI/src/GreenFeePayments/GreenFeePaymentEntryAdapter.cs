@@ -111,8 +111,8 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
 
         private void OnItemClick(int position)
         {
-            var adapterPosition = GetSection(position);
-            ItemClicked?.Invoke(this, new ItemClickedEventArgs(adapterPosition));
+            var section = GetSection(position);
+            ItemClicked?.Invoke(this, new ItemClickedEventArgs(section));
         }
 
         public void SetBookingEntries(IList<GreenFeePaymentEntry> entries)
