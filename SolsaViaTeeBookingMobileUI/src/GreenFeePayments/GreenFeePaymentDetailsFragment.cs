@@ -276,17 +276,17 @@ namespace SolsaVia.TeeBooking.Mobile.UI.GreenFeePayments
         {
             if (data == null) return;
 
-            var club = JsonConvert.DeserializeObject<ClubFeeDetail>(
+            var fee = JsonConvert.DeserializeObject<ClubFeeDetail>(
                 data.GetStringExtra("solsavia.greenfee"));
 
             _workerFragment.GreenFeePayment.Entries.Add(new GreenFeePaymentEntry
             {
                 Booked = true,
-                ClubFeeDescription = club.Name ?? "",
+                ClubFeeDescription = fee.Name ?? "",
                 Index = _selectedEntryIndex,
-                Amount = club.GreenFee,
-                FeeId = club.ClubFeeDetailId,
-                IsNineHole = !club.IsEighteenHoles
+                Amount = fee.GreenFee,
+                FeeId = fee.ClubFeeDetailId,
+                IsNineHole = !fee.IsEighteenHoles
             });
 
             SetBookingData();
