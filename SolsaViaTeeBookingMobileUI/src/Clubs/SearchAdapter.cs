@@ -188,22 +188,22 @@ namespace SolsaVia.TeeBooking.Mobile.UI.Clubs
                     var startIndex = club.Name.IndexOf(_query, StringComparison.CurrentCultureIgnoreCase);
                     var spannable = new SpannableString(club.Name);
 
-                    var defaultHolder = (GreenFeeClubViewHolder) holder;
+                    var greenFeeClubHolder = (GreenFeeClubViewHolder) holder;
 
                     if (startIndex != -1)
                     {
-                        var span = new ForegroundColorSpan(defaultHolder.TextColorSecondary);
+                        var span = new ForegroundColorSpan(greenFeeClubHolder.TextColorSecondary);
                         spannable.SetSpan(span, startIndex, startIndex + _query.Length, SpanTypes.InclusiveExclusive);
                     }
 
-                    defaultHolder.PlaceText.SetText(spannable, TextView.BufferType.Spannable);
+                    greenFeeClubHolder.PlaceText.SetText(spannable, TextView.BufferType.Spannable);
 
 
                     var detailsText = new SpannableString(context.GetString(Resource.String.label_green_fee_available));
                     var color = new Color(ContextCompat.GetColor(context, Resource.Color.colorVoucher));
                     var span2 = new ForegroundColorSpan(color);
                     detailsText.SetSpan(span2, 0, detailsText.Length(), SpanTypes.InclusiveExclusive);
-                    defaultHolder.DetailsText.SetText(detailsText, TextView.BufferType.Spannable);
+                    greenFeeClubHolder.DetailsText.SetText(detailsText, TextView.BufferType.Spannable);
                 }
                 else if (viewType == ViewType.PlaceItem)
                 {
